@@ -1,0 +1,188 @@
+using System;
+using Xamarin.Forms;
+using JalvoRio.Views;
+using JalvoRio.Helpers;
+
+using Logic.POSTerminal;
+
+namespace JalvoRio.Forms.POSTerminal
+{
+    /// <summary>
+    /// Screen offering backup, restore and wipe of the local database; each action runs
+    /// asynchronously and closes the screen on success.
+    /// </summary>
+    public class ServiceForm : BaseContentPage
+    {
+        /// <summary>
+        /// Busy state is read from this main menu form before any database action starts, so a
+        /// second tap is ignored while it reports itself disabled.
+        /// </summary>
+        MainMenuForm _mainForm;
+
+        public ServiceForm(MainMenuForm mainForm)
+        {
+            _mainForm = mainForm;
+            SetView();
+        }
+        public void SetView()
+        {
+            // Only the final visibility call takes effect; the back button ends up shown.
+            SetHeaderBackButtonVisible(false);
+
+            SetHeaderBackButtonVisible(true);
+
+            var btn1 = new Button
+            {
+                Text = "Створити копію",
+                Font = Font.SystemFontOfSize(NamedSize.Large),
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                BackgroundColor = Color.FromRgba(0, 122, 255, 235),
+                TextColor = Color.FromRgba(255, 255, 255, 255),
+                BorderColor = Color.FromRgba(0, 122, 255, 135),
+                BorderWidth = 0,
+                MinimumWidthRequest = 80,
+                WidthRequest = 250
+            };
+            btn1.Clicked += OnButton1Clicked;
+
+            var btn2 = new Button
+            {
+                Text = "Відновити копію",
+                Font = Font.SystemFontOfSize(NamedSize.Large),
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                BackgroundColor = Color.FromRgba(0, 122, 255, 235),
+                TextColor = Color.FromRgba(255, 255, 255, 255),
+                BorderColor = Color.FromRgba(0, 122, 255, 135),
+                BorderWidth = 0,
+                MinimumWidthRequest = 80,
+                WidthRequest = 250
+            };
+            btn2.Clicked += OnButton2Clicked;
+
+            var btn3 = new Button
+            {
+                Text = "Видалити дані",
+                Font = Font.SystemFontOfSize(NamedSize.Large),
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                BackgroundColor = Color.FromRgba(0, 122, 255, 235),
+                TextColor = Color.FromRgba(255, 255, 255, 255),
+                BorderColor = Color.FromRgba(0, 122, 255, 135),
+                BorderWidth = 0,
+                MinimumWidthRequest = 80,
+                WidthRequest = 250
+            };
+            btn3.Clicked += OnButton3Clicked;
+
+
+
+            var mainStack = new StackLayout
+            {
+                Orientation = StackOrientation.Vertical,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                Spacing = 15,
+                Padding = new Thickness(15),
+                Children = { btn1, btn2, btn3 }
+            };
+
+            PageTitle = "Резервне копіювання";
+
+            PageContent = new StackLayout { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Children = { mainStack } };
+            IsDisabledForm = false;
+        }
+
+        void OnButton1Clicked(object sender, EventArgs e)
+        {
+            if (!_mainForm.IsDisabledForm)
+            {
+                // Both callbacks re-enable this form whether the backup succeeded or failed, so
+                // the buttons never stay locked after an error.
+                MyHelpers.BackupDbAsync(_mainForm,
+                    (error, obj) =>
+                    {
+                        // An error value of zero or below counts as success; only then is the
+                        // confirmation shown and the screen closed.
+                        if (error <= 0)
+                        {
+                            this.ShowMessage("", "Копію збережено");
+                            OnBackButtonPressed();
+                        }
+                        IsDisabledForm = false;
+                    },
+                    (error, obj) =>
+                    {
+                        IsDisabledForm = false;
+                    });
+            }
+        }
+
+        void OnButton2Clicked(object sender, EventArgs e)
+        {
+            if (!_mainForm.IsDisabledForm && !_mainForm.IsDisabledForm)
+            {
+                // Same callback contract as the backup: success message and close only when error
+                // is zero or below, re-enable in every case.
+                MyHelpers.RestoreDbAsync(_mainForm,
+                    (error, obj) =>
+                    {
+                        if (error <= 0)
+                        {
+                            this.ShowMessage("", "Відновлення виконано");
+                            OnBackButtonPressed();
+                        }
+                        IsDisabledForm = false;
+                    },
+                    (error, obj) =>
+                    {
+                        IsDisabledForm = false;
+                    });
+            }
+        }
+
+        void OnButton3Clicked(object sender, EventArgs e)
+        {
+            if (!_mainForm.IsDisabledForm && !_mainForm.IsDisabledForm)
+            {
+                // Recreating the database discards local data; the screen closes only when the
+                // helper reports error zero or below.
+                MyHelpers.ReCreateDbAsync(_mainForm,
+                    (error, obj) =>
+                    {
+                        if (error <= 0)
+                        {
+                            this.ShowMessage("", "Видалення виконано");
+                            OnBackButtonPressed();
+                        }
+                        IsDisabledForm = false;
+                    },
+                    (error, obj) =>
+                    {
+                        IsDisabledForm = false;
+                    });
+            }
+        }
+        /// <summary>
+        /// Clears any disabled state left from an earlier visit so the buttons respond again.
+        /// </summary>
+        protected override void OnAppearing()
+        {
+            IsDisabledForm = false;
+            base.OnAppearing();
+        }
+
+        protected override bool OnBackButtonPressed()
+        {
+            // Dispose runs before navigation so any cleanup happens while the page is still
+            // current.
+            Dispose();
+            return base.OnBackButtonPressed();
+        }
+
+        public void Dispose()
+        {
+
+        }
+    }
+}

@@ -1,0 +1,53 @@
+using Xamarin.Forms;
+using Logic.POSTerminal;
+using System.Runtime.ExceptionServices;
+using Xamarin.Essentials;
+using System.Drawing;
+using JalvoRio.Forms;
+using Color = Xamarin.Forms.Color;
+
+namespace JalvoRio.Views
+{
+    /// <summary>
+    /// Lets the cashier choose between continuing work and viewing closed shifts. The choice is
+    /// kept in the static POSTerminalService.ViewClosed, so it is shared by every service instance.
+    /// </summary>
+    public class ShowClosedView : ContentView
+    {
+        private readonly StackLayout _rootSL;
+        private POSTerminalService _env;
+        public ShowClosedView(POSTerminalService env, MainMenuForm page)
+        {
+            _env = env;
+            // Continuing work is checked at start, but ViewClosed is not set here. It keeps
+            // whatever value it had until a button changes.
+            var CB = new RadioButton { Content = "Продовжити роботу касира", IsChecked = true, };
+            var RB2 = new RadioButton { Content = "Перегляд закритих" };
+            // Both radio buttons write the same expression. Whichever one raises the event, the
+            // flag follows whether "view closed" is checked.
+            RB2.CheckedChanged += (sender, e) =>
+            {
+                POSTerminalService.ViewClosed = RB2.IsChecked;
+            };
+            CB.CheckedChanged += (sender, e) =>
+            {
+                POSTerminalService.ViewClosed = RB2.IsChecked;
+            };
+            _rootSL = new StackLayout()
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Padding = new Thickness(20),
+                Spacing = 5,
+                Children = {
+                    CB,
+                    RB2,
+                    new ContentView{HeightRequest = 20}
+                }
+            };
+            var scrollView = new ScrollView { HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand, Content = _rootSL };
+            VerticalOptions = LayoutOptions.Start;
+            Content = scrollView;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+#pragma warning disable 1591
+
+namespace JalvoRio.Android {
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
+	public partial class Resource {
+		public partial class Color
+		{
+			static Color()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Color()
+			{
+			}
+		}
+	}
+}
+#pragma warning restore 1591
