@@ -1,7 +1,5 @@
 using Core.Common;
-using Core.BadgeInfo;
 using Core.ServerIO;
-using Core.UILogic.BadgeDlg;
 using SQLite;
 using System;
 using System.Collections.Generic;

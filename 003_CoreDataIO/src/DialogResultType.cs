@@ -1,0 +1,13 @@
+namespace Core
+{
+	public enum DialogResultType
+	{
+		Yes,
+		No
+	}
+
+	public enum DialogType
+	{
+		Exception
+	}
+}
