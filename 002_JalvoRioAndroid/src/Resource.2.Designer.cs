@@ -10,7 +10,6 @@ namespace JalvoRio.Android
 	///  should not be modified by hand.  All changes
 	///  copied/moved to this location will be overwritten.
 	/// </summary>
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
 	public partial class Resource
 	{
 		

@@ -1,7 +1,6 @@
 #pragma warning disable 1591
 
 namespace JalvoRio.Android {
-	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.2.0.93")]
 	public partial class Resource {
 		public partial class Color
 		{

@@ -29,17 +29,32 @@ namespace Logic.POSTerminal
         /// <summary>Продажа товара - чек-продажа.</summary>
         SaleGoods = 0
         ,
+        /// <summary>Переказ коштів.</summary>
+        TransferFunds = 1
+        ,
+        /// <summary>Обмін валюти.</summary>
+        CurrencyExchange = 2
+        ,
         /// <summary>Изъятие денежных средств из кассы.</summary>
         CashWithdrawal = 3
     }
 
     public enum POSCheckDocumentSubType
     {
-        CheckSale = 301
+        CheckGoods = 0
         ,
-        CheckReturn = 302
+        CheckReturn = 1
         ,
-        CheckStorno = 303
+        /// <summary>Службове внесення (аванс для обміну валюти).</summary>
+        ServiceDeposit = 2
+        ,
+        /// <summary>Отримання підкріплення.</summary>
+        AdditionalDeposit = 3
+        ,
+        /// <summary>Службова видача (інкасація для обміну валюти).</summary>
+        ServiceIssue = 4
+        ,
+        CheckStorno = 5
     }
 
     /// <summary>
@@ -148,7 +163,7 @@ namespace Logic.POSTerminal
                     data = this,
                     ID = this.idData,
                     RDT = new DateTime(),
-                    RTYPE = StoreType.PosCheck
+                    RTYPE = StoreType.CHECK
                 };
             }
         }

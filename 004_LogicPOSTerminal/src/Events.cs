@@ -1,5 +1,3 @@
-using Core.DataLogic;
-
 namespace Logic.POSTerminal
 {
 	/// <summary>

@@ -20,7 +20,7 @@ namespace Logic.POSTerminal
 		public TaxObjectItem TaxObject { set; get; }
 		[XmlIgnore]
 		[JSON.Ignore]
-		public StoreItem Item => new StoreItem { data = this, ID = idData, RDT = new DateTime(), RTYPE = StoreType.OfflineSessionData };
+		public StoreItem Item => new StoreItem { data = this, ID = idData, RDT = new DateTime(), RTYPE = StoreType.OFFLINE_SESSION };
 
 		/// <summary>
 		/// A public field, so both the XML and JSON serializers include it.

@@ -3,13 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Core;
 using Core.DataIO;
-using Logic.CryptoIO;
-using Logic.DataIO;
-using Logic.FS;
-using Logic.JSONData.JSONDocProcess;
-using Logic.POSTerminal.POSData;
-using Logic.RROData.CheckData;
-using Logic.RROData.ZReportData;
+using CryptoIO;
 
 namespace Logic.POSTerminal
 {
@@ -107,10 +101,10 @@ namespace Logic.POSTerminal
             if (!offlineSessionId.HasValue)
                 return null;
             StoreData res = ServerStore.getData(new List<StoreType>() { StoreType.CHECK });
-            // Keeps the item with the smallest ID, not the largest. For IDs 5, 9 and 7 the result
-            // is 5. DefaultIfEmpty makes an empty result yield null instead of throwing, and the
-            // check only comes back if that single item belongs to the given offline session.
-            StoreItem item = res?.DefaultIfEmpty().Aggregate((StoreItem cur, StoreItem x) => { return (cur == null) || (x.ID < cur.ID) ? x : cur; });
+            // Keeps the session's item with the smallest ID (its first offline check), not the
+            // largest. For IDs 5, 9 and 7 the result is 5. DefaultIfEmpty makes an empty result
+            // yield null instead of throwing.
+            StoreItem item = res?.Where(x => x.data != null && ((CHECK)x[typeof(CHECK)]).OFLSID == offlineSessionId).DefaultIfEmpty().Aggregate((StoreItem cur, StoreItem x) => { return (cur == null) || (x.ID < cur.ID) ? x : cur; });
             if (item != null && item.data != null)
             {
                 CHECK check = (CHECK)item[typeof(CHECK)];
@@ -124,9 +118,9 @@ namespace Logic.POSTerminal
             if (!offlineSessionId.HasValue)
                 return null;
             StoreData res = ServerStore.getData(new List<StoreType>() { StoreType.ZREP });
-            // Same reduction as for checks: the Z-report with the smallest ID is picked, and null
-            // is returned if it is from another offline session or nothing is stored.
-            StoreItem item = res?.DefaultIfEmpty().Aggregate((StoreItem cur, StoreItem x) => { return (cur == null) || (x.ID < cur.ID) ? x : cur; });
+            // Same reduction as for checks: the session's Z-report with the smallest ID is picked,
+            // and null is returned if nothing of the session is stored.
+            StoreItem item = res?.Where(x => x.data != null && ((ZREP)x[typeof(ZREP)]).OFLSID == offlineSessionId).DefaultIfEmpty().Aggregate((StoreItem cur, StoreItem x) => { return (cur == null) || (x.ID < cur.ID) ? x : cur; });
             if (item != null && item.data != null)
             {
                 ZREP check = (ZREP)item[typeof(ZREP)];
@@ -331,10 +325,10 @@ namespace Logic.POSTerminal
                   ).ToList();
             foreach (var lstCheck in lstChecks)
             {
-                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ShiftOpen 
+                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift 
                     && lstCheck.CHECKHEAD.DtCreate > openShiftDate)
                     openShiftDate = lstCheck.CHECKHEAD.DtCreate;
-                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ShiftClose
+                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift
                     && lstCheck.CHECKHEAD.DtCreate > closeShiftDate)
                     closeShiftDate = lstCheck.CHECKHEAD.DtCreate;
             }
@@ -348,7 +342,7 @@ namespace Logic.POSTerminal
             // the earlier filter only to supply the shift open and close dates.
             foreach (var check in lstChecks.Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && (arg.CHECKHEAD.DOCTYPE==0 || arg.CHECKHEAD.DOCTYPE == 3)))
             {
-                if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ServiceIncome)
+                if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                     sumIn += check.CHECKTOTAL._SUM;
                 else
                 {
@@ -419,7 +413,7 @@ namespace Logic.POSTerminal
             }
             // Outside offline mode, a last document that closes the shift requires the register
             // state to be Closed as well.
-            if (!offlineMode && lastCHECK.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ShiftClose)
+            if (!offlineMode && lastCHECK.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift)
                 return POSTerminalService.RROState.ShiftState == CashRegisterState.Closed;
 
             // The numbering test always uses the true last check, including an offline-end marker.
@@ -465,9 +459,9 @@ namespace Logic.POSTerminal
             var lstChecks = checks.OrderBy(arg => arg.CHECKHEAD.DtCreate).Where(arg => arg.CHECKHEAD.CASHDESKNUM.ToLower() == POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower()).ToList();
             foreach (var lstCheck in lstChecks)
             {
-                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ShiftOpen && lstCheck.CHECKHEAD.DtCreate > openShiftDate)
+                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift && lstCheck.CHECKHEAD.DtCreate > openShiftDate)
                     openShiftDate = lstCheck.CHECKHEAD.DtCreate;
-                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.ShiftClose && lstCheck.CHECKHEAD.DtCreate > closeShiftDate)
+                if (lstCheck.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift && lstCheck.CHECKHEAD.DtCreate > closeShiftDate)
                     closeShiftDate = lstCheck.CHECKHEAD.DtCreate;
             }
             // Returns 0 when the latest shift is closed. Otherwise it takes the highest order
@@ -556,7 +550,7 @@ namespace Logic.POSTerminal
 
 
         
-        public static List<TransactionsRegistrarItem> GetClosedRegistrarItems(KeyItem cert, TaxObjectItem[] openedItems)
+        public static List<TransactionsRegistrarItem> GetClosedRegistrarItems(KeyItem cert, TaxObjectItem[] openedItems = null)
         {
             // EDRPOU is used when present, otherwise DRFO. Leading zeros are removed before
             // comparing with the check TIN.

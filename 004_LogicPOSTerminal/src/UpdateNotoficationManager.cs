@@ -41,7 +41,7 @@ namespace Logic.POSTerminal
             // WebRequest in the process.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
-            var request = WebRequest.Create(@"https://tax.gov.ua/data/material/000/357/453416/Version.txt");
+            var request = WebRequest.Create((string)Core.Config.Values["VersionUrl"]);
             request.Method = "GET";
             // Timeout is in milliseconds: 10000 is 10 seconds.
             request.Timeout = 10000;

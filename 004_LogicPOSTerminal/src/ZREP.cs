@@ -30,7 +30,7 @@ namespace Logic.POSTerminal
 
 		[XmlIgnore]
 		[JSON.Ignore]
-		public StoreItem Item => new StoreItem { data = this, ID = idData, RDT = new DateTime(), RTYPE = StoreType.ZRep };
+		public StoreItem Item => new StoreItem { data = this, ID = idData, RDT = new DateTime(), RTYPE = StoreType.ZREP };
 
 		[XmlIgnore]
 		public long idData;

@@ -1,5 +1,6 @@
 using System;
 using Core;
+using Core.Events;
 using Xamarin.Forms;
 
 namespace JalvoRio.Components

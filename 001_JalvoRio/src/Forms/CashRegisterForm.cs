@@ -7,13 +7,10 @@ using JalvoRio.Views;
 
 using Logic.POSTerminal;
 using JalvoRio.Model;
-using JalvoRio.CustomControl;
-using JalvoRio.Interfaces;
 using Plugin.Clipboard;
 using Xamarin.Essentials;
 using JalvoRio.Forms.POSTerminal;
 using System.Net;
-using JalvoRio.Logic;
 
 namespace JalvoRio.Forms
 {

@@ -523,7 +523,7 @@ namespace JalvoRio.Forms
                     // are updated together so they stay consistent.
                     StateIsOpened = false;
                     SetHeaderTitle();
-                    _EnvrService.OfflineData.RROState.ShiftState = CashRegisterState.Sifted;
+                    _EnvrService.OfflineData.RROState.ShiftState = CashRegisterState.Closed;
                     Store.SaveOfflineData(_EnvrService.OfflineData);
                     SetMenu();
 
@@ -618,7 +618,7 @@ namespace JalvoRio.Forms
                             StateIsOpened = false;
 
                             SetHeaderTitle();
-                            _EnvrService.OfflineData.RROState.ShiftState = CashRegisterState.Sifted;
+                            _EnvrService.OfflineData.RROState.ShiftState = CashRegisterState.Closed;
                             Store.SaveOfflineData(_EnvrService.OfflineData);
                             SetMenu();
 
@@ -784,7 +784,7 @@ namespace JalvoRio.Forms
                                     resultOpenShift.ServerErrorCode == POSServerErrorCode.ShiftAlreadyClosed)
                                 {
                                     _EnvrService.OfflineData.RROState.ShiftState = (resultOpenShift.ServerErrorCode == POSServerErrorCode.ShiftAlreadyOpened)
-                                     ? CashRegisterState.Opened : CashRegisterState.Sifted;
+                                     ? CashRegisterState.Opened : CashRegisterState.Closed;
 
                                     StateIsOpened = _EnvrService.OfflineData.RROState.ShiftState == CashRegisterState.Opened;
 

@@ -61,7 +61,7 @@ namespace JalvoRio.Forms
                     // and a cutoff of 900, 870 is picked, so the whole shift between 870 and 950
                     // is shown, which can make the list longer than 100 entries.
                     var prevCloseChifts = orderChecks.Where(check => check.CHECKHEAD.ORDERNUM <= firstItemOrderNum 
-                        && check.CHECKHEAD.DOCTYPE == (int) DocumentType.CloseSession).ToList();
+                        && check.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.CloseShift).ToList();
                     
                     if (prevCloseChifts.Count > 0)
                     {
@@ -81,35 +81,35 @@ namespace JalvoRio.Forms
                     var cashRegisterTitle = "№ " + check.CHECKHEAD.ORDERTAXNUM;
 
                     string journalDocumentNum;
-                    switch ((DocumentType)check.CHECKHEAD.DOCTYPE)
+                    switch ((POSCheckDocumentType)check.CHECKHEAD.DOCTYPE)
                     {
-                        case DocumentType.OpenSession:
+                        case POSCheckDocumentType.OpenShift:
                             journalDocumentNum = Language.POSTerminal.Menu.OpeningShift;
                             break;
-                        case DocumentType.CloseSession:
+                        case POSCheckDocumentType.CloseShift:
                             journalDocumentNum = Language.POSTerminal.Menu.ClosingShift;
                             break;
-                        case DocumentType.OfflineSessionOpen:
+                        case POSCheckDocumentType.OfflineBegin:
                             journalDocumentNum = "Початок офлайн сесії";
                             break;
-                        case DocumentType.OfflineSessionClose:
+                        case POSCheckDocumentType.OfflineEnd:
                             journalDocumentNum = "Завершення офлайн сесії";
                             break;
-                        case DocumentType.CashPayment:
+                        case POSCheckDocumentType.CashWithdrawal:
                             journalDocumentNum = "Видача готівки";
                             break;
                         default:
                             // Documents outside the explicit types are labelled by subtype. Payin
                             // and PayOut read differently when the document type is
                             // CurrencyExchange. An unknown subtype leaves the subtitle null.
-                            journalDocumentNum = (TransactionType) check.CHECKHEAD.DOCSUBTYPE switch
+                            journalDocumentNum = (POSCheckDocumentSubType) check.CHECKHEAD.DOCSUBTYPE switch
                             {
-                                TransactionType.Revenue => "Фіскальний чек",
-                                TransactionType.Expense => "Видатковий чек",
-                                TransactionType.Payin => (DocumentType)check.CHECKHEAD.DOCTYPE == DocumentType.CurrencyExchange ? "Отримання авансу" : "Службове внесення",
-                                TransactionType.BackUp => "Отримання підкріплення",
-                                TransactionType.PayOut => (DocumentType)check.CHECKHEAD.DOCTYPE == DocumentType.CurrencyExchange ? "Інкасація" : "Службова видача",
-                                TransactionType.Reverse => "Сторнування",
+                                POSCheckDocumentSubType.CheckGoods => "Фіскальний чек",
+                                POSCheckDocumentSubType.CheckReturn => "Видатковий чек",
+                                POSCheckDocumentSubType.ServiceDeposit => (POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.CurrencyExchange ? "Отримання авансу" : "Службове внесення",
+                                POSCheckDocumentSubType.AdditionalDeposit => "Отримання підкріплення",
+                                POSCheckDocumentSubType.ServiceIssue => (POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.CurrencyExchange ? "Інкасація" : "Службова видача",
+                                POSCheckDocumentSubType.CheckStorno => "Сторнування",
                                 _ => null
                             };
                             break;
@@ -124,9 +124,9 @@ namespace JalvoRio.Forms
                         Subtitle = journalDocumentNum,
                         Summa = check.CHECKTOTAL != null ? check.CHECKTOTAL.SUM : "0.00",
                         Date = check.DocumentDtCreate,
-                        IsDetail = ((DocumentType)check.CHECKHEAD.DOCTYPE == DocumentType.Revenue ||
-                                    (DocumentType)check.CHECKHEAD.DOCTYPE == DocumentType.CashPayment) 
-                                   && !((int)check.CHECKHEAD.DOCSUBTYPE == (int)TransactionType.Reverse),
+                        IsDetail = ((POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.SaleGoods ||
+                                    (POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.CashWithdrawal) 
+                                   && !((int)check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckStorno),
                         DayMonth = check.DocumentDtCreate.ToString("dd"),
                         DayWeek = Language.DateTimes.DateDayOfWeek(check.DocumentDtCreate),
                         DayTime = check.DocumentDtCreate.ToString("HH:mm"),
@@ -187,7 +187,7 @@ namespace JalvoRio.Forms
                 var lastItem = tempSorted.First().Item;
 
                 // If last CashOperation or ZRep
-                if ((lastItem is CHECK check && check.CHECKHEAD.DOCTYPE != (int) DocumentType.CloseSession) || !(lastItem is CHECK))
+                if ((lastItem is CHECK lastCheck && lastCheck.CHECKHEAD.DOCTYPE != (int) POSCheckDocumentType.CloseShift) || !(lastItem is CHECK))
                 {
                     temp.Add(new MyJournaltem { Title = "Зміна " + filteredItems.First().Date.ToString("dd.MM.yyyy"), IsTitle = true });
                 }
@@ -203,22 +203,22 @@ namespace JalvoRio.Forms
                         // Only Revenue and CashPayment documents count. Openings, closings,
                         // offline sessions and Z-reports add nothing to the sum. CHECKTOTAL is
                         // assumed non-null for counted documents.
-                        if (cashOperation.CHECKHEAD.DOCTYPE == (int) DocumentType.Revenue || 
-                            cashOperation.CHECKHEAD.DOCTYPE == (int)DocumentType.CashPayment)
+                        if (cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.SaleGoods || 
+                            cashOperation.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                         {
                             // A cash payment always lowers the total, whatever its subtype.
-                            if (cashOperation.CHECKHEAD.DOCTYPE == (int)DocumentType.CashPayment)
+                            if (cashOperation.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                             {
                                 sum -= cashOperation.CHECKTOTAL._SUM;
                             }
-                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) TransactionType.Revenue ||
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) TransactionType.Payin || 
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) TransactionType.BackUp)
+                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckGoods ||
+                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceDeposit || 
+                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.AdditionalDeposit)
                             {
                                 sum += cashOperation.CHECKTOTAL._SUM;
                             }
-                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) TransactionType.Expense ||
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) TransactionType.PayOut)
+                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckReturn ||
+                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceIssue)
                             {
                                 sum -= cashOperation.CHECKTOTAL._SUM;
                             }
@@ -228,7 +228,7 @@ namespace JalvoRio.Forms
 
                         // An opening row ends a shift going backwards in time, so the total goes
                         // after it and the sum resets for the next, older shift.
-                        if (cashOperation.CHECKHEAD.DOCTYPE == (int)DocumentType.OpenSession)
+                        if (cashOperation.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift)
                         {
                             // An opening as the very first row has no shift entries above it, so
                             // no total is written.
@@ -567,12 +567,12 @@ namespace JalvoRio.Forms
                     {
                         // Same rule as IsDetail: reversals have no details page, and other
                         // document types only clear the selection.
-                        if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) DocumentType.Revenue 
-                            && (int)cashOperation.CHECKHEAD.DOCSUBTYPE != (int) TransactionType.Reverse)
+                        if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.SaleGoods 
+                            && (int)cashOperation.CHECKHEAD.DOCSUBTYPE != (int) POSCheckDocumentSubType.CheckStorno)
                         {
                             Navigation.PushAsync(new CheckForm(cashOperation));
                         }
-                        else if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) DocumentType.CashPayment)
+                        else if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.CashWithdrawal)
                         {
                             Navigation.PushAsync(new CheckForm(cashOperation));
                         }

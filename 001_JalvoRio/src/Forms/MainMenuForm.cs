@@ -176,7 +176,7 @@ namespace JalvoRio.Forms
                         Title = item.Name,
                         Subtitle = item.Address,
                         Item = item,
-                        Icon = ImageSource.FromResource("JalvoRio.Images.POSTerminal.sklad_torgovlya.png", null),
+                        Icon = ImageSource.FromResource("JalvoRio.Images.POSTerminal.sklad_torgovlya.png", (System.Reflection.Assembly)null),
                     });
                 }
 
@@ -237,7 +237,7 @@ namespace JalvoRio.Forms
                                     },
                                     new Image()
                                     {
-                                        Source = ImageSource.FromResource("JalvoRio.Images.detail.png",null),
+                                        Source = ImageSource.FromResource("JalvoRio.Images.detail.png",(System.Reflection.Assembly)null),
                                         HorizontalOptions = LayoutOptions.End,
                                         VerticalOptions = LayoutOptions.Center,
                                         Aspect = Aspect.AspectFit,
@@ -438,7 +438,7 @@ namespace JalvoRio.Forms
                                             {
                                                 ShowMessageYesNo("Помилка!", "Нумерація чеків не відповідає даним фіскального сервера. Фіскалізація чеків поточної офлайн сесії неможлива.\r\n\r\nВидалити дані офлайн сесії?", (resultDialog, value) =>
                                                 {
-                                                    if (resultDialog == DialogResultType.YES)
+                                                    if (resultDialog == DialogResultType.Yes)
                                                     {
                                                         // Offline numbering restarts at 1 because the
                                                         // session data is being discarded. Here deletion
@@ -490,7 +490,7 @@ namespace JalvoRio.Forms
                                                             // Opens the register menu in shift-open mode only
                                                             // when the cached register state reports an open
                                                             // shift.
-                                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Open), true);
+                                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Opened), true);
                                                             HideMask();
                                                             IsDisabledForm = false;
                                                         });
@@ -499,7 +499,7 @@ namespace JalvoRio.Forms
                                                     {
                                                         Device.BeginInvokeOnMainThread(() =>
                                                         {
-                                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Open), true);
+                                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Opened), true);
                                                             HideMask();
                                                             IsDisabledForm = false;
                                                         });
@@ -530,7 +530,7 @@ namespace JalvoRio.Forms
                                             RunTimer();
                                             Device.BeginInvokeOnMainThread(() =>
                                             {
-                                                Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Open), true);
+                                                Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Opened), true);
                                                 HideMask();
                                                 IsDisabledForm = false;
                                             });
@@ -548,7 +548,7 @@ namespace JalvoRio.Forms
                                         Store.SaveOfflineData(_EnvrService.OfflineData);
                                         Device.BeginInvokeOnMainThread(() =>
                                         {
-                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Open), true);
+                                            Navigation.PushAsync(new CashRegisterMenuForm(this, POSTerminalService.RROState.ShiftState == CashRegisterState.Opened), true);
                                             HideMask();
                                             IsDisabledForm = false;
                                         });
@@ -750,7 +750,7 @@ namespace JalvoRio.Forms
             ShowMessageYesNo("Помилка!", $"Помилка повернення в режим онлайн: {msg}\r\n\r\nВидалити дані офлайн сесії?",
                                 (result, val) =>
                                 {
-                                    if (result == DialogResultType.YES)
+                                    if (result == DialogResultType.Yes)
                                     {
                                         POSTerminalService.SetNextOfflineCheckNum(1);
                                         // Deletion starts at NextLocalNumForSend, so documents

@@ -1,4 +1,3 @@
-using JalvoRio.Services;
 using JalvoRio.Views;
 using JalvoRio.Views.POSTerminal;
 using Logic.POSTerminal;

@@ -2,8 +2,6 @@ using Xamarin.Forms;
 using Device = Xamarin.Forms.Device;
 using JalvoRio.Helpers;
 using JalvoRio.Views;
-using Core.Config;
-using Core.Enums;
 using Xamarin.Essentials;
 using Language;
 using Core.Events;

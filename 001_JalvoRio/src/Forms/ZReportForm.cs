@@ -8,7 +8,7 @@ using Core;
 using Core.Events;
 using Logic.POSTerminal;
 using Language.POSTerminal;
-using JalvoRio.Forms.UIControls;
+using Menu = Language.POSTerminal.Menu;
 using JalvoRio.Helpers;
 using JalvoRio.Views;
 using JalvoRio.Images;

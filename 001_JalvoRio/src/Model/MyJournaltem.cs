@@ -20,6 +20,7 @@ namespace JalvoRio.Model
 		public string DayMonth { get; set; }
 		public string DayWeek { get; set; }
 		public string DayTime { get; set; }
+		public Color DayOfWeekColor { get; set; }
 		public EventHandler<SelectedItemChangedEventArgs> Act { get; set; }
 
 		public bool IsItem { get; set; }

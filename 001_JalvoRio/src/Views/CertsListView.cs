@@ -107,7 +107,7 @@ namespace JalvoRio.Views
                                 // A tap on the info icon also selects the key, the same as picking
                                 // the row.
                                 PageForm.SelectedKey = item;
-                                PageForm.SetHeaderButtonVisible(visible: true);
+                                PageForm.SetHeaderButtonVisible(isVisible: true);
                                 // PushAsync is not awaited, so the radio icons below are updated
                                 // while the details page is being pushed.
                                 Navigation.PushAsync(new CertInfoForm(item));
@@ -189,7 +189,7 @@ namespace JalvoRio.Views
                 if (ui.Item is KeyItem item)
                 {
                     PageForm.SelectedKey = item;
-                    PageForm.SetHeaderButtonVisible(visible: true);
+                    PageForm.SetHeaderButtonVisible(isVisible: true);
                 }
                 foreach (var menuItem in WaresListSource)
                 {

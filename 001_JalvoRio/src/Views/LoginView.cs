@@ -241,7 +241,7 @@ namespace JalvoRio.Views
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     PageForm.HideMask();
-                    PageForm.DisplayAlert("Помилка!", Authentication.WrongKeyPass, "OK");
+                    PageForm.DisplayAlert("Помилка!", Language.Desktop.Authentication.WrongKeyPass, "OK");
 
                 });
                 return;
@@ -260,7 +260,7 @@ namespace JalvoRio.Views
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     PageForm.HideMask();
-                    PageForm.DisplayAlert("Увага!", Authentication.NoCert, "OK");
+                    PageForm.DisplayAlert("Увага!", Language.Desktop.Authentication.NoCert, "OK");
                 });
                 return;
             }
@@ -324,7 +324,7 @@ namespace JalvoRio.Views
             Device.BeginInvokeOnMainThread(() =>
             {
                 PageForm.HideMask();
-                PageForm.DisplayAlert("Увага!", Authentication.WrongCert, "OK");
+                PageForm.DisplayAlert("Увага!", Language.Desktop.Authentication.WrongCert, "OK");
             });
         }
         void OnTapGestureRecognizerTapped(object o)

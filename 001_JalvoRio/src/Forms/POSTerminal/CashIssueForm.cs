@@ -7,6 +7,7 @@ using Core.Events;
 using JalvoRio.Helpers;
 using JalvoRio.Views;
 using Language.POSTerminal;
+using Menu = Language.POSTerminal.Menu;
 using Logic;
 using Logic.POSTerminal;
 using Xamarin.Forms;

@@ -1,4 +1,5 @@
 using Language.POSTerminal;
+using Menu = Language.POSTerminal.Menu;
 using Logic.POSTerminal;
 using Xamarin.Forms;
 

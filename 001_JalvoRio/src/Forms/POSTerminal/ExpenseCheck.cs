@@ -2,7 +2,6 @@ using System;
 using System.Net;
 using JalvoRio.Views;
 using Xamarin.Forms;
-using Core.Entity;
 using Logic;
 using Logic.POSTerminal;
 using Core.Events;

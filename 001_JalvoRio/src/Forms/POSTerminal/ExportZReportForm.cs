@@ -1,4 +1,3 @@
-using Core.Entity;
 using Logic.POSTerminal;
 using JalvoRio.Views;
 using System;

@@ -1,4 +1,3 @@
-using JalvoRio.Cells;
 using JalvoRio.Components;
 using JalvoRio.Model;
 using JalvoRio.Views;
@@ -100,7 +99,7 @@ namespace JalvoRio.Forms.POSTerminal
                         Device.BeginInvokeOnMainThread(() =>
                         {
                             PageForm.HideMask();
-                            PageForm.ShowMessage("Увага!", "Неможливо розпізнати штрих-код, спробуйте ще.", DialogResultDelegate: delegate (Core.DialogResultType e, object k)
+                            PageForm.ShowMessage("Увага!", "Неможливо розпізнати штрих-код, спробуйте ще.", callback: delegate (Core.DialogResultType e, object k)
                             {
                                 // Analysis and the edit form are unlocked again only once the user
                                 // closes the message, so scanning resumes.

@@ -4,10 +4,8 @@ using System.Net;
 
 using Xamarin.Forms;
 
-using JalvoRio.Utilities;
 using JalvoRio.Views;
 
-using Connectivity = JalvoRio.Utilities.Connectivity;
 using Core;
 using Core.Events;
 

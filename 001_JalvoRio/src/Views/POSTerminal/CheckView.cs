@@ -69,7 +69,7 @@ namespace JalvoRio.Views.POSTerminal
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.EndAndExpand,
-                Source = ImageSource.FromResource("JalvoRio.Images.send.png", null)
+                Source = ImageSource.FromResource("JalvoRio.Images.send.png", (System.Reflection.Assembly)null)
             };
             SendButton.GestureRecognizers.Add(new TapGestureRecognizer
             {
@@ -82,7 +82,7 @@ namespace JalvoRio.Views.POSTerminal
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.EndAndExpand,
-                Source = ImageSource.FromResource("JalvoRio.Images.storno.png", null)
+                Source = ImageSource.FromResource("JalvoRio.Images.storno.png", (System.Reflection.Assembly)null)
             };
             StornoButton.GestureRecognizers.Add(new TapGestureRecognizer
             {
@@ -118,14 +118,14 @@ namespace JalvoRio.Views.POSTerminal
 
             // Only a sale, return, paid-service or winnings receipt can be cancelled, and only if
             // it is the latest receipt of the shift.
-            StornoButton.IsVisible = (check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptPaidService
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptRETURN
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptSELL
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptWinnings)
+            StornoButton.IsVisible = (check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
+                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn
+                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
+                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods)
                                      && check.CHECKHEAD.ORDERNUM == Store.GetLastShiftCheckNum();
-            SendButton.IsVisible = check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptPaidService ||
-                                   check.CHECKHEAD.DOCSUBTYPE == (byte) DOCTYPEEnum.ReceiptRETURN ||
-                                   check.CHECKHEAD.DOCTYPE == (byte) CheckTypeEnum.Estimate;
+            SendButton.IsVisible = check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods ||
+                                   check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn ||
+                                   check.CHECKHEAD.DOCTYPE == (byte) POSCheckDocumentType.SaleGoods;
         }
 
         /// <summary>

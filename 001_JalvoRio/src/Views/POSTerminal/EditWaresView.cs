@@ -1,7 +1,6 @@
 using JalvoRio.Components;
 using JalvoRio.Forms;
 using JalvoRio.Helpers;
-using Logic.Repo;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,8 +8,6 @@ using Xamarin.Forms;
 using Core;
 using System.Windows.Input;
 using Core.Events;
-using JalvoRio.Repo;
-using Core.Models;
 using Xamarin.Essentials;
 using System.Linq;
 

@@ -1,4 +1,3 @@
-using JalvoRio.ClassR;
 using JalvoRio.Forms;
 using System;
 using System.Text.RegularExpressions;

@@ -297,7 +297,7 @@ namespace JalvoRio.Views.POSTerminal
 
                         // Coming from the receipt options view, the flow enters AddWares. From any
                         // other mode it enters AddWaresToList.
-                        if (PageForm.viewMode == NewCheckForm.TypeView.CheckOptions)
+                        if (PageForm.viewMode == NewCheckForm.TypeView.ScanStart)
                             PageForm.viewMode = NewCheckForm.TypeView.AddWares;
                         else PageForm.viewMode = NewCheckForm.TypeView.AddWaresToList;
                     });
@@ -513,7 +513,7 @@ namespace JalvoRio.Views.POSTerminal
                 // A product picked from the list starts with an empty excise label.
                 PageForm.CurentWare.ExciseLabel = "";
 
-                if (PageForm.viewMode == NewCheckForm.TypeView.CheckOptions)
+                if (PageForm.viewMode == NewCheckForm.TypeView.ScanStart)
                     PageForm.viewMode = NewCheckForm.TypeView.AddWares;
                 else PageForm.viewMode = NewCheckForm.TypeView.AddWaresToList;
 
