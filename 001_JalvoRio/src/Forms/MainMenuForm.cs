@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -98,11 +98,11 @@ namespace JalvoRio.Forms
 
         /// <summary>
         /// Keeps retrying every 2 seconds until at least one key is found on disk, then shows the
-        /// login view. It does nothing if keys were already loaded.
+        /// login view. Its callers call it only while no key is on disk; the retries call it again
+        /// after a key appears, so it does not test for keys itself.
         /// </summary>
         public  void StartInitCrypt ( Core.Events.ModifyObjDelegate success = null )
         {
-            if (Core.Crypto.KeysOnDisk == 0)
             {
                 Core.Crypto.Init(() =>
                     {
