@@ -155,7 +155,9 @@ namespace Logic.POSTerminal
         private static POSTerminalResponseObjects Post(string name, byte[] body, Func<byte[], object> read)
         {
             using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, ((string)Config.Values["FiscalServerUrl"]).TrimEnd('/') + "/" + name) { Content = new ByteArrayContent(body) })
-            using (HttpResponseMessage response = Client.SendAsync(request).GetAwaiter().GetResult())
+            // Sent off the caller's context: ReturnToOnline runs on the main thread, where the
+            // handler's await would wait for that very thread.
+            using (HttpResponseMessage response = Task.Run(() => Client.SendAsync(request)).GetAwaiter().GetResult())
             {
                 byte[] answer = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
                 POSTerminalResponseObjects res = new POSTerminalResponseObjects { StatusCode = response.StatusCode };

@@ -516,14 +516,14 @@ namespace Logic.POSTerminal
                 return true;
             foreach (var item in POSTerminalService.NomenclatureWares)
             {
-                // Only the first ware with this barcode decides. With a code given, the barcode
-                // counts as unique only if it already belongs to that same code.
+                // Any ware with this barcode makes it not unique, except, with a code given, the
+                // ware of that same code (the one being edited).
                 if (barCode == item.BARCODE)
                 {
                     if (string.IsNullOrWhiteSpace(code))
                         return false;
-                    else
-                        return code == item.CODE;
+                    else if (code != item.CODE)
+                        return false;
                 }
             }
             return true;

@@ -5,9 +5,10 @@ using Xamarin.Forms;
 namespace JalvoRio.Components
 {
 	/// <summary>
-	/// Quantity counter: a minus button, an entry with the number and a plus button. The value
-	/// stays between MinValue and MaxValue; every assignment of Value, and every change made with
-	/// the buttons or the entry, raises ValueChanged with the new value.
+	/// Quantity counter: a minus button, an entry with the number and a plus button. The buttons
+	/// keep the value between MinValue and MaxValue; a typed number is kept only under MaxValue, so
+	/// a typed 0 reaches the caller's own check. Every assignment of Value, and every change made
+	/// with the buttons or the entry, raises ValueChanged with the new value.
 	/// </summary>
 	public class UpDown : ContentView
 	{
@@ -96,7 +97,7 @@ namespace JalvoRio.Components
 			if (decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal v) ||
 				decimal.TryParse(e.NewTextValue, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
 			{
-				_value = Math.Min(Math.Max(v, MinValue), MaxValue);
+				_value = Math.Min(v, MaxValue);
 				ValueChanged?.Invoke(this, _value);
 			}
 		}

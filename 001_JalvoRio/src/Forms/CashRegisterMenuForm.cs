@@ -500,16 +500,17 @@ namespace JalvoRio.Forms
         }
 
         /// <summary>
-        /// The report object is built with OfflineMode forced to true and then forced back to
-        /// false, so the earlier mode is not restored. The callback passed to the form closes this
+        /// The report object is built with OfflineMode forced to true (from the local checks), and
+        /// the earlier mode is then restored. The callback passed to the form closes this
         /// page and marks the shift as closed in the saved offline data.
         /// </summary>
         private void ShowXRep(object sender, SelectedItemChangedEventArgs e)
         {
 
+            bool offlineMode = _EnvrService.OfflineMode;
             _EnvrService.OfflineMode = true;
             var zrep = _EnvrService.GetObjZrep(POSTerminalService.GetNextCheckNum(), null);
-            _EnvrService.OfflineMode = false;
+            _EnvrService.OfflineMode = offlineMode;
 
             Device.BeginInvokeOnMainThread(() =>
             {

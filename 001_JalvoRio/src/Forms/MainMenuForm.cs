@@ -1,4 +1,4 @@
-﻿using System;
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -98,11 +98,11 @@ namespace JalvoRio.Forms
 
         /// <summary>
         /// Keeps retrying every 2 seconds until at least one key is found on disk, then shows the
-        /// login view. Its callers call it only while no key is on disk; the retries call it again
-        /// after a key appears, so it does not test for keys itself.
+        /// login view. It does nothing if keys were already loaded.
         /// </summary>
         public  void StartInitCrypt ( Core.Events.ModifyObjDelegate success = null )
         {
+            if (Core.Crypto.KeysOnDisk == 0 || Core.Crypto.SecretKeys.Count == 0)
             {
                 Core.Crypto.Init(() =>
                     {
@@ -298,6 +298,9 @@ namespace JalvoRio.Forms
         protected override void OnAppearing()
         {
             IsDisabledForm = false;
+            // Back from the closed registers (which clears ViewClosed) the choice is shown anew.
+            if (viewMode == TypeView.ViewClosed)
+                SetView();
             base.OnAppearing();
         }
 
@@ -376,7 +379,10 @@ namespace JalvoRio.Forms
                     Navigation.PushAsync(new CashRegisterForm(this, itemTaxObject), true);
                 }
                 else
+                {
+                    SetHeaderButtonVisible(false);
                     viewMode = TypeView.MainMenu;
+                }
             }
         }
 
@@ -909,6 +915,8 @@ namespace JalvoRio.Forms
                 }, _EnvService.RRO.NumFiscal, _EnvService.OfflineData.RROState.OfflineSessionId, _EnvService.OfflineData.RROState.OfflineSeed,
                 (res, answerDelegate) =>
                 {
+                    _running = false;
+                    POSTerminalService.RunningReturnToOnline = false;
                     timer.Change(timerInterval, timerInterval);
                 });
             }

@@ -138,6 +138,26 @@ namespace Xamarin.Forms.Platform.Text
             s_focused?.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
             s_focused = element;
             element?.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            // A focused field taken off its page loses the focus there and then, as on the phone.
+            Page page = FindPage(element);
+            if (page != null)
+            {
+                page.DescendantRemoved -= FocusedRemoved;
+                page.DescendantRemoved += FocusedRemoved;
+            }
+        }
+
+        private static Page FindPage(Element element)
+        {
+            while (element != null && !(element is Page))
+                element = element.Parent;
+            return element as Page;
+        }
+
+        private static void FocusedRemoved(object sender, ElementEventArgs e)
+        {
+            if (e.Element == s_focused)
+                Focus(null);
         }
 
         private static string Pick(Target target)

@@ -178,9 +178,10 @@ namespace JalvoRio.Forms.POSTerminal
                         else
                         {
                             this.HideMask();
-                            // On a non-OK status the form stays locked and StopReturnToOnline
-                            // stays raised; only the offline-confirmation path below re-enables
-                            // the form.
+                            // On a non-OK status the form is unlocked and return-to-online
+                            // released, so the sum can be sent again.
+                            IsDisabledForm = false;
+                            POSTerminalService.StopReturnToOnline = false;
                             ShowMessage("Помилка!", resFiscalCheck.Message);
                         }
                     }), (res, answerDelegate)  =>

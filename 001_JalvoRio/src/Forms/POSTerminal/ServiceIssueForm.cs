@@ -111,6 +111,15 @@ namespace JalvoRio.Forms.POSTerminal
                 return;
             }
 
+            // No more than the cash in the drawer can be issued.
+            decimal cash = Store.GetCashSum();
+            if (D_amount > cash)
+            {
+                POSTerminalService.StopReturnToOnline = false;
+                _mainForm.ShowMessage("Увага!", "Сума видачі перевищує залишок готівки в касі: " + cash.ToString("F2", CultureInfo.InvariantCulture), null);
+                return;
+            }
+
             // Blocks repeated taps until the send finishes; every failure or offline path sets
             // this back to false so the cashier can retry.
             IsDisabledForm = true;
