@@ -16,6 +16,7 @@ namespace App.Tests
         public const string Password = "secret";
         public readonly string Data = Path.Combine(Path.GetTempPath(), "app-tests-" + Guid.NewGuid().ToString("N"));
         public readonly Server Server;
+        private readonly DateTime started;
 
         public AppSession(bool withKey = true, string version = "1.0.0.0", int keyDays = 365)
         {
@@ -24,8 +25,11 @@ namespace App.Tests
             Directory.CreateDirectory(Documents);
             if (withKey)
                 MakeKey("cashier.pfx", "3456789012", keyDays);
-            // Each session starts as a new process would: no platform known to Core yet.
+            // Each session starts as a new process would: no platform known to Core yet, no closed
+            // registers in view.
             Core.Config.PlatformInfo = null;
+            Logic.POSTerminal.POSTerminalService.ViewClosed = false;
+            started = DateTime.UtcNow;
             JalvoRio.Android.MainActivity.Start(Data, "http://127.0.0.1:" + Server.Port);
             TextPlatform.WaitIdle();
         }
@@ -61,6 +65,10 @@ namespace App.Tests
 
         public void Dispose()
         {
+            // The start's key retry (2 s on) fires within this session, not in the next one.
+            TimeSpan left = started.AddSeconds(2.5) - DateTime.UtcNow;
+            if (left > TimeSpan.Zero)
+                System.Threading.Thread.Sleep(left);
             Server.Stop();
             Assert.Empty(TextPlatform.Errors);
         }
