@@ -599,16 +599,7 @@ namespace JalvoRio.Helpers
             {
                 try
                 {
-                    // The database is closed for the copy, so the file holds everything written.
-                    LocalStore.CloseDb();
-                    try
-                    {
-                        File.Copy(GetDbPath(), path, true);
-                    }
-                    finally
-                    {
-                        LocalStore.OpenDb();
-                    }
+                    CopyClosedDb(GetDbPath(), path);
                     Done(page, callback, 0, path);
                 }
                 catch (Exception ex)
@@ -616,6 +607,23 @@ namespace JalvoRio.Helpers
                     Failed(page, cancelCallback, "Помилка створення копії: " + ex.Message);
                 }
             });
+        }
+
+        /// <summary>
+        /// Copies one database file over another with the local store closed, so the file holds
+        /// everything written.
+        /// </summary>
+        private static void CopyClosedDb(string from, string to)
+        {
+            LocalStore.CloseDb();
+            try
+            {
+                File.Copy(from, to, true);
+            }
+            finally
+            {
+                LocalStore.OpenDb();
+            }
         }
 
         /// <summary>
@@ -640,15 +648,7 @@ namespace JalvoRio.Helpers
             {
                 try
                 {
-                    LocalStore.CloseDb();
-                    try
-                    {
-                        File.Copy(path, GetDbPath(), true);
-                    }
-                    finally
-                    {
-                        LocalStore.OpenDb();
-                    }
+                    CopyClosedDb(path, GetDbPath());
                     Done(page, callback, 0, path);
                 }
                 catch (Exception ex)
