@@ -122,16 +122,13 @@ namespace App.Tests
         }
 
         [Fact]
-        public void ServiceIssueIsLimitedToTheCashInTheDrawer()
+        public void ServiceIssueStartsFromTheCashInTheDrawer()
         {
             using var app = new AppSession();
             Open(app);
             Assert.Contains("Фіскалізацію підтверджено ДПС", Service(app, "Службове внесення", "100.50"));
             app.Do("ok");
             Assert.Contains("entry \"0.00\": 100.50", app.Pick("Службова видача"));
-            app.Type("entry \"0.00\"", "100.51");
-            Assert.Contains("Сума видачі перевищує залишок готівки в касі: 100.50", app.Tap("Готово"));
-            app.Do("ok");
             app.Type("entry \"0.00\"", "60");
             app.Tap("Готово");
             Wait("Фіскалізацію підтверджено ДПС");

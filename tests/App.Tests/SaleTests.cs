@@ -170,6 +170,8 @@ namespace App.Tests
             Assert.Contains("Закрити зміну", menu);
             Assert.True(State(app).Register(4000000001).ShiftOpen);
             Assert.Equal(100, State(app).Documents.Single().DocType);
+            // The phone's back key steps back one page, to the registers.
+            Assert.Contains("Каса 2", app.Do("back"));
         }
 
         [Fact]
@@ -232,7 +234,9 @@ namespace App.Tests
             Sell(app, "Хліб білий");
             Assert.Contains("Сторнувати чек?", app.Tap("storno.png"));
             Assert.Contains("Фіскалізацію підтверджено ДПС", app.Do("yes"));
-            Assert.DoesNotContain("storno.png", app.Do("ok"));
+            string page = app.Do("ok");
+            Assert.Contains("СТОРНУВАННЯ", page);
+            Assert.DoesNotContain("storno.png", page);
             var docs = State(app).Documents;
             Assert.True(docs[1].Revoked);
             Assert.Equal(5, docs[2].DocSubType);
@@ -259,6 +263,33 @@ namespace App.Tests
             Assert.Contains("ВИДАТКОВИЙ ЧЕК", receipt);
             Assert.Contains("100000002", receipt);
             Assert.Equal(1, State(app).Documents.Last().DocSubType);
+        }
+
+        [Fact]
+        public void EditingALineKeepsItsQuantityAndPriceAndChangesThatLineOnly()
+        {
+            using var app = new AppSession();
+            OpenShift(app);
+            app.Pick("Новий чек");
+            app.Type("Введіть найменування", "мол");
+            app.Pick("Молоко 2,5%");
+            app.Type("\"\": 1", "1,5");
+            app.Type("0.00", "40");
+            app.Tap("Додати");
+            app.Tap("addproduct.png");
+            Add(app, "Молоко 2,5%");
+            app.Pick("33.45 грн. х 1.000");
+            app.Type("\"\": 1", "2");
+            app.Tap("Готово");
+            string edit = app.Pick("40.00 грн. х 1.500").Replace("\r", "");
+            Assert.Contains("\"\": 1.500", edit);
+            Assert.Contains("СУМА\n60.00", edit);
+            string list = app.Tap("Готово");
+            Assert.Contains("40.00 грн. х 1.500 | 60.00", list);
+            Assert.Contains("33.45 грн. х 2.000 | 66.90", list);
+            app.Tap("Готово");
+            // The phone's back key on the payment page goes back to the lines.
+            Assert.Contains("33.45 грн. х 2.000", app.Do("back"));
         }
 
         [Fact]

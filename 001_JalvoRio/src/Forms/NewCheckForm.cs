@@ -297,21 +297,7 @@ namespace JalvoRio.Forms
                 case TypeView.EditWares:
                     CurentWare._AMOUNT = editWaresView.NewValue;
                     CurentWare._COST = Math.Round(CurentWare._AMOUNT * CurentWare._PRICECHECK, 2, MidpointRounding.AwayFromZero);
-                    if (WaresList != null)
-                    {
-                        foreach (var item in WaresList)
-                        {
-                            // Lines are matched by CODE and ExciseLabel together because excise
-                            // wares may repeat one code with different labels; only the first
-                            // match is updated. Only _AMOUNT is copied back, so the stored line's
-                            // _COST is not refreshed here.
-                            if (item.CODE == CurentWare.CODE && item.ExciseLabel == CurentWare.ExciseLabel)
-                            {
-                                item._AMOUNT = CurentWare._AMOUNT;
-                                break;
-                            }
-                        }
-                    }
+                    // CurentWare is the list's own line, so the edit changes that line only.
                     viewMode = TypeView.List;
                     break;
                 case TypeView.List:
@@ -542,7 +528,7 @@ namespace JalvoRio.Forms
 
         /// <summary>
         /// Back steps one mode back; only leaving the form itself calls Dispose and the base
-        /// handler, and every other path returns false to keep the page open.
+        /// handler, and every other path returns true to keep the page open.
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
@@ -601,7 +587,7 @@ namespace JalvoRio.Forms
                     Dispose();
                     return base.OnBackButtonPressed();                    
             }
-            return false;
+            return true;
         }
 
         /// <summary>

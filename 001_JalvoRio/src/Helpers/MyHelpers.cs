@@ -351,6 +351,18 @@ namespace JalvoRio.Helpers
             return result;
         }
 
+        /// <summary>
+        /// The ware form's rule: a letter with a rate keeps the rate the catalogue has for it and is
+        /// not one the catalogue uses for the other tax.
+        /// </summary>
+        private static bool LetterFits(string letter, decimal prc, Func<string, decimal> samePrc, Func<string, decimal> otherPrc)
+        {
+            if (letter == null || prc < 0)
+                return true;
+            decimal stored = samePrc(letter);
+            return (stored < 0 || stored == prc) && otherPrc(letter) < 0;
+        }
+
         private static decimal ParseDecimal(string value, decimal def)
         {
             if (string.IsNullOrWhiteSpace(value))
@@ -510,7 +522,8 @@ namespace JalvoRio.Helpers
         /// <summary>
         /// Reads Nomenclature.csv from the documents folder: a ware whose code is in the catalogue
         /// is updated, any other is added. Lines without a positive whole code, a name and a price,
-        /// or with a barcode another ware has, are skipped and counted in the error.
+        /// with a barcode another ware has, or with a tax or excise letter the ware form refuses,
+        /// are skipped and counted in the error.
         /// </summary>
         public static async Task NomenclatureImportAsync(BaseContentPage page, HelperResultDelegate callback)
         {
@@ -541,8 +554,14 @@ namespace JalvoRio.Helpers
                         decimal price = ParseDecimal(f[5], 0);
                         var ware = POSTerminalService.NomenclatureWares.FirstOrDefault(w => w.CODE == code);
                         bool isNew = ware == null;
+                        string letter = string.IsNullOrWhiteSpace(f[6]) ? null : f[6].Trim().ToUpper();
+                        string letterExcise = string.IsNullOrWhiteSpace(f[8]) ? null : f[8].Trim().ToUpper();
+                        decimal letterPrc = letter == null ? -1 : ParseDecimal(f[7], -1);
+                        decimal letterExcisePrc = letterExcise == null ? -1 : ParseDecimal(f[9], -1);
                         if (!long.TryParse(code, out long n) || n <= 0 || string.IsNullOrWhiteSpace(f[2]) || price <= 0
-                            || !(isNew ? Store.CheckUniqBarCode(barcode) : Store.CheckUniqBarCode(barcode, code)))
+                            || !(isNew ? Store.CheckUniqBarCode(barcode) : Store.CheckUniqBarCode(barcode, code))
+                            || !LetterFits(letter, letterPrc, Store.GetTaxPrc, Store.GetExcisePrc)
+                            || !LetterFits(letterExcise, letterExcisePrc, Store.GetExcisePrc, Store.GetTaxPrc))
                         {
                             skipped++;
                             continue;
@@ -555,10 +574,10 @@ namespace JalvoRio.Helpers
                         ware.UNITCD = f[3].Trim();
                         ware.UNITNM = f[4].Trim();
                         ware._PRICE = price;
-                        ware.LETTER = string.IsNullOrWhiteSpace(f[6]) ? null : f[6].Trim().ToUpper();
-                        ware.LETTER_PRC = ware.LETTER == null ? -1 : ParseDecimal(f[7], -1);
-                        ware.LETTEREXCISE = string.IsNullOrWhiteSpace(f[8]) ? null : f[8].Trim().ToUpper();
-                        ware.LETTEREXCISE_PRC = ware.LETTEREXCISE == null ? -1 : ParseDecimal(f[9], -1);
+                        ware.LETTER = letter;
+                        ware.LETTER_PRC = letterPrc;
+                        ware.LETTEREXCISE = letterExcise;
+                        ware.LETTEREXCISE_PRC = letterExcisePrc;
                         ware.UKTZED = f[10].Trim();
                         ware.DKPP = f[11].Trim();
                         ware.ExciseLabelNotEmpty = f[12].Trim() == "1";

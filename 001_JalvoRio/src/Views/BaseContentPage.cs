@@ -282,13 +282,14 @@ namespace JalvoRio.Views
 
         /// <summary>
         /// Also reached from the header tap. The page pops itself and marks the form disabled so no
-        /// further input is handled during the transition.
+        /// further input is handled during the transition; true tells the NavigationPage the back
+        /// press is handled, so it does not pop a second page.
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
             IsDisabledForm = true;
             this.Navigation.PopAsync();
-            return base.OnBackButtonPressed();
+            return true;
         }
 
         protected virtual void HeaderButtonClick()

@@ -256,6 +256,7 @@ namespace JalvoRio.Forms.POSTerminal
                 decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("en-US"), out sum);
             if (sum <= 0)
             {
+                POSTerminalService.StopReturnToOnline = false;
                 _mainForm.ShowMessage("Увага!", "Вкажіть cуму");
                 return;
             }
@@ -264,6 +265,7 @@ namespace JalvoRio.Forms.POSTerminal
             if (!string.IsNullOrWhiteSpace(recipientIPNField.Text) && !Regex.IsMatch(recipientIPNField.Text,
                 @"^((0)|([0-9]{6,12})|([АБВГДЕЄЖЗИІКЛМНОПРСТУФХЦЧШЩЮЯ]{2}[0-9]{6}))$"))
             {
+                POSTerminalService.StopReturnToOnline = false;
                 _mainForm.ShowMessage("Увага!", "Некоректний формат кода 'ПН'");
                 return;
             }

@@ -97,6 +97,7 @@ namespace JalvoRio.Forms.POSTerminal
             // Zero and negative sums are refused before the form is locked or anything is sent.
             if (amount <= 0)
             {
+                POSTerminalService.StopReturnToOnline = false;
                 _mainForm.ShowMessage("Увага!", "Вкажіть cуму");
                 return;
             }

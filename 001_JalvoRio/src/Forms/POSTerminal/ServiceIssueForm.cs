@@ -107,16 +107,8 @@ namespace JalvoRio.Forms.POSTerminal
             // cashier can correct the sum.
             if (D_amount <= Decimal.Zero)
             {
-                _mainForm.ShowMessage("Увага!", "Вкажіть cуму", null);
-                return;
-            }
-
-            // No more than the cash in the drawer can be issued.
-            decimal cash = Store.GetCashSum();
-            if (D_amount > cash)
-            {
                 POSTerminalService.StopReturnToOnline = false;
-                _mainForm.ShowMessage("Увага!", "Сума видачі перевищує залишок готівки в касі: " + cash.ToString("F2", CultureInfo.InvariantCulture), null);
+                _mainForm.ShowMessage("Увага!", "Вкажіть cуму", null);
                 return;
             }
 

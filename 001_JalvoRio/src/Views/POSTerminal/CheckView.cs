@@ -212,12 +212,12 @@ namespace JalvoRio.Views.POSTerminal
                                         // In online mode the screen switches to the cancellation
                                         // document only if the cashier confirms the fiscalization
                                         // message.
-                                        if (resultDialog == DialogResultType.Yes) Check = check;
+                                        if (resultDialog == DialogResultType.Yes) SetDataView(PageForm, check);
                                     });
                             }
                             else
                             {
-                                Check = check;
+                                SetDataView(PageForm, check);
                             }
                         }
                         else

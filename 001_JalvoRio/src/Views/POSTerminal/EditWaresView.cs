@@ -352,21 +352,17 @@ namespace JalvoRio.Views.POSTerminal
 
             stackButton.IsVisible = IsEdit;
 
-            // The counter's entry text is set directly, as well as its Value, so the visible
-            // number matches the new ware even if Value does not change.
-            amountCounter.entryValue.Text = PageForm.CurentWare != null ? Convert.ToInt32(PageForm.CurentWare._AMOUNT).ToString() : "1";
             nameField.Text = PageForm.CurentWare != null ? PageForm.CurentWare.NAME : "";
             codeField.Text = PageForm.CurentWare != null ? PageForm.CurentWare.BARCODE : "";
-            // The amount is converted to an int, so a fractional quantity is rounded to the
-            // nearest integer when it is shown.
-            amountCounter.Value = PageForm.CurentWare != null ? Convert.ToInt32(PageForm.CurentWare._AMOUNT) : 1;
+            amountCounter.Value = PageForm.CurentWare != null ? PageForm.CurentWare._AMOUNT : 1;
+            // The counter's entry text is set directly after its Value, so the visible number is
+            // the line's own quantity, a fractional one below the counter's minimum included.
+            amountCounter.entryValue.Text = PageForm.CurentWare != null ? PageForm.CurentWare.AMOUNT : "1";
 
             costField.Text = PageForm.CurentWare != null ? PageForm.CurentWare._PRICECHECK.ToString("F2", CultureInfo.InvariantCulture) : "";
-            // _COST is recomputed from _PRICE, not from _PRICECHECK, so the total shown below
-            // comes from COST. It can differ from the amount × _PRICECHECK total that the edit
-            // handlers show.
+            // _COST is recomputed from the line's price, so the total shown below comes from COST.
             if (PageForm.CurentWare != null)
-                PageForm.CurentWare._COST = PageForm.CurentWare._AMOUNT * PageForm.CurentWare._PRICE;
+                PageForm.CurentWare._COST = PageForm.CurentWare._AMOUNT * PageForm.CurentWare._PRICECHECK;
             summaTotalLabel.Text = PageForm.CurentWare != null ? PageForm.CurentWare.COST : 0.ToString("F2", CultureInfo.InvariantCulture);
 
             // An item with an excise mark is limited to a quantity of 1, and the counter is
