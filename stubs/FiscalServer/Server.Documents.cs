@@ -8,6 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Text;
 using System.Xml;
+using Newtonsoft.Json;
 
 namespace FiscalServer
 {
@@ -21,8 +22,8 @@ namespace FiscalServer
             return Sign(Ticket(doc, stored, rs));
         }
 
-        /// <summary>POST .../pck: [4-byte LE length][signed document] items, registered in order
-        /// (the ones before a refused one stay registered). Also taken when the whole package is CMS-wrapped.</summary>
+        /// <summary>POST .../pck: [4-byte LE length][signed document] items, registered in order, all or
+        /// none (a refused one leaves the state as before the package). Also taken when the whole package is CMS-wrapped.</summary>
         object Package(byte[] body)
         {
             List<byte[]> items = Split(body);
@@ -34,10 +35,20 @@ namespace FiscalServer
             if (items == null || items.Count == 0)
                 throw new FiscalError(11, "Невірний формат пакета офлайн-документів");
             RegisterState rs = null;
-            foreach (byte[] signed in items)
+            string before = JsonConvert.SerializeObject(state);
+            try
             {
-                var (xml, signer) = Verify(signed);
-                rs = Register(xml, signed, signer, true).State;
+                foreach (byte[] signed in items)
+                {
+                    var (xml, signer) = Verify(signed);
+                    rs = Register(xml, signed, signer, true).State;
+                }
+            }
+            catch
+            {
+                JsonConvert.PopulateObject(before, state, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                Save();
+                throw;
             }
             return new { OfflineSessionId = rs.OfflineSessionId ?? 0, OfflineSeed = rs.OfflineSeed ?? 0 };
         }

@@ -124,6 +124,10 @@ namespace App.Tests
             Assert.Contains("Початок офлайн сесії", journal);
             Assert.Contains("№ " + session + ".4.", journal);
             app.Tap("back.png");
+            // A refused sum, and the form left: the return online below still goes on.
+            Assert.Contains("Вкажіть cуму", Deposit(app, "abc"));
+            app.Do("ok");
+            app.Tap("back.png");
 
             using Server server = Restart(app);
             Assert.Contains(Returned, TryReturn(Returned));
@@ -144,19 +148,35 @@ namespace App.Tests
         {
             using var app = new AppSession();
             OpenShift(app);
+            // Another phone's deposit, which this one lacks: the offline session's begin document takes its number.
+            Assert.Contains("Фіскалізацію підтверджено", Deposit(app, "7.00"));
+            app.Do("ok");
+            CHECK other = Store.GetLastCheck(4000000001);
+            Store.DeleteCheck(other.idData);
+            POSTerminalService.HistoryChecks.Remove(other);
+            POSTerminalService.SetNextCheckNum(other.CHECKHEAD.ORDERNUM);
             app.Server.Stop();
             Assert.Contains(Offline, Deposit(app, "10.00"));
             app.Do("ok");
-            using Server server = Restart(app, r => r.LastDocHash = "0");
+            using Server server = Restart(app);
             const string ask = "Видалити дані офлайн сесії?";
             Assert.Contains("Помилка повернення в режим онлайн", TryReturn(ask));
             // Declined, the question comes back at the next document; agreed, the session is gone.
             app.Do("НІ");
             Assert.Contains(ask, app.Pick("Службове внесення"));
             app.Do("ТАК");
-            Assert.DoesNotContain("Початок офлайн сесії", app.Pick("Журнал"));
+            string journal = app.Pick("Журнал");
+            Assert.DoesNotContain("Початок офлайн сесії", journal);
+            Assert.Contains("Службове внесення | 7.00", journal);
             app.Tap("back.png");
             Assert.Contains("Фіскалізацію підтверджено", Deposit(app, "10.00"));
+            app.Do("ok");
+            // The numbering goes on from the server's: the next offline session is taken too.
+            server.Stop();
+            Assert.Contains(Offline, Deposit(app, "20.00"));
+            app.Do("ok");
+            using Server again = Restart(app);
+            Assert.Contains(Returned, TryReturn(Returned));
             app.Do("ok");
         }
 

@@ -447,9 +447,7 @@ namespace JalvoRio.Forms
                                                     if (resultDialog == DialogResultType.Yes)
                                                     {
                                                         // Offline numbering restarts at 1 because the
-                                                        // session data is being discarded. Here deletion
-                                                        // starts from 0; the timer path starts from
-                                                        // NextLocalNumForSend instead.
+                                                        // session data is being discarded.
                                                         POSTerminalService.SetNextOfflineCheckNum(1);
                                                         Store.DeleteOfflineSessionData(0, POSTerminalService.CashRegisterItem.NumFiscal, POSTerminalService.RROState.OfflineSessionId);
                                                         _EnvrService.OfflineMode = false;
@@ -759,11 +757,17 @@ namespace JalvoRio.Forms
                                     if (result == DialogResultType.Yes)
                                     {
                                         POSTerminalService.SetNextOfflineCheckNum(1);
-                                        // Deletion starts at NextLocalNumForSend, so documents
-                                        // below it are left in place.
-                                        Store.DeleteOfflineSessionData(_EnvService.OfflineData.RROState.NextLocalNumForSend,
+                                        // The server registered none of the session (a refused
+                                        // package is not kept), its begin document below
+                                        // NextLocalNumForSend included, so all of it goes.
+                                        Store.DeleteOfflineSessionData(0,
                                                                         POSTerminalService.CashRegisterItem.NumFiscal,
                                                                         POSTerminalService.RROState.OfflineSessionId);
+                                        // Documents the server numbered meanwhile (another terminal's)
+                                        // are fetched, as at sign-in, up to its next number.
+                                        long num = Store.GetLastCheckNum(POSTerminalService.CashRegisterItem.NumFiscal) + 1;
+                                        while (num < POSTerminalService.RROState.NextLocalNumForSend && _EnvService.ProcessCheckByNum(num, POSTerminalService.CashRegisterItem.NumFiscal))
+                                            num++;
                                         _EnvService.OfflineMode = false;
                                         _EnvService.OfflineData.StartSend = false;
                                         _EnvService.OfflineData.BeginOfflineDocID = null;
