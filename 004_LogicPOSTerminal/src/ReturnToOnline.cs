@@ -16,14 +16,18 @@ namespace Logic.POSTerminal
     {
         /// <summary>
         /// Sends the session's documents from RROState.NextLocalNumForSend on, with an offline end
-        /// document made here when the session has none yet. A refusal throws ServerDataError; a
-        /// lost connection throws as well, leaving the end document for
-        /// DeleteEndOfflineCheckAndReturnNum.
+        /// document made here when the session has none yet. A refusal, or a server that has passed
+        /// the session's numbers, throws ServerDataError; a lost connection throws as well, leaving
+        /// the end document for DeleteEndOfflineCheckAndReturnNum.
         /// </summary>
         public bool Run(OfflineRequestDelegate offlineRequest)
         {
             POSTerminalService service = POSTerminalService.Instance();
             RequestStatusRRO state = POSTerminalService.RROState;
+            // The server's next number past the session's first document: it has numbered documents
+            // in the session's place, so the session can no longer be sent in order.
+            if (Store.GetOfflineChecks(0, POSTerminalService.CashRegisterItem.NumFiscal, state.OfflineSessionId).FirstOrDefault()?.OrderNum < state.NextLocalNumForSend)
+                throw new ServerDataError(POSServerErrorCode.InvalidLocalNum, "Нумерація чеків не відповідає даним фіскального сервера. Фіскалізація чеків поточної офлайн сесії неможлива.");
             List<StoredDoc> docs = Store.GetOfflineChecks(state.NextLocalNumForSend, POSTerminalService.CashRegisterItem.NumFiscal, state.OfflineSessionId);
             if (docs.Count > 0)
             {

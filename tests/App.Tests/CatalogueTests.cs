@@ -82,10 +82,12 @@ namespace App.Tests
         {
             using var app = new AppSession();
             Catalogue(app, "1;4820000000017;Хліб;2009;шт;25.00;А;20;Б;5;;;0\r\n7;4820000000024;Молоко;;;32.00;;;;;;;0\r\n8;4820000000017;Дубль;;;10.00;;;;;;;0\r\n" +
-                "9;;Цукор;;;30.00;А;7;;;;;0\r\n10;;Сіль;;;10.00;В;20;А;5;;;0\r\n");
+                "9;;Цукор;;;30.00;А;7;;;;;0\r\n10;;Сіль;;;10.00;В;20;А;5;;;0\r\n" +
+                "16;;Вафлі;;;22.00;Ж;;;;;;0\r\n17;;Печиво;;;22.00;Е;15;;;;;0\r\n18;;Пиво;;;30.00;;;Д;;;;0\r\n");
             OpenCatalogue(app);
-            // A duplicate barcode, and letters the ware form refuses: А at another rate, А for excise.
-            Assert.Contains("Не імпортовано рядків: 3", app.Tap("import.png"));
+            // A duplicate barcode, and letters the ware form refuses: А at another rate, А for excise,
+            // a letter with no rate or with a VAT rate other than 0, 7, 14 or 20.
+            Assert.Contains("Не імпортовано рядків: 6", app.Tap("import.png"));
             string list = app.Do("ok");
             Assert.Contains("Хліб | 4820000000017 | 25.00", list);
             Assert.DoesNotContain("Дубль", list);

@@ -148,26 +148,43 @@ namespace App.Tests
         {
             using var app = new AppSession();
             OpenShift(app);
-            // Another phone's deposit, which this one lacks: the offline session's begin document takes its number.
-            Assert.Contains("Фіскалізацію підтверджено", Deposit(app, "7.00"));
-            app.Do("ok");
-            CHECK other = Store.GetLastCheck(4000000001);
-            Store.DeleteCheck(other.idData);
-            POSTerminalService.HistoryChecks.Remove(other);
+            // Another phone's two deposits, which this one lacks: the offline session takes their numbers.
+            foreach (string sum in new[] { "7.00", "8.00" })
+            {
+                Assert.Contains("Фіскалізацію підтверджено", Deposit(app, sum));
+                app.Do("ok");
+            }
+            CHECK other = null;
+            for (int i = 0; i < 2; i++)
+            {
+                other = Store.GetLastCheck(4000000001);
+                Store.DeleteCheck(other.idData);
+                POSTerminalService.HistoryChecks.Remove(other);
+            }
             POSTerminalService.SetNextCheckNum(other.CHECKHEAD.ORDERNUM);
             app.Server.Stop();
             Assert.Contains(Offline, Deposit(app, "10.00"));
             app.Do("ok");
             using Server server = Restart(app);
             const string ask = "Видалити дані офлайн сесії?";
-            Assert.Contains("Помилка повернення в режим онлайн", TryReturn(ask));
-            // Declined, the question comes back at the next document; agreed, the session is gone.
+            Assert.Contains("Нумерація чеків не відповідає даним фіскального сервера", TryReturn(ask));
+            // Declined, the question comes back at the next document; meanwhile the other phone
+            // deposits 9.00. Agreed, the session is gone and the server's documents come.
             app.Do("НІ");
+            System.Net.HttpStatusCode? sent = null;
+            POSTerminalService.Instance().OfflineMode = false;
+            POSTerminalService.Instance().SendServiceIntroductionCheck(res => sent = res.StatusCode, null,
+                ServerState.Load(Path.Combine(app.Data, "fs", "state.json")).Register(4000000001).NextLocalNum, new() { new CHECKBODY { _COST = 9 } });
+            System.Threading.SpinWait.SpinUntil(() => sent != null, 10000);
+            Assert.Equal(System.Net.HttpStatusCode.OK, sent);
+            POSTerminalService.Instance().OfflineMode = true;
             Assert.Contains(ask, app.Pick("Службове внесення"));
             app.Do("ТАК");
             string journal = app.Pick("Журнал");
             Assert.DoesNotContain("Початок офлайн сесії", journal);
             Assert.Contains("Службове внесення | 7.00", journal);
+            Assert.Contains("Службове внесення | 8.00", journal);
+            Assert.Contains("Службове внесення | 9.00", journal);
             app.Tap("back.png");
             Assert.Contains("Фіскалізацію підтверджено", Deposit(app, "10.00"));
             app.Do("ok");

@@ -281,6 +281,11 @@ namespace App.Tests
             app.Pick("33.45 грн. х 1.000");
             app.Type("\"\": 1", "2");
             app.Tap("Готово");
+            // A ware with an excise stamp, limited to 1, in the view just before.
+            app.Tap("addproduct.png");
+            Add(app, "Горілка Ялинка 0,5", "Акциз");
+            app.Type("серію та номер", "ABCD123456");
+            app.Tap("Готово");
             string edit = app.Pick("40.00 грн. х 1.500").Replace("\r", "");
             Assert.Contains("\"\": 1.500", edit);
             Assert.Contains("СУМА\n60.00", edit);

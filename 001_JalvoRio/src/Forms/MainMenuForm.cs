@@ -757,6 +757,11 @@ namespace JalvoRio.Forms
                                     if (result == DialogResultType.Yes)
                                     {
                                         POSTerminalService.SetNextOfflineCheckNum(1);
+                                        // The server's number now: other terminals may have gone on
+                                        // since the refusal.
+                                        RequestStatusRRO rroState = _EnvService.GetStatusRRO();
+                                        if (rroState != null)
+                                            POSTerminalService.RROState.NextLocalNumForSend = rroState.NextLocalNum;
                                         // The server registered none of the session (a refused
                                         // package is not kept), its begin document below
                                         // NextLocalNumForSend included, so all of it goes.

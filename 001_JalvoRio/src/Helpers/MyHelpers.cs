@@ -352,15 +352,15 @@ namespace JalvoRio.Helpers
         }
 
         /// <summary>
-        /// The ware form's rule: a letter with a rate keeps the rate the catalogue has for it and is
+        /// The ware form's rule: a letter has a rate, keeps the rate the catalogue has for it and is
         /// not one the catalogue uses for the other tax.
         /// </summary>
         private static bool LetterFits(string letter, decimal prc, Func<string, decimal> samePrc, Func<string, decimal> otherPrc)
         {
-            if (letter == null || prc < 0)
+            if (letter == null)
                 return true;
             decimal stored = samePrc(letter);
-            return (stored < 0 || stored == prc) && otherPrc(letter) < 0;
+            return prc >= 0 && (stored < 0 || stored == prc) && otherPrc(letter) < 0;
         }
 
         private static decimal ParseDecimal(string value, decimal def)
@@ -560,6 +560,7 @@ namespace JalvoRio.Helpers
                         decimal letterExcisePrc = letterExcise == null ? -1 : ParseDecimal(f[9], -1);
                         if (!long.TryParse(code, out long n) || n <= 0 || string.IsNullOrWhiteSpace(f[2]) || price <= 0
                             || !(isNew ? Store.CheckUniqBarCode(barcode) : Store.CheckUniqBarCode(barcode, code))
+                            || letter != null && letterPrc != 0 && letterPrc != 7 && letterPrc != 14 && letterPrc != 20
                             || !LetterFits(letter, letterPrc, Store.GetTaxPrc, Store.GetExcisePrc)
                             || !LetterFits(letterExcise, letterExcisePrc, Store.GetExcisePrc, Store.GetTaxPrc))
                         {

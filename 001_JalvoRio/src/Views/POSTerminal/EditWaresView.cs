@@ -354,17 +354,6 @@ namespace JalvoRio.Views.POSTerminal
 
             nameField.Text = PageForm.CurentWare != null ? PageForm.CurentWare.NAME : "";
             codeField.Text = PageForm.CurentWare != null ? PageForm.CurentWare.BARCODE : "";
-            amountCounter.Value = PageForm.CurentWare != null ? PageForm.CurentWare._AMOUNT : 1;
-            // The counter's entry text is set directly after its Value, so the visible number is
-            // the line's own quantity, a fractional one below the counter's minimum included.
-            amountCounter.entryValue.Text = PageForm.CurentWare != null ? PageForm.CurentWare.AMOUNT : "1";
-
-            costField.Text = PageForm.CurentWare != null ? PageForm.CurentWare._PRICECHECK.ToString("F2", CultureInfo.InvariantCulture) : "";
-            // _COST is recomputed from the line's price, so the total shown below comes from COST.
-            if (PageForm.CurentWare != null)
-                PageForm.CurentWare._COST = PageForm.CurentWare._AMOUNT * PageForm.CurentWare._PRICECHECK;
-            summaTotalLabel.Text = PageForm.CurentWare != null ? PageForm.CurentWare.COST : 0.ToString("F2", CultureInfo.InvariantCulture);
-
             // An item with an excise mark is limited to a quantity of 1, and the counter is
             // locked. Otherwise the limit is 20000, which is higher than the 2000 set in the
             // constructor.
@@ -378,6 +367,17 @@ namespace JalvoRio.Views.POSTerminal
                 amountCounter.MaxValue = 20000;
                 amountCounter.IsEnabled = true;
             }
+
+            amountCounter.Value = PageForm.CurentWare != null ? PageForm.CurentWare._AMOUNT : 1;
+            // The counter's entry text is set directly after its Value, so the visible number is
+            // the line's own quantity, a fractional one below the counter's minimum included.
+            amountCounter.entryValue.Text = PageForm.CurentWare != null ? PageForm.CurentWare.AMOUNT : "1";
+
+            costField.Text = PageForm.CurentWare != null ? PageForm.CurentWare._PRICECHECK.ToString("F2", CultureInfo.InvariantCulture) : "";
+            // _COST is recomputed from the line's price, so the total shown below comes from COST.
+            if (PageForm.CurentWare != null)
+                PageForm.CurentWare._COST = PageForm.CurentWare._AMOUNT * PageForm.CurentWare._PRICECHECK;
+            summaTotalLabel.Text = PageForm.CurentWare != null ? PageForm.CurentWare.COST : 0.ToString("F2", CultureInfo.InvariantCulture);
 
             // The label is cleared and then hidden or shown for each ware, so text from a previous
             // ware never remains.
