@@ -24,11 +24,12 @@ namespace Logic.POSTerminal
         {
             POSTerminalService service = POSTerminalService.Instance();
             RequestStatusRRO state = POSTerminalService.RROState;
+            List<StoredDoc> docs = Store.GetOfflineChecks(0, POSTerminalService.CashRegisterItem.NumFiscal, state.OfflineSessionId);
             // The server's next number past the session's first document: it has numbered documents
-            // in the session's place, so the session can no longer be sent in order.
-            if (Store.GetOfflineChecks(0, POSTerminalService.CashRegisterItem.NumFiscal, state.OfflineSessionId).FirstOrDefault()?.OrderNum < state.NextLocalNumForSend)
+            // in the session's place, so the session can no longer be sent in order. Otherwise every
+            // document of the session is at or above that number.
+            if (docs.Count > 0 && docs[0].OrderNum < state.NextLocalNumForSend)
                 throw new ServerDataError(POSServerErrorCode.InvalidLocalNum, "Нумерація чеків не відповідає даним фіскального сервера. Фіскалізація чеків поточної офлайн сесії неможлива.");
-            List<StoredDoc> docs = Store.GetOfflineChecks(state.NextLocalNumForSend, POSTerminalService.CashRegisterItem.NumFiscal, state.OfflineSessionId);
             if (docs.Count > 0)
             {
                 StoredDoc last = docs[docs.Count - 1];
