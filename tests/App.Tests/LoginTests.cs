@@ -22,6 +22,10 @@ namespace App.Tests
             Assert.Contains("Невірний пароль", app.SignIn("wrong"));
             app.Do("ok");
             Assert.Contains("Ялинка", app.SignIn());
+            // Back from the outlets logs out, and the press goes no further.
+            string login = app.Do("back");
+            Assert.Contains("Увійти", login);
+            Assert.DoesNotContain("back not handled", login);
         }
     }
 }

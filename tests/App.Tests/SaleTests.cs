@@ -133,6 +133,18 @@ namespace App.Tests
             app.Do("ok");
             Assert.Contains("На касі працює інший касир: Касир 2345678901", app.Pick("Каса 1"));
             app.Do("ok");
+            // With the shift's offline session left open, ending it lets in no key but the opener's.
+            app.Server.Stop();
+            ServerState state = State(app);
+            state.Register(4000000001).OfflineNextLocalNum = 2;
+            state.Save(Path.Combine(app.Data, "fs", "state.json"));
+            using var server = new Server(app.Server.Port, Path.Combine(app.Data, "fs"), null, "1.0.0.0");
+            server.Start();
+            OtherPhone(app, "renewed", "2345678901");
+            app.Pick("Ялинка");
+            Assert.Contains("Завершити офлайн сесію?", app.Pick("Каса 1"));
+            Assert.Contains("На касі працює інший касир: Касир 2345678901", app.Do("ТАК"));
+            app.Do("ok");
         }
 
         [Fact]
@@ -163,6 +175,11 @@ namespace App.Tests
             Phone(app);
             app.Pick("Ялинка");
             app.Pick("Каса 1");
+            // Agreed while the return online runs, the open is left and the menu takes taps again.
+            Logic.POSTerminal.POSTerminalService.RunningReturnToOnline = true;
+            app.Pick("Відкрити зміну");
+            app.Do("yes");
+            Logic.POSTerminal.POSTerminalService.RunningReturnToOnline = false;
             Assert.Contains("Відкрити зміну?", app.Pick("Відкрити зміну"));
             string menu = app.Do("yes");
             Assert.Contains("Зміна відкрита", menu);

@@ -707,12 +707,14 @@ namespace JalvoRio.Forms
 
                     // StopReturnToOnline is raised to hold off the return-to-online process while
                     // the shift opens. If that process is already running, the flag is lowered
-                    // again and the open is abandoned silently. It is lowered in every later
-                    // branch.
+                    // again, the form unlocked and the open abandoned silently. It is lowered in
+                    // every later branch.
                     POSTerminalService.StopReturnToOnline = true;
                     if (POSTerminalService.RunningReturnToOnline)
                     {
                         POSTerminalService.StopReturnToOnline = false;
+                        HideMask();
+                        IsDisabledForm = false;
                         return;
                     }
 

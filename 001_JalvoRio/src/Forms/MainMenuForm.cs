@@ -331,8 +331,11 @@ namespace JalvoRio.Forms
             {
                 viewMode = TypeView.SelectCert;
             }
-            // Returning false lets the platform also handle the back press.
-            return false;
+            else
+                // On the login screen the platform handles the back press.
+                return false;
+            // The view is switched, so the back press is handled here.
+            return true;
         }
 
         public void OnSelectedItem(object sender, SelectedItemChangedEventArgs e)
@@ -431,7 +434,7 @@ namespace JalvoRio.Forms
                                         // check's number is used. If there is no check, the lifted
                                         // comparison against null is false, so the Z-report's
                                         // number is used.
-                                        long minCheckOrDocNum = minZrep == null || minZrep.ZREPHEAD.ORDERNUM < minCheck?.CHECKHEAD.ORDERNUM ? 
+                                        long minCheckOrDocNum = minZrep == null || minCheck?.CHECKHEAD.ORDERNUM < minZrep.ZREPHEAD.ORDERNUM ? 
                                             minCheck.CHECKHEAD.ORDERNUM : minZrep.ZREPHEAD.ORDERNUM;
                                         // If the server's next local number is already past the
                                         // earliest unsent offline document, the server has used
@@ -709,28 +712,32 @@ namespace JalvoRio.Forms
                         DisplayAlert("Відсутній зв'язок з фіскальним сервером", msg, "OK");
                     else
                     {
-                        // OfflineMode is set before CheckCanCreate runs, and it stays true whether
-                        // or not the check passes.
+                        // OfflineMode is set before CheckCanCreate runs, and it is set back when
+                        // the check fails.
                         _EnvService.OfflineMode = true;
                         if (!POSTerminalService.CheckCanCreate(out var errorMessage,
                                 out var beginOfflineDocError))
                         {
                             ShowMessage("Увага!", "Виконати перехід у режим офлайн неможливо:." + Environment.NewLine + errorMessage);
                             DisplayAlert("Відсутній зв'язок з фіскальним сервером", errorMessage, "OK");
-                            _EnvService.OfflineMode = true;
+                            _EnvService.OfflineMode = false;
                         }
                         else
                         {
                             DisplayAlert("Відсутній зв'язок з фіскальним сервером", POSTerminalService.BEGIN_OFFLINE_SESSION, "OK");
                             // The timer starts only once offline creation is allowed. The caller
-                            // continues through answerDelegate only in that case.
+                            // continues through answerDelegate only in that case, and its
+                            // hold on the return online stays until its document is made.
                             RunTimer();
                             answerDelegate?.Invoke();
+                            return;
                         }
                     }
                 }
                 else
                     DisplayAlert("Відсутній зв'язок з фіскальним сервером", msg, "OK");
+                // The document does not go on offline: its sender's hold on the return online ends.
+                POSTerminalService.StopReturnToOnline = false;
             });
         }
 
@@ -800,7 +807,10 @@ namespace JalvoRio.Forms
                 //модели могли быть перезагружены после потери связи,
                 //в этом случае таймер надо остановить
             if (!(_EnvService.RRO?.NumFiscal > 0))
+            {
                 timer.Change(-1, -1);
+                return;
+            }
             // While StopReturnToOnline is set, the tick does nothing and leaves the schedule as it
             // is.
             if (POSTerminalService.StopReturnToOnline)

@@ -113,10 +113,9 @@ namespace JalvoRio.Views
                                 Navigation.PushAsync(new CertInfoForm(item));
                                 foreach (var ui in WaresListSource)
                                 {
-                                    // The info tap matches rows by tax number, not by Id. Rows
-                                    // whose certificates share a DRFO are all marked active
-                                    // together.
-                                    if (ui.Subtitle != item.DRFO)
+                                    // The info tap marks the row of the tapped key alone active,
+                                    // as picking the row does.
+                                    if (ui.Item != item)
                                         ui.Icon = ImageSource.FromResource("JalvoRio.Images.Components.radio-button-noactive.png");
                                     else
                                         ui.Icon = ImageSource.FromResource("JalvoRio.Images.Components.radio-button-active.png");

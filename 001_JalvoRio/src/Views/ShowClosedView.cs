@@ -19,10 +19,10 @@ namespace JalvoRio.Views
         public ShowClosedView(POSTerminalService env, MainMenuForm page)
         {
             _env = env;
-            // Continuing work is checked at start, but ViewClosed is not set here. It keeps
-            // whatever value it had until a button changes.
-            var CB = new RadioButton { Content = "Продовжити роботу касира", IsChecked = true, };
-            var RB2 = new RadioButton { Content = "Перегляд закритих" };
+            // The buttons show the choice that ViewClosed holds: continuing work at the first
+            // start, the earlier choice when the view is created again.
+            var CB = new RadioButton { Content = "Продовжити роботу касира", IsChecked = !POSTerminalService.ViewClosed, };
+            var RB2 = new RadioButton { Content = "Перегляд закритих", IsChecked = POSTerminalService.ViewClosed };
             // Both radio buttons write the same expression. Whichever one raises the event, the
             // flag follows whether "view closed" is checked.
             RB2.CheckedChanged += (sender, e) =>
