@@ -17,9 +17,9 @@ namespace Core.DataIO
 
 		public class InfoCache
 		{
-			public int id;
-			public string lang;
-			public DateTime RDT;
+			public int id { get; set; }
+			public string lang { get; set; }
+			public DateTime RDT { get; set; }
 		}
 
 		public static SQLiteConnection db = null;
@@ -61,10 +61,12 @@ namespace Core.DataIO
 				db.DropTable<HandBookItem>();
 				db.CreateTable<HandBookItem>();
 				db.CreateTable<Info>();
-				// The DOCUMENT table is also dropped on every init. Documents saved through
-				// DocumentSave last only until the next init call.
+				// The DOCUMENT table, with its rows in DOCUMENTROW, is also dropped on every init.
+				// Documents saved through DocumentSave last only until the next init call.
 				db.DropTable<Document>();
 				db.CreateTable<Document>();
+				db.DropTable<DocumentRow>();
+				db.CreateTable<DocumentRow>();
 			}
 			catch (Exception ex)
 			{
@@ -193,7 +195,7 @@ namespace Core.DataIO
 			// Dates are compared as yyyy-MM-dd text, so the DATE column must be stored in a form
 			// that sorts the same way as text.
 			string sql = "SELECT * FROM DOCUMENT " + GetFilter(region, type, hb1) + " AND DATE >= '" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "' AND DATE < '" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
-			List<Document> UI = db.Query<Document>(sql, string.Join(",", region.Cast<int>()));
+			List<Document> UI = db.Query<Document>(sql);
 			if (typeof(T).Equals(typeof(Document)))
 			{
 				return UI.Cast<T>().ToList();
@@ -319,7 +321,7 @@ namespace Core.DataIO
 
 		public static List<T> DocumentRowGet<T>(int doc_id)
 		{
-			return db.Query<DocumentRow>("SELECT * FROM DOCUMENTROW WHERE DID(?)", doc_id).Select(r => r.Load<T>()).ToList();
+			return db.Query<DocumentRow>("SELECT * FROM DOCUMENTROW WHERE DID = ?", doc_id).Select(r => r.Load<T>()).ToList();
 		}
 
 		public static void ChangeUserId(string OldUser, string NewUser, Events.ModifyDelegate callback)
@@ -347,6 +349,7 @@ namespace Core.DataIO
 				// new owner.
 				ServerStore.addData(null, storeData.data, storeData.RTYPE);
 			}
+			callback?.Invoke(true);
 		}
 
 		public static bool isSync = true;
@@ -365,9 +368,9 @@ namespace Core.DataIO
 				if (item.tiks > 0 && item.id > 0)
 				{
 					ids.Add(item.id);
-					// "hh" is the 12-hour clock, so 13:05 and 01:05 format the same. Ticks are the
+					// "HH" is the 24-hour clock, so 13:05 and 01:05 format apart. Ticks are the
 					// .NET 100 ns count since year 1.
-					tiks.Add(new DateTime(item.tiks).ToString("yyyyMMddhhmmss"));
+					tiks.Add(new DateTime(item.tiks).ToString("yyyyMMddHHmmss"));
 				}
 			}
 			Dictionary<string, object> di = new Dictionary<string, object>();
@@ -625,10 +628,9 @@ namespace Core.DataIO
 		{
 			try
 			{
-				int PERSSettings = Convert.ToInt32(StoreType.PERSSettings);
-				// Only ids above the PERSSettings value are considered. MIN over no rows yields 0,
-				// which is replaced by -1000, so the first id handed out is -1001.
-				StoreItem si = db.Query<StoreItem>("SELECT MIN(idData) idData FROM YTSTORE where idData > " + PERSSettings)[0];
+				// Only the negative local ids are considered, so server ids never meet them. MIN
+				// over no rows yields 0, which is replaced by -1000, so the first id handed out is -1001.
+				StoreItem si = db.Query<StoreItem>("SELECT MIN(idData) idData FROM YTSTORE where idData < 0")[0];
 				if (si.idData == 0)
 				{
 					si.idData = -1000;
@@ -875,7 +877,7 @@ namespace Core.DataIO
 		public static byte[] GetBnkIconByHash(string id, string hash)
 		{
 			var cache = db.Query<BNKIconCache>(@"select HASH, DATA from BNKICONCACHE
-                  where ID = ? AND HASH = ?", id, hash);
+                  where ID = ?", id);
 			if (cache.Count > 0)
 			{
 				// An empty data blob counts as a stale entry, and the whole entry for this id is
@@ -1039,7 +1041,7 @@ namespace Core.DataIO
 				{
 					if (cache.ContainsKey(item.id) && cache[item.id] < item.RDT)
 						cache[item.id] = item.RDT;
-					else
+					else if (!cache.ContainsKey(item.id))
 						cache.Add(item.id, item.RDT);
 				}
 			}

@@ -68,5 +68,52 @@ namespace Core.Tests
 			ServerStore.delData(null, doc.idData);
 			Assert.True(ServerStore.getData(new List<StoreType> { StoreType.CHECK }).isEmpty);
 		}
+
+		[Fact]
+		public void DocumentsAndTheirRowsReadBack()
+		{
+			Config.init(new TestPlatform(), new SQLiteConnection(), null);
+			Document doc = new Document { region = StoreType.CHECK, type = 1, date = new DateTime(2024, 5, 6, 15, 0, 0), data = "\"d\"" };
+			LocalStore.DocumentSave(doc);
+			LocalStore.DocumentRowSave(new DocumentRow { did = doc.id, data = "\"r\"" });
+
+			Assert.Equal(new[] { "d" }, LocalStore.DocumentGet<string>(null, new List<int> { 1 }, null, doc.date, doc.date));
+			Assert.Equal(new[] { "r" }, LocalStore.DocumentRowGet<string>(doc.id));
+		}
+
+		[Fact]
+		public void InfoPagesAreCountedAndCachedOncePerId()
+		{
+			Config.init(new TestPlatform(), new SQLiteConnection(), null);
+			LocalStore.SetInfo(7, "ua", new byte[] { 1 });
+			// An older page in another language, stored after the first.
+			LocalStore.db.Insert(new Info { id = 7, lang = "EN", RDT = new DateTime(2020, 1, 1), data = new byte[] { 2 } });
+
+			Assert.True(LocalStore.GetCache()[7] > new DateTime(2020, 1, 1));
+		}
+
+		[Fact]
+		public void BankIconOfAnOldHashIsGone()
+		{
+			Config.init(new TestPlatform(), new SQLiteConnection(), null);
+			LocalStore.PutBnkIconWithHash("b", "h1", new byte[] { 1 });
+			Assert.Null(LocalStore.GetBnkIconByHash("b", "h2"));
+			LocalStore.PutBnkIconWithHash("b", "h2", new byte[] { 2 });
+
+			Assert.Equal(new byte[] { 2 }, LocalStore.GetBnkIconByHash("b", "h2"));
+			Assert.Null(LocalStore.GetBnkIconByHash("b", "h1"));
+		}
+
+		[Fact]
+		public void NewLocalIdIsNegativeAndUserChangeAnswers()
+		{
+			Config.init(new TestPlatform(), new SQLiteConnection(), null);
+			LocalStore.Insert(new StoreItem { idData = 100, RTYPE = StoreType.CHECK, DateStore = 1, user = CurentUser.userid, data = "x" });
+			Assert.True(LocalStore.NewId() < 0);
+
+			bool? answer = null;
+			LocalStore.ChangeUserId(CurentUser.userid, "other", r => answer = r);
+			Assert.True(answer);
+		}
 	}
 }
