@@ -7,7 +7,9 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using Core.DataIO;
 using FiscalServer;
+using JalvoRio.Forms.POSTerminal;
 using JalvoRio.Helpers;
 using Logic.POSTerminal;
 using Xamarin.Forms.Platform.Text;
@@ -58,6 +60,10 @@ namespace App.Tests
             Assert.Contains("Літера 'А' використовується для 'ПДВ 20%'", app.Tap("Готово"));
             app.Do("ok");
             Fill(app, "Ставка (%)", "20");
+            Fill(app, "Код за ДКПП", "01.11.11-11x");
+            Assert.Contains("Некоректний формат кода 'ДКПП'", app.Tap("Готово"));
+            app.Do("ok");
+            Fill(app, "Код за ДКПП", "01.11.11-11");
             Assert.Contains("Молоко | 4820000000024 | 30.00", app.Tap("Готово"));
 
             app.Pick("Хліб");
@@ -67,6 +73,11 @@ namespace App.Tests
             Assert.Contains("Хліб | 4820000000017", app.Tap("back.png"));
             app.Pick("Молоко");
             Fill(app, "Ціна (грн.)", "32");
+            // A store that refuses the write keeps the page and says so.
+            LocalStore.db.Execute("CREATE TEMP TRIGGER refuse BEFORE UPDATE ON YTSTORE BEGIN SELECT RAISE(ABORT, 'full'); END");
+            Assert.Contains("Товар не збережено", app.Tap("Готово"));
+            app.Do("ok");
+            LocalStore.db.Execute("DROP TRIGGER refuse");
             Assert.Contains("Молоко | 4820000000024 | 32.00", app.Tap("Готово"));
 
             app.Pick("Хліб");
@@ -75,6 +86,14 @@ namespace App.Tests
             Assert.DoesNotContain("Хліб", list);
             Assert.Contains("Молоко", app.Type("Введіть найменування", "мол"));
             Assert.DoesNotContain("Молоко", app.Type("Введіть найменування", "хл"));
+
+            app.Tap("addproduct.png");
+            Fill(app, "Найменування", "Сир");
+            Fill(app, "Ціна (грн.)", "90");
+            LocalStore.db.Execute("CREATE TEMP TRIGGER refuse BEFORE INSERT ON YTSTORE BEGIN SELECT RAISE(ABORT, 'full'); END");
+            Assert.Contains("Товар не збережено", app.Tap("Готово"));
+            app.Do("ok");
+            LocalStore.db.Execute("DROP TRIGGER refuse");
         }
 
         [Fact]
@@ -110,7 +129,9 @@ namespace App.Tests
             OpenCatalogue(app);
             app.Tap("addproduct.png");
             app.Tap("scan.png");
+            var scanPage = TextPlatform.Invoke(() => (NomenclatureScanForm)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack.Last());
             Assert.Contains("entry \"0\": 4820000000031", app.Do("scan " + png));
+            Assert.False(scanPage.zxing.IsScanning);
             Fill(app, "Найменування", "Сир");
             Fill(app, "Ціна (грн.)", "100");
             Assert.Contains("Сир | 4820000000031 | 100.00", app.Tap("Готово"));

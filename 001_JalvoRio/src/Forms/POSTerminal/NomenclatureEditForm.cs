@@ -892,7 +892,7 @@ namespace JalvoRio.Forms.POSTerminal
             //Exceptions for DKPP code
             if (!string.IsNullOrWhiteSpace(Wares.DKPP))
             {
-                var dkppReg = new Regex(@"^([\d]{2}\.[\d]{2}\.[\d]{2}-[\d]{2}(\.[\d]{1,2})*)|([\d]{2}\.[\d]{2}\.[\d]{2}(-[\d]{1,2})*)|([\d]{2}\.[\d]{2}(\.[\d]{1,2})*)$");
+                var dkppReg = new Regex(@"^(([\d]{2}\.[\d]{2}\.[\d]{2}-[\d]{2}(\.[\d]{1,2})*)|([\d]{2}\.[\d]{2}\.[\d]{2}(-[\d]{1,2})*)|([\d]{2}\.[\d]{2}(\.[\d]{1,2})*))$");
                 if (!dkppReg.IsMatch(Wares.DKPP))
                 {
                     ShowMessage("Увага!", "Некоректний формат кода 'ДКПП'");
@@ -1012,12 +1012,17 @@ namespace JalvoRio.Forms.POSTerminal
 
                 if (!containsWares)
                 {
-                    // The callback closes the page whatever the error flag says.
-                    // OnBackButtonPressed skips the restore for a new product, so the object is
-                    // left as it was sent.
+                    // A store error keeps the page open with the entered values and tells the
+                    // user. OnBackButtonPressed skips the restore for a new product, so the object
+                    // is left as it was sent.
                     _EnvrService.AddWares(Wares, delegate(bool error, object obj)
                     {
                         HideMask();
+                        if (error)
+                        {
+                            ShowMessage("Помилка!", "Товар не збережено");
+                            return;
+                        }
                         OnBackButtonPressed();
                     });
                 }
@@ -1038,6 +1043,14 @@ namespace JalvoRio.Forms.POSTerminal
                 ShowMask();
                 _EnvrService.UpdWares(Wares, delegate(bool error, object obj)
                 {
+                    // A store error keeps the page and the snapshot, so leaving the page rolls
+                    // the shared object back to the stored values.
+                    if (error)
+                    {
+                        HideMask();
+                        ShowMessage("Помилка!", "Товар не збережено");
+                        return;
+                    }
                     // After a successful update the snapshot is pointed at the edited object
                     // itself, so the restore in OnBackButtonPressed copies each field onto itself
                     // and the saved values stay in the catalogue entry. Without this line, leaving

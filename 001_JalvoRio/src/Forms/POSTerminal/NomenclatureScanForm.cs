@@ -90,9 +90,9 @@ namespace JalvoRio.Forms.POSTerminal
                     // Stops analysis first so that no further frames give results while this one
                     // is being handled.
                     zxing.IsAnalyzing = false;
-                    // Locks the edit form until the barcode has been set or the error dialog is
-                    // closed.
-                    PageForm.IsDisabledForm = true;
+                    // Locks this page, which the check above reads, until the barcode has been
+                    // set or the error dialog is closed.
+                    IsDisabledForm = true;
                     string barcode = result.Text;
                     if (String.IsNullOrWhiteSpace(barcode))
                     {
@@ -101,10 +101,10 @@ namespace JalvoRio.Forms.POSTerminal
                             PageForm.HideMask();
                             PageForm.ShowMessage("Увага!", "Неможливо розпізнати штрих-код, спробуйте ще.", callback: delegate (Core.DialogResultType e, object k)
                             {
-                                // Analysis and the edit form are unlocked again only once the user
+                                // Analysis and this page are unlocked again only once the user
                                 // closes the message, so scanning resumes.
                                 zxing.IsAnalyzing = true;
-                                PageForm.IsDisabledForm = false;
+                                IsDisabledForm = false;
                             });
                         });
                         return;
@@ -123,6 +123,8 @@ namespace JalvoRio.Forms.POSTerminal
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
+            // The page is leaving, so the camera is switched off.
+            zxing.IsScanning = false;
             return base.OnBackButtonPressed();
         }
 
