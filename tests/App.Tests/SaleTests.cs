@@ -82,10 +82,10 @@ namespace App.Tests
 
         static ServerState State(AppSession app) => ServerState.Load(Path.Combine(app.Data, "fs", "state.json"));
 
-        /// <summary>An EAN-13 barcode picture (PNG, grey) as a camera would see it.</summary>
-        static string Barcode(AppSession app, string code)
+        /// <summary>An EAN-13 barcode (or a QR code) picture (PNG, grey) as a camera would see it.</summary>
+        static string Barcode(AppSession app, string code, ZXing.BarcodeFormat format = ZXing.BarcodeFormat.EAN_13)
         {
-            var writer = new ZXing.BarcodeWriterPixelData { Format = ZXing.BarcodeFormat.EAN_13, Options = { Width = 300, Height = 100 } };
+            var writer = new ZXing.BarcodeWriterPixelData { Format = format, Options = { Width = 300, Height = 100 } };
             ZXing.Rendering.PixelData p = writer.Write(code);
             var raw = new MemoryStream();
             for (int y = 0; y < p.Height; y++)
@@ -111,7 +111,7 @@ namespace App.Tests
             Chunk("IHDR", w.Concat(h).Concat(new byte[] { 8, 0, 0, 0, 0 }).ToArray());
             Chunk("IDAT", z.ToArray());
             Chunk("IEND", new byte[0]);
-            string file = Path.Combine(app.Data, code + ".png");
+            string file = Path.Combine(app.Data, System.Uri.EscapeDataString(code) + ".png");
             File.WriteAllBytes(file, png.ToArray());
             return file;
         }
@@ -314,7 +314,7 @@ namespace App.Tests
             app.Do("ok");
             app.Tap("back.png");
             Add(app, "Горілка Ялинка 0,5", "Акциз");
-            foreach (var (label, refusal) in new[] { ("", "Необхідно заповнити"), ("AB12", "Некоректний формат"), ("ABCD123456", null) })
+            foreach (var (label, refusal) in new[] { ("", "Необхідно заповнити"), ("AB12", "Некоректний формат"), ("", "Необхідно заповнити"), ("ABCD123456", null) })
             {
                 app.Type("серію та номер", label);
                 string page = app.Tap("Готово");
@@ -327,6 +327,9 @@ namespace App.Tests
             app.Tap("addproduct.png");
             Add(app, "Горілка Ялинка 0,5", "Акциз");
             app.Type("серію та номер", "abcd123456");
+            // A QR code that is no stamp's address is refused and keeps the typed label.
+            Assert.Contains("не містить реквізитів акцизної марки", app.Do("scan " + Barcode(app, "https://example.com/", ZXing.BarcodeFormat.QR_CODE)));
+            app.Do("ok");
             Assert.Contains("Дублювання реквізитів акцизної марки", app.Tap("Готово"));
             app.Do("ok");
         }

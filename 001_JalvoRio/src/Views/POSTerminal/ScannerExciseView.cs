@@ -132,9 +132,13 @@ namespace JalvoRio.Views.POSTerminal
                         PageForm.HideMask();
                         PageForm.IsDisabledForm = false;
                         // A successful read leaves analysis off, so the camera stops decoding
-                        // after one stamp. A URL that does not match the pattern still ends here
-                        // and sets ExciseLabel to "".
-                        PageForm.CurentWare.ExciseLabel = ParseUrl(url);
+                        // after one stamp. A URL that does not match the pattern keeps the label
+                        // and is reported; scanning resumes once the message is closed.
+                        string label = ParseUrl(url);
+                        if (label != "")
+                            PageForm.CurentWare.ExciseLabel = label;
+                        else
+                            PageForm.ShowMessage("Увага!", "QR-код не містить реквізитів акцизної марки, спробуйте ще.", (e, k) => zxing.IsAnalyzing = true);
                     });
                 }
             });
@@ -149,9 +153,8 @@ namespace JalvoRio.Views.POSTerminal
                 ExciseIssuerField.Text = ExciseIssuerField.Text.ToUpper();
             }
 
-            // ExciseLabel is only written when the serial field is non-blank. Clearing the serial
-            // therefore leaves the previous label in place, and an issuer on its own is never
-            // stored.
+            // A blank serial clears ExciseLabel, so a cleared field leaves no label behind, and an
+            // issuer on its own is never stored.
             if (!string.IsNullOrWhiteSpace(ExciseSerialField.Text))
             {
                 ExciseSerialField.Text = ExciseSerialField.Text.ToUpper();
@@ -159,6 +162,8 @@ namespace JalvoRio.Views.POSTerminal
                 // same shape that ParseUrl returns.
                 PageForm.CurentWare.ExciseLabel=ExciseSerialField.Text + (!string.IsNullOrWhiteSpace(ExciseIssuerField.Text) ? "/" + ExciseIssuerField.Text : "");
             }
+            else
+                PageForm.CurentWare.ExciseLabel = "";
         }
 
         public void ClearDataView()
