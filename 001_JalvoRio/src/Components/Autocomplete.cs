@@ -133,9 +133,10 @@ namespace JalvoRio.Components
 				return;
 			}
 			// Counts trimmed characters; below the minimum, nothing is reported and the spinner is
-			// left as it is.
+			// hidden.
 			if (Text == null || Text.Trim().Length < CountCharsStartAutocomplite)
 			{
+				Animate = false;
 				return;
 			}
 
@@ -148,8 +149,9 @@ namespace JalvoRio.Components
 				// Debounce: each keystroke bumps startTimer and each 500 ms tick bumps
 				// finishTimer, so only the tick of the latest keystroke finds them equal. Three
 				// keystrokes inside 500 ms give startTimer 3; ticks reach 1, 2, 3, and only the
-				// third raises TextChanged.
-				if (finishTimer == startTimer)
+				// third raises TextChanged. Text cleared or cut below the minimum since then was
+				// handled above, so it is not reported again.
+				if (finishTimer == startTimer && !string.IsNullOrWhiteSpace(Text) && Text.Trim().Length >= CountCharsStartAutocomplite)
 				{
 					TextChanged?.Invoke(Entry.Text, e);
 				}

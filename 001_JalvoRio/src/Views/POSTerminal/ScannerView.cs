@@ -261,9 +261,9 @@ namespace JalvoRio.Views.POSTerminal
                         {
                             // The first product whose barcode matches wins, and later duplicates
                             // are ignored. Products with a blank barcode never match. The stored
-                            // barcode is upper-cased before the exact comparison with the scanned
-                            // text.
-                            if (!string.IsNullOrWhiteSpace(item.BARCODE) && item.BARCODE.ToUpper() == res)
+                            // barcode and the scanned text are both upper-cased before the exact
+                            // comparison.
+                            if (!string.IsNullOrWhiteSpace(item.BARCODE) && item.BARCODE.ToUpper() == res.ToUpper())
                             {
                                 ware = item;
                                 break;
