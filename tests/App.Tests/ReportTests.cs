@@ -2,6 +2,7 @@
 // journal and the export of a period's Z-reports, through the pages on the text platform.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -129,11 +130,14 @@ namespace App.Tests
             Assert.Contains("Фіскалізацію підтверджено ДПС", Service(app, "Службове внесення", "100.50"));
             app.Do("ok");
             Assert.Contains("entry \"0.00\": 100.50", app.Pick("Службова видача"));
-            app.Type("entry \"0.00\"", "60");
-            app.Tap("Готово");
-            Wait("Фіскалізацію підтверджено ДПС");
+            app.Type("entry \"0.00\"", "60,25");
+            // on a phone set to Arabic, whose decimal separator is "٫"
+            CultureInfo culture = CultureInfo.DefaultThreadCurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("ar-EG");
+            try { app.Tap("Готово"); Wait("Фіскалізацію підтверджено ДПС"); }
+            finally { CultureInfo.DefaultThreadCurrentCulture = culture; }
             app.Do("ok");
-            Assert.Contains("entry \"0.00\": 40.50", app.Pick("Службова видача"));
+            Assert.Contains("entry \"0.00\": 40.25", app.Pick("Службова видача"));
         }
 
         [Fact]
@@ -177,6 +181,30 @@ namespace App.Tests
             string csv = Directory.GetFiles(app.Documents, "Z_*.csv").Single();
             app.Do("ok");
             Assert.EndsWith(";4000000001;" + fn + ";0.00;0;0.00;0;0.00;0.00;0;100.00;0.00", File.ReadAllLines(csv)[1]);
+        }
+
+        [Fact]
+        public async Task ZReportPutOffOrRefusedLetsTheCashierAndTheReturnOnlineGoOn()
+        {
+            using var app = new AppSession();
+            Open(app);
+            app.Pick("Закрити зміну");
+            Wait("Z-ЗВІТ");
+            // The return online runs as the cashier confirms: the close is put off, the button answers again.
+            POSTerminalService.RunningReturnToOnline = true;
+            app.Tap("Готово");
+            app.Do("ТАК");
+            POSTerminalService.RunningReturnToOnline = false;
+            Assert.Contains("Сформувати Z-звіт і закрити зміну?", app.Tap("Готово"));
+            // Another phone of the register sent a document meanwhile, so the server refuses the report's number.
+            var done = new TaskCompletionSource<POSTerminalResponseObjects>();
+            POSTerminalService.Instance().SendServiceIntroductionCheck(r => done.TrySetResult(r), (r, a) => done.TrySetResult(r),
+                POSTerminalService.GetNextCheckNum(), new List<CHECKBODY> { new CHECKBODY { COST = "1" } });
+            await done.Task;
+            app.Do("ТАК");
+            Assert.Contains("Невірний локальний номер", Wait("Помилка!"));
+            Assert.False(POSTerminalService.StopReturnToOnline);
+            app.Do("ok");
         }
 
         [Fact]

@@ -578,9 +578,9 @@ namespace JalvoRio.Forms
                         }
                     }
 
-                    // Taps are blocked only for items of this type. Journal rows hold CHECK or
-                    // ZREP, so after a normal tap this leaves taps enabled.
-                    IsDisabledForm = item.Item is TransactionsRegistrarItem;
+                    // Taps are blocked once a row with a details page is tapped, until
+                    // OnAppearing lifts the block on coming back.
+                    IsDisabledForm = item.IsDetail;
                 }
             }
         }

@@ -43,13 +43,13 @@ namespace JalvoRio.Forms
                 try
                 {
                     // Local pages load inside the WebView; any other URL is handed to the system
-                    // launcher and in-view navigation is cancelled, but only when the launcher
-                    // reports it can open it.
+                    // launcher, and in-view navigation is cancelled before the first await, while
+                    // the WebView still reads it.
                     if (e.Url.StartsWith("file://")) return;
+                    e.Cancel = true;
                     if (await Launcher.CanOpenAsync(e.Url))
                     {
                         await Launcher.OpenAsync(e.Url);
-                        e.Cancel = true;
                     }
                 }
                 catch { }
@@ -306,9 +306,9 @@ namespace JalvoRio.Forms
         private async void ExportXReport()
         {
             // Name has second resolution, e.g. X_05032024_143015.csv, so the overwrite prompt only
-            // comes up for two exports within the same second. DateTime.Now is read twice and the
-            // parts can straddle a second boundary.
-            var fName = String.Format("X_{0:ddMMyyyy}_{1:HHmmss}.csv", DateTime.Now, DateTime.Now);
+            // comes up for two exports within the same second. DateTime.Now is read once, so the
+            // date and time parts agree.
+            var fName = String.Format("X_{0:ddMMyyyy}_{0:HHmmss}.csv", DateTime.Now);
             var fExists = false;
 
 

@@ -53,12 +53,12 @@ namespace JalvoRio.Forms
                     {
                         return;
                     }
-                    else if (await Launcher.CanOpenAsync(e.Url))
+                    // Cancelled before the first await, while the WebView still reads it, so it
+                    // does not also navigate away from the report.
+                    e.Cancel = true;
+                    if (await Launcher.CanOpenAsync(e.Url))
                     {
                         await Launcher.OpenAsync(e.Url);
-                        // Cancelling only after Launcher.OpenAsync succeeds keeps the WebView from
-                        // also navigating away from the report.
-                        e.Cancel = true;
                     }
                 }
                 catch { }
@@ -368,19 +368,21 @@ namespace JalvoRio.Forms
                     {
                         // Raising StopReturnToOnline asks the background return-to-online run to
                         // stop. If that run is already in progress, the flag is lowered again and
-                        // the close is abandoned without resetting IsDisabledForm.
+                        // the close is abandoned with the button enabled again.
                         POSTerminalService.StopReturnToOnline = true;
                         if (POSTerminalService.RunningReturnToOnline)
                         {
                             POSTerminalService.StopReturnToOnline = false;
+                            IsDisabledForm = false;
                             return;
                         }
                         ShowMask();
                         // The Z-report takes the next check number and the current local date and
                         // time before sending. ORDERDATE and ORDERTIME also name the exported CSV.
                         _zrep.ZREPHEAD.ORDERNUM = POSTerminalService.GetNextCheckNum();
-                        _zrep.ZREPHEAD.ORDERDATE = DateTime.Now.ToString("ddMMyyyy");
-                        _zrep.ZREPHEAD.ORDERTIME = DateTime.Now.ToString("HHmmss");
+                        DateTime now = DateTime.Now;
+                        _zrep.ZREPHEAD.ORDERDATE = now.ToString("ddMMyyyy");
+                        _zrep.ZREPHEAD.ORDERTIME = now.ToString("HHmmss");
 
                         _EnvrService.RegisterZRep((resRegisterZrep) =>
                         {
@@ -396,6 +398,7 @@ namespace JalvoRio.Forms
                                     {
                                         HideMask();
                                         IsDisabledForm = false;
+                                        POSTerminalService.StopReturnToOnline = false;
                                         // A "shift not opened" answer means there is nothing to
                                         // close, so the caller's callback runs instead of an error
                                         // message.

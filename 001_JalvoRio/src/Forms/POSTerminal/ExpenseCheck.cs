@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using JalvoRio.Views;
 using Xamarin.Forms;
@@ -151,7 +152,10 @@ namespace JalvoRio.Forms.POSTerminal
 				});
 			};
             
-            _EnvrService.SendExpenseCheck(lp, o, POSTerminalService.GetNextCheckNum());
+            // The typed sum is the return's total, read as the other sum forms read it.
+            if (!decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal sum))
+                decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("en-US"), out sum);
+            _EnvrService.SendExpenseCheck(lp, o, POSTerminalService.GetNextCheckNum(), sum: sum);
 		}
 
 		protected override void OnAppearing()

@@ -302,9 +302,9 @@ namespace JalvoRio.Forms.POSTerminal
         protected override bool OnBackButtonPressed()
         {
             base.Navigation.PopModalAsync(false);
-            // The modal is popped by hand here. Returning false leaves the back press to the
-            // default handling as well.
-            return false;
+            // The modal is popped by hand here; true tells the platform the back press is
+            // handled, so it does not pop a second page.
+            return true;
         }
     }
 }

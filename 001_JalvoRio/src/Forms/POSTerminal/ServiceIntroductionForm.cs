@@ -197,7 +197,7 @@ namespace JalvoRio.Forms.POSTerminal
                             _mainForm.OfflineConfirmation(res.Message, answerDelegate);
                         });
                     }, POSTerminalService.GetNextCheckNum(), 
-                    new List<CHECKBODY> { new CHECKBODY { COST = amount.ToString() } });
+                    new List<CHECKBODY> { new CHECKBODY { COST = amount.ToString(CultureInfo.InvariantCulture) } });
         }
 
         protected override void OnAppearing()

@@ -206,9 +206,8 @@ namespace JalvoRio.Forms.POSTerminal
             {
                 new CHECKBODY
                 {
-                    // Formatted with the current culture, so the separator depends on the device
-                    // settings.
-                    COST = D_amount.ToString()
+                    // Formatted with a dot whatever the device's culture, as COST reads it back.
+                    COST = D_amount.ToString(CultureInfo.InvariantCulture)
                 }
             });
         }

@@ -49,13 +49,13 @@ namespace JalvoRio.Views.POSTerminal
                 {
                     if (e.Url.StartsWith("file://")) return;
 
+                    // Cancelled before the first await, while the WebView still reads it, so the
+                    // receipt stays in view and the link opens only outside. Exceptions are
+                    // swallowed so a bad link cannot crash the event handler.
+                    e.Cancel = true;
                     if (await Launcher.CanOpenAsync(e.Url))
                     {
                         await Launcher.OpenAsync(e.Url);
-                        // Cancel only after the launcher accepted the URL, so links no app can
-                        // open still load inside the view. Exceptions are swallowed so a bad link
-                        // cannot crash the event handler.
-                        e.Cancel = true;
                     }
                 }
                 catch
