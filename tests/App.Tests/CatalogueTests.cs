@@ -241,6 +241,8 @@ namespace App.Tests
         {
             typeof(UpdateNotoficationManager).GetField("_lastCheckDate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
             using var app = new AppSession(version: "9.9.9.9");
+            // The check answers in the background; the password is typed once it has.
+            System.Threading.SpinWait.SpinUntil(() => ((JalvoRio.Forms.MainMenuForm)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack[0]).NewVersion != null, 10000);
             Assert.Contains("Доступна нова версія: 9.9.9.9", app.SignIn());
             Assert.Contains("******", app.Tap("Готово"));
             Assert.Contains("Ялинка", app.Tap("Увійти"));
