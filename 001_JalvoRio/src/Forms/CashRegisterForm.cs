@@ -323,17 +323,17 @@ namespace JalvoRio.Forms
 							{
 								Device.BeginInvokeOnMainThread(() =>
 								{
-									// After the offline session is closed, the same access rules
-									// apply as for a register with no pending session: a closed
-									// shift is entered, an open one only by the cashier whose key
-									// opened it or a chief cashier.
-									if (rroStt.ShiftState == CashRegisterState.Closed)
+									// After the offline session is closed, an open shift is
+									// entered only by the cashier whose key opened it or a chief
+									// cashier. A closed shift is entered only if the status name
+									// matches the current certificate's name.
+									if (rroStt.ShiftState == CashRegisterState.Opened && (rroStt.SubjectKeyId == Core.Crypto.Cert.SubjectKeyId || rroStt.ChiefCashier))
 									{
 										Navigation.PushAsync(new CashRegisterMenuForm(_mainForm, rroStt.ShiftState == CashRegisterState.Opened), true);
 									}
 									else
 									{
-										if (rroStt.SubjectKeyId == Core.Crypto.Cert.SubjectKeyId || rroStt.ChiefCashier)
+										if (rroStt.ShiftState != CashRegisterState.Opened && rroStt.Name == Core.Crypto.Cert.Name)
 										{
 											Navigation.PushAsync(new CashRegisterMenuForm(_mainForm, rroStt.ShiftState == CashRegisterState.Opened), true);
 											IsDisabledForm = false;
