@@ -82,7 +82,7 @@ namespace Core.Tests
 		}
 
 		[Fact]
-		public void InfoPagesAreCountedAndCachedOncePerId()
+		public void InfoPagesAreCachedOncePerIdWithTheNewestDate()
 		{
 			Config.init(new TestPlatform(), new SQLiteConnection(), null);
 			LocalStore.SetInfo(7, "ua", new byte[] { 1 });
