@@ -164,17 +164,17 @@ namespace Core.DataIO
 					return doc.id;
 				}
 				List<Document> query = db.Query<Document>("SELECT ID FROM DOCUMENT WHERE ID = ?", doc.id);
-				Document NewHandBookItem = new Document() + doc;
+				Document NewDocument = new Document() + doc;
 				if (query.Count > 0)
 				{
-					db.Update(NewHandBookItem);
+					db.Update(NewDocument);
 				}
 				else
 				{
-					db.Insert(NewHandBookItem);
+					db.Insert(NewDocument);
 				}
-				doc.id = NewHandBookItem.id;
-				return NewHandBookItem.id;
+				doc.id = NewDocument.id;
+				return NewDocument.id;
 			}
 			catch (Exception ex)
 			{
