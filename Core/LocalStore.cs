@@ -195,12 +195,12 @@ namespace Core.DataIO
 			// Dates are compared as yyyy-MM-dd text, so the DATE column must be stored in a form
 			// that sorts the same way as text.
 			string sql = "SELECT * FROM DOCUMENT " + GetFilter(region, type, hb1) + " AND DATE >= '" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "' AND DATE < '" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
-			List<Document> UI = db.Query<Document>(sql);
+			List<Document> docs = db.Query<Document>(sql);
 			if (typeof(T).Equals(typeof(Document)))
 			{
-				return UI.Cast<T>().ToList();
+				return docs.Cast<T>().ToList();
 			}
-			return UI.Select<Document, T>(d => d.Load<T>()).ToList();
+			return docs.Select<Document, T>(d => d.Load<T>()).ToList();
 		}
 
 		public static List<DateTime> DocumentGetDateYM(List<StoreType> region, HandBookItem hb1, List<int> type)
@@ -251,8 +251,8 @@ namespace Core.DataIO
 		{
 			// MIN(ID) takes one document per month, the earliest inserted, not necessarily the
 			// earliest dated, and its date stands for that month.
-			string x = "SELECT * FROM DOCUMENT WHERE ID IN (SELECT MIN(ID) FROM DOCUMENT " + GetFilter(region, type, hb1) + " GROUP BY strftime('%Y%m', DATE))";
-			return db.Query<Document>(x).Select(d => d.date).ToList();
+			string sql = "SELECT * FROM DOCUMENT WHERE ID IN (SELECT MIN(ID) FROM DOCUMENT " + GetFilter(region, type, hb1) + " GROUP BY strftime('%Y%m', DATE))";
+			return db.Query<Document>(sql).Select(d => d.date).ToList();
 		}
 
 		private static string GetFilter(List<StoreType> region, List<int> type, List<HandBookItem> hb1)
@@ -939,11 +939,11 @@ namespace Core.DataIO
 
 		public static void PutIconWithHash(IconCacheKind kind, long id, uint hash, byte[] data)
 		{
-			var id1 = IconCachePref(kind) + id;
+			var cacheId = IconCachePref(kind) + id;
 			// The old row is deleted before the insert, so there is one row per key.
 			var delete = db.CreateCommand(@"delete from ICONCACHE
                   where ID = @ID");
-			delete.Bind("@ID", id1);
+			delete.Bind("@ID", cacheId);
 			delete.ExecuteNonQuery();
 			var update = db.CreateCommand(@"insert into ICONCACHE
                   (ID, HASH, DATA)
