@@ -1050,35 +1050,35 @@ namespace Core.DataIO
 		
 		private static void SequentialyLoadInfo(int index)
 		{
-			ServerExchange.DoCmd(ServerCmd.getinfoitemen, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemen, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
 				// Empty payloads are ignored and the stored page is kept. The three requests are
 				// sent independently, one per language.
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "EN", img);
 					}
 				}
 			}, index);
-			ServerExchange.DoCmd(ServerCmd.getinfoitemru, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemru, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "RU", img);
 					}
 				}
 			}, index);
-			ServerExchange.DoCmd(ServerCmd.getinfoitemua, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemua, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "UA", img);
