@@ -164,17 +164,17 @@ namespace Core.DataIO
 					return doc.id;
 				}
 				List<Document> query = db.Query<Document>("SELECT ID FROM DOCUMENT WHERE ID = ?", doc.id);
-				Document NewHandBookItem = new Document() + doc;
+				Document NewDocument = new Document() + doc;
 				if (query.Count > 0)
 				{
-					db.Update(NewHandBookItem);
+					db.Update(NewDocument);
 				}
 				else
 				{
-					db.Insert(NewHandBookItem);
+					db.Insert(NewDocument);
 				}
-				doc.id = NewHandBookItem.id;
-				return NewHandBookItem.id;
+				doc.id = NewDocument.id;
+				return NewDocument.id;
 			}
 			catch (Exception ex)
 			{
@@ -195,12 +195,12 @@ namespace Core.DataIO
 			// Dates are compared as yyyy-MM-dd text, so the DATE column must be stored in a form
 			// that sorts the same way as text.
 			string sql = "SELECT * FROM DOCUMENT " + GetFilter(region, type, hb1) + " AND DATE >= '" + from.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "' AND DATE < '" + to.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "'";
-			List<Document> UI = db.Query<Document>(sql);
+			List<Document> docs = db.Query<Document>(sql);
 			if (typeof(T).Equals(typeof(Document)))
 			{
-				return UI.Cast<T>().ToList();
+				return docs.Cast<T>().ToList();
 			}
-			return UI.Select<Document, T>(d => d.Load<T>()).ToList();
+			return docs.Select<Document, T>(d => d.Load<T>()).ToList();
 		}
 
 		public static List<DateTime> DocumentGetDateYM(List<StoreType> region, HandBookItem hb1, List<int> type)
@@ -251,8 +251,8 @@ namespace Core.DataIO
 		{
 			// MIN(ID) takes one document per month, the earliest inserted, not necessarily the
 			// earliest dated, and its date stands for that month.
-			string x = "SELECT * FROM DOCUMENT WHERE ID IN (SELECT MIN(ID) FROM DOCUMENT " + GetFilter(region, type, hb1) + " GROUP BY strftime('%Y%m', DATE))";
-			return db.Query<Document>(x).Select(d => d.date).ToList();
+			string sql = "SELECT * FROM DOCUMENT WHERE ID IN (SELECT MIN(ID) FROM DOCUMENT " + GetFilter(region, type, hb1) + " GROUP BY strftime('%Y%m', DATE))";
+			return db.Query<Document>(sql).Select(d => d.date).ToList();
 		}
 
 		private static string GetFilter(List<StoreType> region, List<int> type, List<HandBookItem> hb1)
@@ -939,11 +939,11 @@ namespace Core.DataIO
 
 		public static void PutIconWithHash(IconCacheKind kind, long id, uint hash, byte[] data)
 		{
-			var id1 = IconCachePref(kind) + id;
+			var cacheId = IconCachePref(kind) + id;
 			// The old row is deleted before the insert, so there is one row per key.
 			var delete = db.CreateCommand(@"delete from ICONCACHE
                   where ID = @ID");
-			delete.Bind("@ID", id1);
+			delete.Bind("@ID", cacheId);
 			delete.ExecuteNonQuery();
 			var update = db.CreateCommand(@"insert into ICONCACHE
                   (ID, HASH, DATA)
@@ -1050,35 +1050,35 @@ namespace Core.DataIO
 		
 		private static void SequentialyLoadInfo(int index)
 		{
-			ServerExchange.DoCmd(ServerCmd.getinfoitemen, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemen, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
 				// Empty payloads are ignored and the stored page is kept. The three requests are
 				// sent independently, one per language.
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "EN", img);
 					}
 				}
 			}, index);
-			ServerExchange.DoCmd(ServerCmd.getinfoitemru, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemru, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "RU", img);
 					}
 				}
 			}, index);
-			ServerExchange.DoCmd(ServerCmd.getinfoitemua, EncryptRequestType.notcrypt, delegate (ServerResponce res1)
+			ServerExchange.DoCmd(ServerCmd.getinfoitemua, EncryptRequestType.notcrypt, delegate (ServerResponce res)
 			{
-				if (res1 is { isError: false, data: { } })
+				if (res is { isError: false, data: { } })
 				{
-					var img = (byte[])res1[typeof(byte[])];
+					var img = (byte[])res[typeof(byte[])];
 					if (img.Length != 0)
 					{
 						SetInfo(index, "UA", img);
