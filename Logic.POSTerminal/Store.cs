@@ -25,7 +25,7 @@ namespace Logic.POSTerminal
         }
         public static void DeleteCheck(long idData)
         {
-            ServerStore.delData(delegate(bool a, StoreData d)
+            ServerStore.delData(delegate(bool error, StoreData data)
             {
             }, idData);
         }
@@ -123,9 +123,9 @@ namespace Logic.POSTerminal
             StoreItem item = res?.Where(x => x.data != null && ((ZREP)x[typeof(ZREP)]).OFLSID == offlineSessionId).DefaultIfEmpty().Aggregate((StoreItem cur, StoreItem x) => { return (cur == null) || (x.ID < cur.ID) ? x : cur; });
             if (item != null && item.data != null)
             {
-                ZREP check = (ZREP)item[typeof(ZREP)];
-                if (check.OFLSID == offlineSessionId)
-                    return check;
+                ZREP zrep = (ZREP)item[typeof(ZREP)];
+                if (zrep.OFLSID == offlineSessionId)
+                    return zrep;
             }
             return null;
         }
