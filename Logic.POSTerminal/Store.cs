@@ -319,9 +319,9 @@ namespace Logic.POSTerminal
             var closeShiftDate = DateTime.MinValue;
             var lstChecks = POSTerminalService.HistoryChecks.OrderBy(arg => arg.CHECKHEAD.DtCreate).Where(x =>
                       x.CHECKHEAD.CASHDESKNUM.ToLower() == POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower()
-                      && (x.CHECKHEAD.DOCTYPE == 0 || x.CHECKHEAD.DOCTYPE == 100 || x.CHECKHEAD.DOCTYPE == 101 || x.CHECKHEAD.DOCTYPE == 3)
+                      && (x.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods || x.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.OpenShift || x.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CloseShift || x.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                       && x.CHECKHEAD.STORNO == false
-                      && (x.CHECKHEAD.DOCSUBTYPE == 0 || x.CHECKHEAD.DOCSUBTYPE == 1 || x.CHECKHEAD.DOCSUBTYPE == 2 || x.CHECKHEAD.DOCSUBTYPE == 4)
+                      && (x.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckGoods || x.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckReturn || x.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.ServiceDeposit || x.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.ServiceIssue)
                   ).ToList();
             foreach (var lstCheck in lstChecks)
             {
@@ -338,9 +338,9 @@ namespace Logic.POSTerminal
             if (openShiftDate < closeShiftDate)
                 return 0;
             
-            // Only documents dated at or after the last close are counted. Types 100 and 101 pass
+            // Only documents dated at or after the last close are counted. Shift opens and closes pass
             // the earlier filter only to supply the shift open and close dates.
-            foreach (var check in lstChecks.Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && (arg.CHECKHEAD.DOCTYPE==0 || arg.CHECKHEAD.DOCTYPE == 3)))
+            foreach (var check in lstChecks.Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && (arg.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods || arg.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)))
             {
                 if (check.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.CashWithdrawal)
                     sumIn += check.CHECKTOTAL._SUM;
@@ -401,7 +401,7 @@ namespace Logic.POSTerminal
             // With no history, the state agrees only if no shift is open, or if it is open and has
             // a fiscal number for the opening.
             if (checks.Count <= 0)
-                return POSTerminalService.RROState.ShiftState == 0 ||
+                return POSTerminalService.RROState.ShiftState == CashRegisterState.Closed ||
                     (POSTerminalService.RROState.ShiftState == CashRegisterState.Opened && !string.IsNullOrWhiteSpace(POSTerminalService.RROState.OpenShiftFiscalNum));
             // If the newest document is the offline-end marker, the one before it decides whether
             // the shift was closed. A lone marker is kept as is.
@@ -465,15 +465,15 @@ namespace Logic.POSTerminal
                     closeShiftDate = lstCheck.CHECKHEAD.DtCreate;
             }
             // Returns 0 when the latest shift is closed. Otherwise it takes the highest order
-            // number among type-0 documents since the last close.
+            // number among sale documents since the last close.
             if (openShiftDate < closeShiftDate)
                 return retVal;
 
             var lastShiftChecks = checks.OrderBy(arg => arg.CHECKHEAD.DtCreate).Where(arg => arg.CHECKHEAD.DtCreate >= closeShiftDate && arg.CHECKHEAD.CASHDESKNUM.ToLower() ==
-                           POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower() && (arg.CHECKHEAD.DOCTYPE == 0)).ToList();
+                           POSTerminalService.CashRegisterItem.NumLocal.ToString().ToLower() && (arg.CHECKHEAD.DOCTYPE == (int)POSCheckDocumentType.SaleGoods)).ToList();
             foreach (var lastShiftCheck in lastShiftChecks)
             {
-                long orderNum = Convert.ToInt64(lastShiftCheck.CHECKHEAD.ORDERNUM);
+                long orderNum = lastShiftCheck.CHECKHEAD.ORDERNUM;
                 if (orderNum > retVal)
                     retVal = orderNum;
             }
