@@ -29,8 +29,7 @@ namespace Logic.POSTerminal
             // as no timeout set.
             if (request.Properties.TryGetValue(TimeoutPropertyKey, out value) && value is TimeSpan)
             {
-                TimeSpan timeout = (TimeSpan)value;
-                return timeout;
+                return (TimeSpan)value;
             }
 
             return null;
