@@ -344,15 +344,15 @@ namespace Logic.POSTerminal
 		{
 			get
 			{
-				var zero = DateTime.MinValue;
+				var date = DateTime.MinValue;
 				// ORDERDATE is read as ddMMyyyy and ORDERTIME as HHmmss. For example, "05032021"
 				// with "143000" gives 5 March 2021 14:30:00. A blank date gives DateTime.MinValue.
 				// A short or non-numeric value throws, and so does a null time when a date is
 				// present.
 				if (!string.IsNullOrWhiteSpace(ORDERDATE))
-					zero = new DateTime(Convert.ToInt32(ORDERDATE.Substring(4, 4)), Convert.ToInt32(ORDERDATE.Substring(2, 2)), Convert.ToInt32(ORDERDATE.Substring(0, 2)),
+					date = new DateTime(Convert.ToInt32(ORDERDATE.Substring(4, 4)), Convert.ToInt32(ORDERDATE.Substring(2, 2)), Convert.ToInt32(ORDERDATE.Substring(0, 2)),
 						Convert.ToInt32(ORDERTIME.Substring(0, 2)), Convert.ToInt32(ORDERTIME.Substring(2, 2)), Convert.ToInt32(ORDERTIME.Substring(4, 2)));
-				return zero;
+				return date;
 			}
 		}
 	}
