@@ -7,9 +7,9 @@ namespace Logic.POSTerminal
 	/// </summary>
 	public class POSPackage
 	{
-		public POSPackage(byte[] d)
+		public POSPackage(byte[] data)
 		{
-			Data = d;
+			Data = data;
 		}
 
 		public byte[] Data { get; }
