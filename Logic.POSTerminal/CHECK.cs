@@ -234,9 +234,6 @@ namespace Logic.POSTerminal
                     xml.WriteElement("TIN", this.CHECKHEAD.TIN);
                     xml.WriteElementNN("IPN", this.CHECKHEAD.IPN);
                     xml.WriteElement("ORGNM", this.CHECKHEAD.ORGNM);
-                    // Decimal text setters try the uk-UA format first and fall back to en-US; if
-                    // both fail the value becomes 0 with no error, so bad input turns into a zero
-                    // amount rather than an exception.
                     xml.WriteElement("POINTNM", this.CHECKHEAD.POINTNM);
                     xml.WriteElement("POINTADDR", this.CHECKHEAD.POINTADDR);
                     xml.WriteElement("ORDERDATE", this.CHECKHEAD.ORDERDATE);
