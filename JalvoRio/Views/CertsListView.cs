@@ -19,8 +19,8 @@ namespace JalvoRio.Views
     {
         readonly MainMenuForm PageForm;
 
-        readonly ListView WaresList;
-        readonly ObservableCollection<MyMenuItem> WaresListSource;
+        readonly ListView CertsList;
+        readonly ObservableCollection<MyMenuItem> CertsListSource;
 
         POSTerminalService _Env;
         public CertsListView(POSTerminalService env, MainMenuForm page)
@@ -34,7 +34,7 @@ namespace JalvoRio.Views
             // N gives each row a 1-based Id, unique within this list. OnSelectedItem relies on it
             // to find the picked row.
             int N = 0;
-            WaresListSource = new ObservableCollection<MyMenuItem>();
+            CertsListSource = new ObservableCollection<MyMenuItem>();
             foreach (var key in Core.Crypto.SecretKeys)
             {
                 // Only the first certificate that can sign is taken from each key. Keys with no
@@ -46,7 +46,7 @@ namespace JalvoRio.Views
                     // span.Days of 0 and is shown as expired. One ending 30 hours from now gives 1
                     // and shows its end date.
                     var span = keyitem.DateTimeEnd - System.DateTime.Now;
-                    WaresListSource.Add(new MyMenuItem()
+                    CertsListSource.Add(new MyMenuItem()
                     {
                         Id = ++N,
                         Title = keyitem.Name,
@@ -59,7 +59,7 @@ namespace JalvoRio.Views
                 }
             }
 
-            WaresList = new ListView
+            CertsList = new ListView
             {
                 SeparatorVisibility = SeparatorVisibility.None,
                 HasUnevenRows = true,
@@ -99,7 +99,7 @@ namespace JalvoRio.Views
                     infoRecognizer.Tapped += (sender, e) =>
                     {
                         var image = (Image)sender;
-                        if (image != null && WaresListSource != null)
+                        if (image != null && CertsListSource != null)
                         {
                             var item = image.BindingContext as KeyItem;
                             if (item != null)
@@ -111,7 +111,7 @@ namespace JalvoRio.Views
                                 // PushAsync is not awaited, so the radio icons below are updated
                                 // while the details page is being pushed.
                                 Navigation.PushAsync(new CertInfoForm(item));
-                                foreach (var ui in WaresListSource)
+                                foreach (var ui in CertsListSource)
                                 {
                                     // The info tap marks the row of the tapped key alone active,
                                     // as picking the row does.
@@ -169,11 +169,11 @@ namespace JalvoRio.Views
             };
             // Rows are built once here. Keys added to Core.Crypto.SecretKeys later do not appear
             // until the view is recreated.
-            WaresList.ItemsSource = WaresListSource;
-            WaresList.ItemSelected += OnSelectedItem;
-            WaresList.BackgroundColor = Color.FromHex("#FFffffff");
+            CertsList.ItemsSource = CertsListSource;
+            CertsList.ItemSelected += OnSelectedItem;
+            CertsList.BackgroundColor = Color.FromHex("#FFffffff");
 
-            this.Content = WaresList;
+            this.Content = CertsList;
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace JalvoRio.Views
                     PageForm.SelectedKey = item;
                     PageForm.SetHeaderButtonVisible(isVisible: true);
                 }
-                foreach (var menuItem in WaresListSource)
+                foreach (var menuItem in CertsListSource)
                 {
                     // Row selection matches by Id, so exactly one row ends up active.
                     menuItem.Icon = ImageSource.FromResource(
