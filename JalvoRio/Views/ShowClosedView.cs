@@ -21,17 +21,17 @@ namespace JalvoRio.Views
             _env = env;
             // The buttons show the choice that ViewClosed holds: continuing work at the first
             // start, the earlier choice when the view is created again.
-            var CB = new RadioButton { Content = "Продовжити роботу касира", IsChecked = !POSTerminalService.ViewClosed, };
-            var RB2 = new RadioButton { Content = "Перегляд закритих", IsChecked = POSTerminalService.ViewClosed };
+            var continueButton = new RadioButton { Content = "Продовжити роботу касира", IsChecked = !POSTerminalService.ViewClosed, };
+            var viewClosedButton = new RadioButton { Content = "Перегляд закритих", IsChecked = POSTerminalService.ViewClosed };
             // Both radio buttons write the same expression. Whichever one raises the event, the
             // flag follows whether "view closed" is checked.
-            RB2.CheckedChanged += (sender, e) =>
+            viewClosedButton.CheckedChanged += (sender, e) =>
             {
-                POSTerminalService.ViewClosed = RB2.IsChecked;
+                POSTerminalService.ViewClosed = viewClosedButton.IsChecked;
             };
-            CB.CheckedChanged += (sender, e) =>
+            continueButton.CheckedChanged += (sender, e) =>
             {
-                POSTerminalService.ViewClosed = RB2.IsChecked;
+                POSTerminalService.ViewClosed = viewClosedButton.IsChecked;
             };
             _rootSL = new StackLayout()
             {
@@ -40,8 +40,8 @@ namespace JalvoRio.Views
                 Padding = new Thickness(20),
                 Spacing = 5,
                 Children = {
-                    CB,
-                    RB2,
+                    continueButton,
+                    viewClosedButton,
                     new ContentView{HeightRequest = 20}
                 }
             };
