@@ -143,7 +143,7 @@ namespace JalvoRio.Views
                     HeightRequest = 30,
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions = LayoutOptions.EndAndExpand,
-                    Source = ImageSource.FromResource("JalvoRio.Images.service.png", (Assembly)null)
+                    Source = ImageSource.FromResource("JalvoRio.Images.service.png")
                 };
                 // Tapping the icon opens ServiceForm from the login screen, before any key is
                 // loaded.

@@ -69,7 +69,7 @@ namespace JalvoRio.Views.POSTerminal
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.EndAndExpand,
-                Source = ImageSource.FromResource("JalvoRio.Images.send.png", (System.Reflection.Assembly)null)
+                Source = ImageSource.FromResource("JalvoRio.Images.send.png")
             };
             SendButton.GestureRecognizers.Add(new TapGestureRecognizer
             {
@@ -82,7 +82,7 @@ namespace JalvoRio.Views.POSTerminal
                 HeightRequest = 50,
                 HorizontalOptions = LayoutOptions.EndAndExpand,
                 VerticalOptions = LayoutOptions.EndAndExpand,
-                Source = ImageSource.FromResource("JalvoRio.Images.storno.png", (System.Reflection.Assembly)null)
+                Source = ImageSource.FromResource("JalvoRio.Images.storno.png")
             };
             StornoButton.GestureRecognizers.Add(new TapGestureRecognizer
             {

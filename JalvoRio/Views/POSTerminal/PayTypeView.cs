@@ -281,7 +281,7 @@ namespace JalvoRio.Views.POSTerminal
                 HorizontalOptions = LayoutOptions.EndAndExpand,
             };
 
-            icon1.Source = ImageSource.FromResource("JalvoRio.Images.updown.png", (System.Reflection.Assembly)null);
+            icon1.Source = ImageSource.FromResource("JalvoRio.Images.updown.png");
             icon1.GestureRecognizers.Add(new TapGestureRecognizer()
             {
                 Command = new Command(o =>
