@@ -378,7 +378,7 @@ namespace JalvoRio.Views.POSTerminal
         {
             SearchResultSource = new ObservableCollection<MyMenuItem>();
 
-            var index = new int();
+            var index = 0;
             foreach (var item in POSTerminalService.NomenclatureWares.OrderBy(o => o.NAME))
             {
                 if (!string.IsNullOrWhiteSpace(item.NAME) && item.NAME.ToLower().Contains(searchStr.ToLower()))
@@ -462,7 +462,7 @@ namespace JalvoRio.Views.POSTerminal
         {
             SearchResultSource = new ObservableCollection<MyMenuItem>();
 
-            var index = new int();
+            var index = 0;
             foreach (var item in POSTerminalService.NomenclatureWares.OrderBy(o => o.NAME))
             {
                 if (!string.IsNullOrWhiteSpace(item.BARCODE) && item.BARCODE.StartsWith(searchStr.ToLower(), StringComparison.CurrentCultureIgnoreCase))
