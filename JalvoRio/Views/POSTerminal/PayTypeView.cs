@@ -290,16 +290,16 @@ namespace JalvoRio.Views.POSTerminal
                     // result is zero. A failed parse and a real zero both give zero, so the retry
                     // only matters for text the first culture rejects; a value that is truly zero
                     // stays zero.
-                    decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk1);
-                    if (kk1 == decimal.Zero)
+                    decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal cardValue);
+                    if (cardValue == decimal.Zero)
                     {
-                        decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("en-US"), out kk1);
+                        decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("en-US"), out cardValue);
                     }
 
-                    decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk2);
-                    if (kk2 == decimal.Zero)
+                    decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal cashValue);
+                    if (cashValue == decimal.Zero)
                     {
-                        decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("en-US"), out kk2);
+                        decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("en-US"), out cashValue);
                     }
 
                     // The card text is written into the cash provided amount and the cash text
@@ -307,14 +307,14 @@ namespace JalvoRio.Views.POSTerminal
                     // handlers, which recompute the sums, change and warning from the new texts.
                     // cardField is set first, so its handler already sees the swapped cash
                     // provided amount.
-                    CheckPayDict["ГОТІВКА"]._SUMPROVIDED = kk1;
-                    CheckPayDict["КАРТКА"]._SUM = kk2;
+                    CheckPayDict["ГОТІВКА"]._SUMPROVIDED = cardValue;
+                    CheckPayDict["КАРТКА"]._SUM = cashValue;
 
-                    string str1 = kk1.ToString("F2", CultureInfo.InvariantCulture);
-                    string str2 = kk2.ToString("F2", CultureInfo.InvariantCulture);
+                    string cardText = cardValue.ToString("F2", CultureInfo.InvariantCulture);
+                    string cashText = cashValue.ToString("F2", CultureInfo.InvariantCulture);
 
-                    cardField.Text = str2;
-                    cashField.Text = str1;
+                    cardField.Text = cashText;
+                    cashField.Text = cardText;
                 })
             });
 
@@ -490,18 +490,18 @@ namespace JalvoRio.Views.POSTerminal
         {
 
 
-            decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk);
+            decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal newValue);
 
-            if (kk == decimal.Zero)
+            if (newValue == decimal.Zero)
             {
-                decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("en-US"), out kk);
+                decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("en-US"), out newValue);
             }
 
             // Input with more than two decimal places is refused. For example, 12.345 splits into
             // "12" and "345", so the old text and its value are restored. Restoring the text fires
             // this handler again with the old value, and that pass goes through the normal branch.
-            string[] strs = kk.ToString(CultureInfo.InvariantCulture).Split('.', ',');
-            if (strs.Length > 1 && strs[1].Length > 2)
+            string[] parts = newValue.ToString(CultureInfo.InvariantCulture).Split('.', ',');
+            if (parts.Length > 1 && parts[1].Length > 2)
             {
 
                 decimal.TryParse(e.OldTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal oldValue);
@@ -516,7 +516,7 @@ namespace JalvoRio.Views.POSTerminal
             }
             else
             {
-                CheckPayDict["КАРТКА"]._SUM = kk;
+                CheckPayDict["КАРТКА"]._SUM = newValue;
                 // Change is cash provided minus the amount cash still has to cover (total less
                 // card). For example, total 100.00, cash 100.00 and card 30.00 give change 30.00
                 // and a cash _SUM of 70.00. Change is only recorded when it is positive and does
@@ -561,15 +561,15 @@ namespace JalvoRio.Views.POSTerminal
         private void cashFieldTextChanged(object sender, TextChangedEventArgs e)
         {
 
-            decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk);
+            decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal newValue);
 
-            if (kk == decimal.Zero)
+            if (newValue == decimal.Zero)
             {
-                decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("en-US"), out kk);
+                decimal.TryParse(e.NewTextValue, NumberStyles.Any, new CultureInfo("en-US"), out newValue);
             }
 
-            string[] kkk = kk.ToString(CultureInfo.InvariantCulture).Split('.', ',');
-            if (kkk.Length > 1 && kkk[1].Length > 2)
+            string[] parts = newValue.ToString(CultureInfo.InvariantCulture).Split('.', ',');
+            if (parts.Length > 1 && parts[1].Length > 2)
             {
                 decimal.TryParse(e.OldTextValue, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal oldValue);
 
@@ -583,12 +583,12 @@ namespace JalvoRio.Views.POSTerminal
             }
             else
             {
-                CheckPayDict["ГОТІВКА"]._SUMPROVIDED = kk;
+                CheckPayDict["ГОТІВКА"]._SUMPROVIDED = newValue;
 
                 // Same change rule as in the card handler, but here the current card sum comes
                 // from CheckPayDict.
                 decimal remainder = (CheckPayDict["ГОТІВКА"]._SUMPROVIDED - totalSum) + CheckPayDict["КАРТКА"]._SUM;
-                CheckPayDict["ГОТІВКА"]._SUM = kk - remainder;
+                CheckPayDict["ГОТІВКА"]._SUM = newValue - remainder;
 
                 if (remainder > 0 && CheckPayDict["ГОТІВКА"]._SUMPROVIDED >= remainder)
                 {
@@ -707,26 +707,26 @@ namespace JalvoRio.Views.POSTerminal
         /// </summary>
         private void SwapPaySums(object o)
         {
-            decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk1);
-            if (kk1 == decimal.Zero)
+            decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal cardValue);
+            if (cardValue == decimal.Zero)
             {
-                decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("en-US"), out kk1);
+                decimal.TryParse(cardField.Text, NumberStyles.Any, new CultureInfo("en-US"), out cardValue);
             }
 
-            decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal kk2);
-            if (kk2 == decimal.Zero)
+            decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal cashValue);
+            if (cashValue == decimal.Zero)
             {
-                decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("en-US"), out kk2);
+                decimal.TryParse(cashField.Text, NumberStyles.Any, new CultureInfo("en-US"), out cashValue);
             }
 
-            CheckPayDict["ГОТІВКА"]._SUMPROVIDED = kk1;
-            CheckPayDict["КАРТКА"]._SUM = kk2;
+            CheckPayDict["ГОТІВКА"]._SUMPROVIDED = cardValue;
+            CheckPayDict["КАРТКА"]._SUM = cashValue;
 
-            string str1 = kk1.ToString("F2", CultureInfo.InvariantCulture);
-            string str2 = kk2.ToString("F2", CultureInfo.InvariantCulture);
+            string cardText = cardValue.ToString("F2", CultureInfo.InvariantCulture);
+            string cashText = cashValue.ToString("F2", CultureInfo.InvariantCulture);
 
-            cardField.Text = str2;
-            cashField.Text = str1;
+            cardField.Text = cashText;
+            cashField.Text = cardText;
         }
     }
    
