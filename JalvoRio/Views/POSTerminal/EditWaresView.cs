@@ -146,7 +146,7 @@ namespace JalvoRio.Views.POSTerminal
                 }
             };
 
-            var stackHea3Code = new StackLayout
+            var stackHeadCode = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -322,7 +322,7 @@ namespace JalvoRio.Views.POSTerminal
                 Spacing = 20,
                 Children =
                 {
-                    stackHead1, stackHea3Code, MyHelpers.GetLine(1), stackAmount, stackPrice, MyHelpers.GetLine(1), stackSumma, stackButton
+                    stackHead1, stackHeadCode, MyHelpers.GetLine(1), stackAmount, stackPrice, MyHelpers.GetLine(1), stackSumma, stackButton
                 }
             };
 
@@ -414,17 +414,17 @@ namespace JalvoRio.Views.POSTerminal
 
 
                 // The parsed value is printed in invariant form and split on the separator, so
-                // tch[1] holds its fractional digits. For example, 12.5 gives ["12","5"], and a
+                // priceParts[1] holds its fractional digits. For example, 12.5 gives ["12","5"], and a
                 // whole number gives a single element.
-                var tch = priceCheck.ToString(CultureInfo.InvariantCulture).Split('.', ',');
+                var priceParts = priceCheck.ToString(CultureInfo.InvariantCulture).Split('.', ',');
 
-                if (tch.Length > 1)
+                if (priceParts.Length > 1)
                 {
                     // A price with more than three fractional digits makes the field go back to
                     // the previous text. Setting Text raises TextChanged again, and that second
                     // pass re-parses the old text. This pass still goes on to store priceCheck
                     // below.
-                    if (tch[1].Length > 3)
+                    if (priceParts[1].Length > 3)
                         costField.Text = e.OldTextValue;
                 }
 
