@@ -68,22 +68,22 @@ namespace JalvoRio.Views.POSTerminal
             ExciseIssuerField.Placeholder = "Введіть код виробника";
             ExciseIssuerField.MaxLength = 10;
 
-            var sldnr = new StackLayout
+            var fieldsLayout = new StackLayout
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Padding = new Thickness(10),
                 Spacing = 10
             };
 
-            sldnr.Children.Add(ExciseSerialField);
-            sldnr.Children.Add(ExciseIssuerField);
+            fieldsLayout.Children.Add(ExciseSerialField);
+            fieldsLayout.Children.Add(ExciseIssuerField);
             var mainLayout = new StackLayout
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
             };
 
-            mainLayout.Children.Add(sldnr);
+            mainLayout.Children.Add(fieldsLayout);
             mainLayout.Children.Add(grid);
             Content = mainLayout;
         }
@@ -186,17 +186,18 @@ namespace JalvoRio.Views.POSTerminal
 
         private string ParseUrl(string txt)
         {
-            // Accepts only a whole-string match: 4 letters, 6 digits, a slash, then 10 word
-            // characters. For example "ABCD123456/XY12345678" yields serial "ABCD123456" and
-            // issuer "XY12345678". Anything else, including null input, returns "".
-            var ParsedString = Regex.Match(txt ?? "", @"^https:\/\/t\.gov\.ua\/(?<grp1>[a-zA-Z]{4})(?<grp2>\d{6})\/(?<grp3>\w{10})$");
-            if (ParsedString.Success)
+            // Accepts only a whole-string match: "https://t.gov.ua/", 4 letters, 6 digits, a slash,
+            // then 10 word characters. For example "https://t.gov.ua/ABCD123456/XY12345678" yields
+            // serial "ABCD123456" and issuer "XY12345678". Anything else, including null input,
+            // returns "".
+            var match = Regex.Match(txt ?? "", @"^https:\/\/t\.gov\.ua\/(?<grp1>[a-zA-Z]{4})(?<grp2>\d{6})\/(?<grp3>\w{10})$");
+            if (match.Success)
             {
                 // Setting these fields raises TextChanged, which uppercases them and rewrites
                 // ExciseLabel before this method returns. The caller then overwrites ExciseLabel
                 // with the returned value.
-                ExciseSerialField.Text = ParsedString.Groups["grp1"].Value + ParsedString.Groups["grp2"].Value;
-                ExciseIssuerField.Text = ParsedString.Groups["grp3"].Value;
+                ExciseSerialField.Text = match.Groups["grp1"].Value + match.Groups["grp2"].Value;
+                ExciseIssuerField.Text = match.Groups["grp3"].Value;
                 if (!String.IsNullOrWhiteSpace(ExciseSerialField.Text) && !String.IsNullOrWhiteSpace(ExciseIssuerField.Text))
                 {
 
