@@ -234,8 +234,8 @@ namespace JalvoRio.Views.POSTerminal
                     zxing.IsAnalyzing = false;
                     PageForm.IsDisabledForm = true;
 
-                    var res = result.Text;
-                    if (string.IsNullOrWhiteSpace(res))
+                    var barcode = result.Text;
+                    if (string.IsNullOrWhiteSpace(barcode))
                     {
                         Device.BeginInvokeOnMainThread(() =>
                         {
@@ -263,7 +263,7 @@ namespace JalvoRio.Views.POSTerminal
                             // are ignored. Products with a blank barcode never match. The stored
                             // barcode and the scanned text are both upper-cased before the exact
                             // comparison.
-                            if (!string.IsNullOrWhiteSpace(item.BARCODE) && item.BARCODE.ToUpper() == res.ToUpper())
+                            if (!string.IsNullOrWhiteSpace(item.BARCODE) && item.BARCODE.ToUpper() == barcode.ToUpper())
                             {
                                 ware = item;
                                 break;
