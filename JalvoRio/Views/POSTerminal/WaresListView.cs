@@ -86,7 +86,7 @@ namespace JalvoRio.Views.POSTerminal
                         MinimumWidthRequest = 150
                     };
                     label2.SetBinding(Label.TextProperty, "Sum");
-                    StackLayout stackLayout3 = new StackLayout
+                    StackLayout itemRow = new StackLayout
                     {
                         VerticalOptions = LayoutOptions.CenterAndExpand,
                         Padding = new Thickness(0, 0, 0, 0),
@@ -102,13 +102,12 @@ namespace JalvoRio.Views.POSTerminal
                                     Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Center, HeightRequest=17}
                         }
                     };
-                    StackLayout stackLayout2 = stackLayout3;
                     // Item rows and the total row share one template; IsItem and IsTotal pick
                     // which part of the cell is visible, so each MyMenuItem should set exactly one
                     // of them.
-                    stackLayout2.SetBinding(StackLayout.IsVisibleProperty, "IsItem");
+                    itemRow.SetBinding(StackLayout.IsVisibleProperty, "IsItem");
 
-                    StackLayout stackLayout1 = new StackLayout
+                    StackLayout totalRow = new StackLayout
                     {
                         Padding = new Thickness(5, 10),
                         Orientation = StackOrientation.Horizontal,
@@ -119,8 +118,7 @@ namespace JalvoRio.Views.POSTerminal
                               TotalSum
                         }
                     };
-                    StackLayout stackLayout = stackLayout1;
-                    stackLayout.SetBinding(StackLayout.IsVisibleProperty, "IsTotal");
+                    totalRow.SetBinding(StackLayout.IsVisibleProperty, "IsTotal");
 
                     ContentView contentView = MyHelpers.GetLine(1);
                     // The separator line is bound to IsItem so it is hidden under the total row.
@@ -128,7 +126,7 @@ namespace JalvoRio.Views.POSTerminal
                     // Rows are uneven (HasUnevenRows), so this height is a request; the visible
                     // part decides the real row height.
                     ViewCell viewCell = new ViewCell { Height = 55 };
-                    viewCell.View = new StackLayout { BackgroundColor = Color.FromHex("#FFffffff"), Spacing = 3, Padding = new Thickness(10, 0), Orientation = StackOrientation.Vertical, Children = { stackLayout, stackLayout2, contentView } };
+                    viewCell.View = new StackLayout { BackgroundColor = Color.FromHex("#FFffffff"), Spacing = 3, Padding = new Thickness(10, 0), Orientation = StackOrientation.Vertical, Children = { totalRow, itemRow, contentView } };
                     return viewCell;
                 })
             };
@@ -184,9 +182,9 @@ namespace JalvoRio.Views.POSTerminal
             {
                 // Only rows that carry a receipt line open the editor; the total row has no Item
                 // and is skipped.
-                if (selectedItem.Item is CHECKBODY check)
+                if (selectedItem.Item is CHECKBODY ware)
                 {
-                    PageForm.CurentWare = check;
+                    PageForm.CurentWare = ware;
                     PageForm.viewMode = NewCheckForm.TypeView.EditWares;
                 }
             }
@@ -202,15 +200,15 @@ namespace JalvoRio.Views.POSTerminal
             // When the form has no ware list, the view keeps its previous items source unchanged.
             if (PageForm.WaresList != null)
             {
-                foreach (var check in PageForm.WaresList)
+                foreach (var ware in PageForm.WaresList)
                 {
                     // Each line sum is rounded to two places away from zero before it is added, so
                     // the total equals the sum of the shown line sums. Example: 0.333 × 3.00 =
                     // 0.999, shown and added as 1.00.
-                    WaresListSource.Add(new MyMenuItem { Title = check.NAME, Subtitle = check._PRICECHECK.ToString() + " грн. х " + check.AMOUNT, Sum = Math.Round(check._AMOUNT * check._PRICECHECK, 2, MidpointRounding.AwayFromZero).ToString("F2", System.Globalization.CultureInfo.InvariantCulture), Item = check, IsItem = true });
+                    WaresListSource.Add(new MyMenuItem { Title = ware.NAME, Subtitle = ware._PRICECHECK.ToString() + " грн. х " + ware.AMOUNT, Sum = Math.Round(ware._AMOUNT * ware._PRICECHECK, 2, MidpointRounding.AwayFromZero).ToString("F2", System.Globalization.CultureInfo.InvariantCulture), Item = ware, IsItem = true });
                     // The same rounding as the displayed line sum is repeated here; changing one
                     // without the other makes the total differ from the rows above it.
-                    TotalSum += Math.Round(check._AMOUNT * check._PRICECHECK, 2, MidpointRounding.AwayFromZero);
+                    TotalSum += Math.Round(ware._AMOUNT * ware._PRICECHECK, 2, MidpointRounding.AwayFromZero);
                 }
                 // The total row is added only when there is at least one item, so an empty receipt
                 // shows no "СУМА" row.
