@@ -132,8 +132,8 @@ namespace JalvoRio.Views
                     Children = { _passwordField,  infoPassLabel }
                 }
                 ;
-                var versionLabel = Xamarin.Forms.DependencyService.Get<Core.IPlatformInfo>().GetVersion();
-                var versionDisp = new Label { Text = versionLabel, FontSize = 11 };
+                var versionText = Xamarin.Forms.DependencyService.Get<Core.IPlatformInfo>().GetVersion();
+                var versionDisp = new Label { Text = versionText, FontSize = 11 };
                 versionDisp.HorizontalOptions = LayoutOptions.Center;
                 versionDisp.HorizontalTextAlignment = TextAlignment.Center;
                 versionDisp.VerticalOptions = LayoutOptions.EndAndExpand;
