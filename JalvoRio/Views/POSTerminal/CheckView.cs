@@ -116,8 +116,8 @@ namespace JalvoRio.Views.POSTerminal
             Check = check;
             browser.Source = MyHelpers.GetHtmlWebViewSourceCheck(page, check);
 
-            // Only a sale, return, paid-service or winnings receipt can be cancelled, and only if
-            // it is the latest receipt of the shift.
+            // Only a sale or return receipt can be cancelled, and only if it is the latest
+            // receipt of the shift.
             StornoButton.IsVisible = (check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
                                       || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn
                                       || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
