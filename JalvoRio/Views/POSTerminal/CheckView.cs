@@ -119,9 +119,7 @@ namespace JalvoRio.Views.POSTerminal
             // Only a sale or return receipt can be cancelled, and only if it is the latest
             // receipt of the shift.
             StornoButton.IsVisible = (check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods
-                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods)
+                                      || check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn)
                                      && check.CHECKHEAD.ORDERNUM == Store.GetLastShiftCheckNum();
             SendButton.IsVisible = check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckGoods ||
                                    check.CHECKHEAD.DOCSUBTYPE == (byte) POSCheckDocumentSubType.CheckReturn ||
