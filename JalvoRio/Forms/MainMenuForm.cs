@@ -269,7 +269,7 @@ namespace JalvoRio.Forms
             // value.
             Task.Factory.StartNew(() =>
             {
-                String _NewVersion = Logic.POSTerminal.UpdateNotificationManager.Run();
+                String _NewVersion = Logic.POSTerminal.UpdateNotoficationManager.Run();
                 if (!String.IsNullOrWhiteSpace(_NewVersion))
                     NewVersion = _NewVersion;
             });
@@ -966,7 +966,7 @@ namespace JalvoRio.Forms
         }
         private void CheckNewVersion()
         {
-            String _NewVersion = Logic.POSTerminal.UpdateNotificationManager.Run();
+            String _NewVersion = Logic.POSTerminal.UpdateNotoficationManager.Run();
             if (!String.IsNullOrWhiteSpace(_NewVersion))
                 NewVersion = _NewVersion;
         }

@@ -239,7 +239,7 @@ namespace App.Tests
         [Fact]
         public void NewerVersionShowsTheUpdatePageOnceBeforeSignIn()
         {
-            typeof(UpdateNotificationManager).GetField("_lastCheckDate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
+            typeof(UpdateNotoficationManager).GetField("_lastCheckDate", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, DateTime.MinValue);
             using var app = new AppSession(version: "9.9.9.9");
             // The check answers in the background; the password is typed once it has.
             System.Threading.SpinWait.SpinUntil(() => ((JalvoRio.Forms.MainMenuForm)Xamarin.Forms.Application.Current.MainPage.Navigation.NavigationStack[0]).NewVersion != null, 10000);

@@ -8,7 +8,7 @@ namespace Logic.POSTerminal
     /// <summary>
     /// Менеджер, який перевіряє з інтервалом раз на день (при відкритті першої каси на зміні) оновлення версії платформи
     /// </summary>
-    public static class UpdateNotificationManager
+    public static class UpdateNotoficationManager
     {
         private static readonly Regex VersionParser = new Regex(@"(\d+)\.(\d+)\.(\d+)\.(\d+)", RegexOptions.Compiled | RegexOptions.Singleline);
         private static DateTime _lastCheckDate = DateTime.MinValue;
