@@ -259,7 +259,7 @@ namespace JalvoRio.Forms
                 html = html.Replace("<!--#ZVIT#-->", body.ToString());
                 if(!string.IsNullOrWhiteSpace(_xrep.ZREPHEAD.ORDERTAXNUM))
                 {
-                    var docNum = @"<p align=""CENTER"" style=""margin-bottom: 0cm"">ДЕННІ РЕГІСТРИ ОБНУЛЕНІ</p>"+
+                    var footer = @"<p align=""CENTER"" style=""margin-bottom: 0cm"">ДЕННІ РЕГІСТРИ ОБНУЛЕНІ</p>"+
                         @"<TABLE WIDTH=100% CELLPADDING=2 CELLSPACING=2>
                                 <COL WIDTH=128*></COL>
                                 <COL WIDTH=128*></COL>
@@ -271,7 +271,7 @@ namespace JalvoRio.Forms
                                         <P LANG=""uk-UA"" ALIGN=RIGHT>" + _xrep.ZREPHEAD.DtCreate.ToString("dd.MM.yyyy HH:mm:ss") + @"</P>
                                     </TD>
                                 </TR></TABLE>";
-                    html = html.Replace("<!--#ORDERTAXNUM#-->", docNum);
+                    html = html.Replace("<!--#ORDERTAXNUM#-->", footer);
                 }
                 #endregion
 
@@ -354,7 +354,6 @@ namespace JalvoRio.Forms
                 });
             }
         }
-        private void pd(object o) { ExportXReport(); }
         #endregion
     }
 }

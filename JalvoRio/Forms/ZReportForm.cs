@@ -213,7 +213,7 @@ namespace JalvoRio.Forms
                 // it repeats the fiscal number and creation time.
                 if (!string.IsNullOrWhiteSpace(_zrep.ZREPHEAD.ORDERTAXNUM))
                 {
-                    string s = "<p align=\"CENTER\" style=\"margin-bottom: 0cm\">ДЕННІ РЕГІСТРИ ОБНУЛЕНІ</p>" +
+                    string footer = "<p align=\"CENTER\" style=\"margin-bottom: 0cm\">ДЕННІ РЕГІСТРИ ОБНУЛЕНІ</p>" +
                         $"<TABLE WIDTH=100% CELLPADDING=2 CELLSPACING=2>\r\n                                " +
                         $"<COL WIDTH=128*></COL>\r\n                                <COL WIDTH=128*></COL" + ">\r\n                                " +
                         $"<TR VALIGN=TOP>\r\n                                    " +
@@ -223,7 +223,7 @@ namespace JalvoRio.Forms
                         $"<TD WIDTH=50% STYLE=\"border: none; padding: 0cm\">\r\n                                        " +
                         $"<P LANG=\"uk-UA\" ALIGN=RIGHT>{_zrep.ZREPHEAD.DtCreate.ToString("dd.MM.yyyy HH:mm:ss")}</P>\r\n" +
                         $"                                    </TD>\r\n                                </TR></TABLE>";
-                    html = html.Replace("<!--#ORDERTAXNUM#-->", s);
+                    html = html.Replace("<!--#ORDERTAXNUM#-->", footer);
                 }
 
                 htmlSource.Html = html;
@@ -272,8 +272,7 @@ namespace JalvoRio.Forms
             {
                 // An existing file is replaced only after the user confirms. If the user declines,
                 // nothing is exported and the form's disabled flag is left untouched.
-                bool r = await _mainForm.DisplayAlert("Увага!", $"Файл '{fName}' присутній. Замінити?", "Так", "Відміна");
-                if (r)
+                if (await _mainForm.DisplayAlert("Увага!", $"Файл '{fName}' присутній. Замінити?", "Так", "Відміна"))
                 {
                     MyHelpers.ExportZReportProc(_mainForm, fName, (error, obj) =>
                     {
