@@ -159,8 +159,7 @@ namespace JalvoRio.Forms
 
 			if (e.SelectedItem is MyMenuItem item)
 			{
-				object itm = item.Item;
-				if (itm is TransactionsRegistrarItem itemObject)
+				if (item.Item is TransactionsRegistrarItem itemObject)
 				{
 					IsDisabledForm = true;
 					ShowMask();
@@ -187,18 +186,18 @@ namespace JalvoRio.Forms
 						return;
 					}
 					else
-						_EnvrService.GetRequestStatusRRO(delegate (POSTerminalResponseObjects res2)
+						_EnvrService.GetRequestStatusRRO(delegate (POSTerminalResponseObjects response)
 							{
 								Device.BeginInvokeOnMainThread(() =>
 								{
 									HideMask();
-									if (res2.StatusCode == HttpStatusCode.OK)
+									if (response.StatusCode == HttpStatusCode.OK)
 									{
 										// The response is round-tripped through XML to get a
 										// separate copy of the status, so later changes to rroStt
 										// leave the response object untouched.
-										var resultXml = _EnvrService.SerializeXML<RequestStatusRRO>(res2.Response as RequestStatusRRO);
-										rroStt = _EnvrService.DeserializeXML<RequestStatusRRO>(resultXml) as RequestStatusRRO;
+										var resultXml = _EnvrService.SerializeXML<RequestStatusRRO>(response.Response as RequestStatusRRO);
+										rroStt = _EnvrService.DeserializeXML<RequestStatusRRO>(resultXml);
 
 										if (rroStt != null)
 										{
@@ -223,18 +222,18 @@ namespace JalvoRio.Forms
 									else
 									{
 										IsDisabledForm = false;
-										DisplayAlert("Помилка!", res2.Message, "OK");
+										DisplayAlert("Помилка!", response.Message, "OK");
 									}
 								});
 							},
 							itemObject.NumFiscal,
-							delegate (POSTerminalResponseObjects res2, OfflineAnswerDelegate answerDelegate)
+							delegate (POSTerminalResponseObjects response, OfflineAnswerDelegate answerDelegate)
 							{
 								Device.BeginInvokeOnMainThread(() =>
 								{
 									HideMask();
 									IsDisabledForm = false;
-									DisplayAlert("Помилка!", res2.Message, "OK");
+									DisplayAlert("Помилка!", response.Message, "OK");
 								});
 							}
 						);
@@ -256,11 +255,11 @@ namespace JalvoRio.Forms
 			// offset is 1 and nothing is synced.
 			if ((offset > 1) && (rroStt.NextLocalNum > offset))
 			{
-				bool res = false;
+				bool syncFailed = false;
 				// The loop stops at the first receipt that fails, so numbering never moves past a
 				// gap. Each success advances the terminal's next receipt number right away, which
 				// keeps the progress already made if a later receipt fails.
-				while (!res && (offset < rroStt?.NextLocalNum))
+				while (!syncFailed && (offset < rroStt?.NextLocalNum))
 				{
 					if (_EnvrService.ProcessCheckByNum(offset, itemObject.NumFiscal))
 					{
@@ -269,12 +268,12 @@ namespace JalvoRio.Forms
 					}
 					else
 					{
-						res = true;
+						syncFailed = true;
 					}
 				}
 				// If a sync fails, the register is never entered and the form is re-enabled so the
 				// user can try again.
-				if (res)
+				if (syncFailed)
 				{					
 					ShowMessage("Увага!", "Відсутній зв'язок з фіскальним сервером, спробуйте пізніше.", null);
 					IsDisabledForm = false;

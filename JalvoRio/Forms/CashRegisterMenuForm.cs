@@ -366,9 +366,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -398,9 +398,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -425,9 +425,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -454,9 +454,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -481,9 +481,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -549,9 +549,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 
@@ -594,7 +594,7 @@ namespace JalvoRio.Forms
                         // The response is serialized and deserialized again to get a
                         // RequestLastShiftTotals instance from the generic response object.
                         var reqXml = _EnvrService.SerializeXML<RequestLastShiftTotals>(res.Response);
-                        totals = (RequestLastShiftTotals)_EnvrService.DeserializeXML<RequestLastShiftTotals>(reqXml);
+                        totals = _EnvrService.DeserializeXML<RequestLastShiftTotals>(reqXml);
 
                     }
 
@@ -689,9 +689,9 @@ namespace JalvoRio.Forms
                 return;
             }
 
-            if (!POSTerminalService.CheckCanCreate(out string err1, out string err2))
+            if (!POSTerminalService.CheckCanCreate(out string errorMessage, out string errorDetail))
             {
-                ShowMessage("Увага!", err1 + err2);
+                ShowMessage("Увага!", errorMessage + errorDetail);
                 return;
             }
 

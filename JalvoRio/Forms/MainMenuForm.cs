@@ -245,8 +245,7 @@ namespace JalvoRio.Forms
                                     }
                                 }
                             };
-                            var vc = MyHelpers.GetViewCell(stl_Left_Image);
-                            return vc;
+                            return MyHelpers.GetViewCell(stl_Left_Image);
                         }
                     ),
                 };
@@ -563,11 +562,11 @@ namespace JalvoRio.Forms
                                 }
                                 else
                                 {
-                                    _EnvService.GetAvailableObjects((res2) =>
+                                    _EnvService.GetAvailableObjects((response) =>
                                     {
-                                        if (res2.StatusCode == HttpStatusCode.OK)
+                                        if (response.StatusCode == HttpStatusCode.OK)
                                         {
-                                            POSTerminalService.AvailableObjects = (res2.Response as ResponseObjects);
+                                            POSTerminalService.AvailableObjects = (response.Response as ResponseObjects);
                                             POSTerminalService.ClosedTaxItems = Store.GetClosedRegistrarItems(Core.Crypto.Cert, POSTerminalService.AvailableObjects.TaxObjects);
                                             if (POSTerminalService.AvailableObjects.TaxObjects != null &&
                                                 POSTerminalService.AvailableObjects.TaxObjects.Length > 0)
@@ -627,7 +626,7 @@ namespace JalvoRio.Forms
                                                 Device.BeginInvokeOnMainThread(() =>
                                                 {
                                                     DisplayAlert("Увага!",
-                                                        (res2.StatusCode == HttpStatusCode.Conflict ?
+                                                        (response.StatusCode == HttpStatusCode.Conflict ?
                                                             "Помилка запиту доступних господарських одиниць." :
                                                             "Користувач не зареєстрований як касир.") + Environment.NewLine + "Програма працює в режимі перегляду.", "OK");
                                                     HideMask();
@@ -643,7 +642,7 @@ namespace JalvoRio.Forms
                                                 {
                                                     HideMask();
                                                     IsDisabledForm = false;
-                                                    DisplayAlert("Помилка!", res2.Message, "OK");
+                                                    DisplayAlert("Помилка!", response.Message, "OK");
                                                 });
                                             }
                                         }
@@ -716,7 +715,7 @@ namespace JalvoRio.Forms
                         // the check fails.
                         _EnvService.OfflineMode = true;
                         if (!POSTerminalService.CheckCanCreate(out var errorMessage,
-                                out var beginOfflineDocError))
+                                out var errorDetail))
                         {
                             ShowMessage("Увага!", "Виконати перехід у режим офлайн неможливо:." + Environment.NewLine + errorMessage);
                             DisplayAlert("Відсутній зв'язок з фіскальним сервером", errorMessage, "OK");
@@ -829,22 +828,22 @@ namespace JalvoRio.Forms
                 // Ticks are paused while the request is in flight. Each outcome that wants another
                 // try re-arms the timer itself.
                 timer.Change(Timeout.Infinite, Timeout.Infinite);
-                _EnvrService.GetRequestStatusRRO((res2) =>
+                _EnvrService.GetRequestStatusRRO((response) =>
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
                         try
                         {
                             HideMask();
-                            if (res2.StatusCode == HttpStatusCode.OK)
+                            if (response.StatusCode == HttpStatusCode.OK)
                             {
                                 RequestStatusRRO statusRRO = null;
-                                if (res2.Response != null)
+                                if (response.Response != null)
                                 {
                                     // The response is round-tripped through XML to get a typed
                                     // RequestStatusRRO from it.
-                                    string xmlStr = _EnvrService.SerializeXML<RequestStatusRRO>(res2.Response);
-                                    statusRRO = (RequestStatusRRO)_EnvrService.DeserializeXML<RequestStatusRRO>(xmlStr);
+                                    string xmlStr = _EnvrService.SerializeXML<RequestStatusRRO>(response.Response);
+                                    statusRRO = _EnvrService.DeserializeXML<RequestStatusRRO>(xmlStr);
                                 }
                                 if (statusRRO != null)
                                 {
@@ -916,10 +915,10 @@ namespace JalvoRio.Forms
                                     timer.Change(timerInterval, timerInterval);
                                 }
                             }
-                            else if (res2.StatusCode == HttpStatusCode.Unauthorized)
+                            else if (response.StatusCode == HttpStatusCode.Unauthorized)
                             {
                                 Device.BeginInvokeOnMainThread(() => {
-                                    ShowMessage("", res2.Message);
+                                    ShowMessage("", response.Message);
                                 }); 
                             }
                         }
