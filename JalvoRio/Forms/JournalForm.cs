@@ -60,13 +60,13 @@ namespace JalvoRio.Forms
                     // Only closings at or before the cutoff count. With closings at 950 and 870
                     // and a cutoff of 900, 870 is picked, so the whole shift between 870 and 950
                     // is shown, which can make the list longer than 100 entries.
-                    var prevCloseChifts = orderChecks.Where(check => check.CHECKHEAD.ORDERNUM <= firstItemOrderNum 
+                    var prevCloseShifts = orderChecks.Where(check => check.CHECKHEAD.ORDERNUM <= firstItemOrderNum 
                         && check.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.CloseShift).ToList();
                     
-                    if (prevCloseChifts.Count > 0)
+                    if (prevCloseShifts.Count > 0)
                     {
-                        var prevCloseChiftNum = prevCloseChifts.Max(check => check.CHECKHEAD.ORDERNUM);
-                        itemsToDisplay = orderChecks.Where(check => check.CHECKHEAD.ORDERNUM >= prevCloseChiftNum).ToList();
+                        var prevCloseShiftNum = prevCloseShifts.Max(check => check.CHECKHEAD.ORDERNUM);
+                        itemsToDisplay = orderChecks.Where(check => check.CHECKHEAD.ORDERNUM >= prevCloseShiftNum).ToList();
                     }
                     else
                     {
@@ -78,31 +78,31 @@ namespace JalvoRio.Forms
 
                 foreach (var check in itemsToDisplay)
                 {
-                    var cashRegisterTitle = "№ " + check.CHECKHEAD.ORDERTAXNUM;
+                    var documentTitle = "№ " + check.CHECKHEAD.ORDERTAXNUM;
 
-                    string journalDocumentNum;
+                    string documentTypeName;
                     switch ((POSCheckDocumentType)check.CHECKHEAD.DOCTYPE)
                     {
                         case POSCheckDocumentType.OpenShift:
-                            journalDocumentNum = Language.POSTerminal.Menu.OpeningShift;
+                            documentTypeName = Language.POSTerminal.Menu.OpeningShift;
                             break;
                         case POSCheckDocumentType.CloseShift:
-                            journalDocumentNum = Language.POSTerminal.Menu.ClosingShift;
+                            documentTypeName = Language.POSTerminal.Menu.ClosingShift;
                             break;
                         case POSCheckDocumentType.OfflineBegin:
-                            journalDocumentNum = "Початок офлайн сесії";
+                            documentTypeName = "Початок офлайн сесії";
                             break;
                         case POSCheckDocumentType.OfflineEnd:
-                            journalDocumentNum = "Завершення офлайн сесії";
+                            documentTypeName = "Завершення офлайн сесії";
                             break;
                         case POSCheckDocumentType.CashWithdrawal:
-                            journalDocumentNum = "Видача готівки";
+                            documentTypeName = "Видача готівки";
                             break;
                         default:
                             // Documents outside the explicit types are labelled by subtype. Payin
                             // and PayOut read differently when the document type is
                             // CurrencyExchange. An unknown subtype leaves the subtitle null.
-                            journalDocumentNum = (POSCheckDocumentSubType) check.CHECKHEAD.DOCSUBTYPE switch
+                            documentTypeName = (POSCheckDocumentSubType) check.CHECKHEAD.DOCSUBTYPE switch
                             {
                                 POSCheckDocumentSubType.CheckGoods => "Фіскальний чек",
                                 POSCheckDocumentSubType.CheckReturn => "Видатковий чек",
@@ -120,13 +120,13 @@ namespace JalvoRio.Forms
                     filteredItems.Add(new MyJournaltem
                     {
                         Id = Convert.ToInt64(check.CHECKHEAD.ORDERNUM),
-                        Title = cashRegisterTitle,
-                        Subtitle = journalDocumentNum,
+                        Title = documentTitle,
+                        Subtitle = documentTypeName,
                         Summa = check.CHECKTOTAL != null ? check.CHECKTOTAL.SUM : "0.00",
                         Date = check.DocumentDtCreate,
                         IsDetail = ((POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.SaleGoods ||
                                     (POSCheckDocumentType)check.CHECKHEAD.DOCTYPE == POSCheckDocumentType.CashWithdrawal) 
-                                   && !((int)check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckStorno),
+                                   && !(check.CHECKHEAD.DOCSUBTYPE == (int)POSCheckDocumentSubType.CheckStorno),
                         DayMonth = check.DocumentDtCreate.ToString("dd"),
                         DayWeek = Language.DateTimes.DateDayOfWeek(check.DocumentDtCreate),
                         DayTime = check.DocumentDtCreate.ToString("HH:mm"),
@@ -152,14 +152,14 @@ namespace JalvoRio.Forms
                     
                     foreach (var zrep in filteredZreps)
                     {
-                        var cashRegisterTitle = "№ " + zrep.ZREPHEAD.ORDERTAXNUM;
-                        var journalDocumentNum = Language.POSTerminal.Menu.Z_report;
+                        var documentTitle = "№ " + zrep.ZREPHEAD.ORDERTAXNUM;
+                        var documentTypeName = Language.POSTerminal.Menu.Z_report;
 
                         filteredItems.Add(new MyJournaltem
                         {
                             Id = Convert.ToInt64(zrep.ZREPHEAD.ORDERNUM),
-                            Title = cashRegisterTitle,
-                            Subtitle = journalDocumentNum,
+                            Title = documentTitle,
+                            Subtitle = documentTypeName,
                             Summa = ((zrep.ZREPREALIZ?._SUM ?? 0.0M) + (zrep.ZREPBODY?._SERVICEINPUT ?? 0.0M) 
                                 - (zrep.ZREPRETURN?._SUM ?? 0.0M) - (zrep.ZREPBODY?._SERVICEOUTPUT ?? 0.0M) 
                                 - (zrep.ZRepCash?.Sum ?? 0.0M)).ToString("F2", CultureInfo.InvariantCulture),
@@ -211,14 +211,14 @@ namespace JalvoRio.Forms
                             {
                                 sum -= cashOperation.CHECKTOTAL._SUM;
                             }
-                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckGoods ||
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceDeposit || 
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.AdditionalDeposit)
+                            else if (cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckGoods ||
+                                     cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceDeposit || 
+                                     cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.AdditionalDeposit)
                             {
                                 sum += cashOperation.CHECKTOTAL._SUM;
                             }
-                            else if ((int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckReturn ||
-                                     (int)cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceIssue)
+                            else if (cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.CheckReturn ||
+                                     cashOperation.CHECKHEAD.DOCSUBTYPE == (int) POSCheckDocumentSubType.ServiceIssue)
                             {
                                 sum -= cashOperation.CHECKTOTAL._SUM;
                             }
@@ -567,12 +567,12 @@ namespace JalvoRio.Forms
                     {
                         // Same rule as IsDetail: reversals have no details page, and other
                         // document types only clear the selection.
-                        if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.SaleGoods 
-                            && (int)cashOperation.CHECKHEAD.DOCSUBTYPE != (int) POSCheckDocumentSubType.CheckStorno)
+                        if (cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.SaleGoods 
+                            && cashOperation.CHECKHEAD.DOCSUBTYPE != (int) POSCheckDocumentSubType.CheckStorno)
                         {
                             Navigation.PushAsync(new CheckForm(cashOperation));
                         }
-                        else if ((int)cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.CashWithdrawal)
+                        else if (cashOperation.CHECKHEAD.DOCTYPE == (int) POSCheckDocumentType.CashWithdrawal)
                         {
                             Navigation.PushAsync(new CheckForm(cashOperation));
                         }
