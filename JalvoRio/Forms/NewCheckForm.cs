@@ -270,8 +270,8 @@ namespace JalvoRio.Forms
                     // A label is four Latin or four Cyrillic letters plus six digits, optionally
                     // followed by "/" and either 8 to 10 word characters or two Cyrillic letters
                     // plus six digits; anything else is rejected before the duplicate check.
-                    bool result = Regex.IsMatch(CurentWare.ExciseLabel, "^(((?<grp1>[A-Za-z]{4}|[А-Яа-я]{4})(?<grp2>\\d{6}))|(?<grp3>[A-Za-z]{4}|[А-Яа-я]{4})(?<grp4>\\d{6})\\/(?<grp5>\\w{8,10}|[А-Яа-я]{2}\\d{6}))$");
-                    if (!result)
+                    bool labelFormatValid = Regex.IsMatch(CurentWare.ExciseLabel, "^(((?<grp1>[A-Za-z]{4}|[А-Яа-я]{4})(?<grp2>\\d{6}))|(?<grp3>[A-Za-z]{4}|[А-Яа-я]{4})(?<grp4>\\d{6})\\/(?<grp5>\\w{8,10}|[А-Яа-я]{2}\\d{6}))$");
+                    if (!labelFormatValid)
                     {
                         ShowMessage(null, "Некоректний формат акцизної марки", null);
                         break;
@@ -310,8 +310,8 @@ namespace JalvoRio.Forms
                         }
                         // A refund must name the original receipt either as one run of digits or
                         // as three dot-separated digit runs, such as 12.3.45.
-                        bool result2 = Regex.IsMatch(waresListView.checkNum.Text, "^(\\d+|\\d+\\.\\d+\\.\\d+)$");
-                        if (!result2)
+                        bool checkNumFormatValid = Regex.IsMatch(waresListView.checkNum.Text, "^(\\d+|\\d+\\.\\d+\\.\\d+)$");
+                        if (!checkNumFormatValid)
                         {
                             ShowMessage(null, "Некоректний формат номера чека", null);
                             break;
