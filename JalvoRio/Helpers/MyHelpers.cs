@@ -440,8 +440,8 @@ namespace JalvoRio.Helpers
         /// </summary>
         public static async Task ZReportExportAsync(ExportZReportForm page, HelperResultDelegate callback, HelperResultDelegate cancelCallback)
         {
-            DateTime from = page.datePicker1.Date.Date;
-            DateTime to = page.datePicker2.Date.Date;
+            DateTime from = page.dateFromPicker.Date.Date;
+            DateTime to = page.dateToPicker.Date.Date;
             if (from > to)
             {
                 var d = from;

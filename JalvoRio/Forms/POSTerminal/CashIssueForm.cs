@@ -40,7 +40,7 @@ namespace JalvoRio.Forms.POSTerminal
 
         public void SetView(CHECK check)
         {
-            var lbl1 = new Label
+            var sumLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgba(0, 0, 0, 255),
@@ -66,7 +66,7 @@ namespace JalvoRio.Forms.POSTerminal
             if (check != null && check.CHECKTOTAL._SUM > 0)
                 sumField.Text = check.CHECKTOTAL.SUM;
 
-            var lbl2 = new Label
+            var commissionLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgba(0, 0, 0, 255),
@@ -91,7 +91,7 @@ namespace JalvoRio.Forms.POSTerminal
             if (check?.CHECKTOTAL != null)
                 commissionField.Text = check.CHECKTOTAL.COMMISSION;
 
-            var lbl3 = new Label
+            var recipientLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgba(0, 0, 0, 255),
@@ -127,7 +127,7 @@ namespace JalvoRio.Forms.POSTerminal
             if (check?.CHECKBODY?.Length > 0)
                 recipientNMField.Text = check.CHECKBODY[0].RECIPIENTNM;
 
-            var lbl4 = new Label
+            var payerCodeLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgba(0, 0, 0, 255),
@@ -148,7 +148,7 @@ namespace JalvoRio.Forms.POSTerminal
                 Keyboard = Keyboard.Create(KeyboardFlags.None)
             };
 
-            var lbl5 = new Label
+            var commentLabel = new Label
             {
                 VerticalOptions = LayoutOptions.Center,
                 TextColor = Color.FromRgba(0, 0, 0, 255),
@@ -189,13 +189,13 @@ namespace JalvoRio.Forms.POSTerminal
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Spacing = 15,
                 Padding = new Thickness(15),
-                Children = { lbl1, sumField, lbl2, commissionField, lbl3, lblName, recipientNMField, lbl4, recipientIPNField, lbl5, commentField }
+                Children = { sumLabel, sumField, commissionLabel, commissionField, recipientLabel, lblName, recipientNMField, payerCodeLabel, recipientIPNField, commentLabel, commentField }
             };
 
             #region Базовые настройки формы
 
             //доступность чек ордер
-            SetRaadOnly(check == null);
+            SetEditable(check == null);
             //Скрыть кнопку назад
             SetHeaderBackButtonVisible(check == null);
             //Показать кнопку назад
@@ -222,7 +222,7 @@ namespace JalvoRio.Forms.POSTerminal
 
 
         ///  Управление доступностью расчетного чека
-        private void SetRaadOnly(bool enabled)
+        private void SetEditable(bool enabled)
         {
             // The parameter means "editable": true enables every entry, false locks them all for
             // viewing a saved check.

@@ -89,7 +89,7 @@ namespace JalvoRio.Forms.POSTerminal
 
 			// Runs off the UI thread, so every UI change below is marshalled through
 			// BeginInvokeOnMainThread.
-			LoadDataDelegate lp = delegate (POSTerminalResponseObjects resFiscalCheck)
+			LoadDataDelegate onResponse = delegate (POSTerminalResponseObjects resFiscalCheck)
 			{
 				if (resFiscalCheck.StatusCode == HttpStatusCode.OK)
 				{
@@ -141,7 +141,7 @@ namespace JalvoRio.Forms.POSTerminal
 
 			// When the service is offline the mask is lifted and the form re-enabled, and the main
 			// menu asks the cashier to confirm; the answer goes back through answerDelegate.
-			OfflineRequestDelegate o = delegate (POSTerminalResponseObjects res, OfflineAnswerDelegate answerDelegate)
+			OfflineRequestDelegate onOffline = delegate (POSTerminalResponseObjects res, OfflineAnswerDelegate answerDelegate)
 			{
 				Device.BeginInvokeOnMainThread(() =>
 				{
@@ -155,7 +155,7 @@ namespace JalvoRio.Forms.POSTerminal
             // The typed sum is the return's total, read as the other sum forms read it.
             if (!decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out decimal sum))
                 decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("en-US"), out sum);
-            _EnvrService.SendExpenseCheck(lp, o, POSTerminalService.GetNextCheckNum(), sum: sum);
+            _EnvrService.SendExpenseCheck(onResponse, onOffline, POSTerminalService.GetNextCheckNum(), sum: sum);
 		}
 
 		protected override void OnAppearing()

@@ -11,8 +11,8 @@ namespace JalvoRio.Forms.POSTerminal
     public class ExportZReportForm : BaseContentPage
     {
         MainMenuForm _mainForm;
-        public DatePicker datePicker1;
-        public DatePicker datePicker2;
+        public DatePicker dateFromPicker;
+        public DatePicker dateToPicker;
         public ExportZReportForm(MainMenuForm mainForm)
         {
             _mainForm = mainForm;
@@ -40,7 +40,7 @@ namespace JalvoRio.Forms.POSTerminal
                         Text = "З:",
                         HorizontalOptions = LayoutOptions.StartAndExpand
                     },
-                    (datePicker1 = new DatePicker
+                    (dateFromPicker = new DatePicker
                     {
                         MinimumDate = DateTime.Now.AddYears(-10),
                         MaximumDate = DateTime.Now,
@@ -55,7 +55,7 @@ namespace JalvoRio.Forms.POSTerminal
                         Text = "По:",
                         HorizontalOptions = LayoutOptions.StartAndExpand
                     },
-                    (datePicker2 = new DatePicker
+                    (dateToPicker = new DatePicker
                     {
                         MinimumDate = DateTime.Now.AddYears(-10),
                         MaximumDate = DateTime.Now,

@@ -905,8 +905,8 @@ namespace JalvoRio.Forms.POSTerminal
             {
                 // Unit code is 1 to 5 digits. This matches the entry's MaxLength of 5, but is
                 // checked again because the field can be filled without the keyboard limit.
-                var dkppReg = new Regex(@"^[\d]{1,5}$");
-                if (!dkppReg.IsMatch(Wares.UNITCD))
+                var unitCodeReg = new Regex(@"^[\d]{1,5}$");
+                if (!unitCodeReg.IsMatch(Wares.UNITCD))
                 {
                     ShowMessage("Увага!", "Некоректний код одиниці виміру");
                     return;

@@ -130,11 +130,11 @@ namespace JalvoRio.Forms.POSTerminal
         private void EntryFieldChanged(object sender, TextChangedEventArgs e)
         {
             // Starts true, so an action that no case matches leaves the send button visible.
-            bool isvalide = true;
+            bool isValid = true;
             switch (ActionSend)
             {
                 case "E-mail":
-                    isvalide = MyHelpers.IsValidEmail(entryField.Text);
+                    isValid = MyHelpers.IsValidEmail(entryField.Text);
                     break;
                 case "SMS":
                 case "Viber":
@@ -142,10 +142,10 @@ namespace JalvoRio.Forms.POSTerminal
                 case "WhatsApp":
                     // The mask and length behaviours cap input at ten characters, so this passes
                     // only at exactly ten.
-                    isvalide = entryField.Text.Length >= 10;
+                    isValid = entryField.Text.Length >= 10;
                     break;
             }
-            SetHeaderButtonVisible(isvalide);
+            SetHeaderButtonVisible(isValid);
         }
 
         /// <summary>

@@ -31,7 +31,7 @@ namespace JalvoRio.Forms.POSTerminal
 
             SetHeaderBackButtonVisible(true);
 
-            var btn1 = new Button
+            var backupButton = new Button
             {
                 Text = "Створити копію",
                 Font = Font.SystemFontOfSize(NamedSize.Large),
@@ -44,9 +44,9 @@ namespace JalvoRio.Forms.POSTerminal
                 MinimumWidthRequest = 80,
                 WidthRequest = 250
             };
-            btn1.Clicked += OnButton1Clicked;
+            backupButton.Clicked += OnBackupClicked;
 
-            var btn2 = new Button
+            var restoreButton = new Button
             {
                 Text = "Відновити копію",
                 Font = Font.SystemFontOfSize(NamedSize.Large),
@@ -59,9 +59,9 @@ namespace JalvoRio.Forms.POSTerminal
                 MinimumWidthRequest = 80,
                 WidthRequest = 250
             };
-            btn2.Clicked += OnButton2Clicked;
+            restoreButton.Clicked += OnRestoreClicked;
 
-            var btn3 = new Button
+            var deleteDataButton = new Button
             {
                 Text = "Видалити дані",
                 Font = Font.SystemFontOfSize(NamedSize.Large),
@@ -74,7 +74,7 @@ namespace JalvoRio.Forms.POSTerminal
                 MinimumWidthRequest = 80,
                 WidthRequest = 250
             };
-            btn3.Clicked += OnButton3Clicked;
+            deleteDataButton.Clicked += OnDeleteDataClicked;
 
 
 
@@ -84,7 +84,7 @@ namespace JalvoRio.Forms.POSTerminal
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 Spacing = 15,
                 Padding = new Thickness(15),
-                Children = { btn1, btn2, btn3 }
+                Children = { backupButton, restoreButton, deleteDataButton }
             };
 
             PageTitle = "Резервне копіювання";
@@ -93,7 +93,7 @@ namespace JalvoRio.Forms.POSTerminal
             IsDisabledForm = false;
         }
 
-        void OnButton1Clicked(object sender, EventArgs e)
+        void OnBackupClicked(object sender, EventArgs e)
         {
             if (!_mainForm.IsDisabledForm)
             {
@@ -118,9 +118,9 @@ namespace JalvoRio.Forms.POSTerminal
             }
         }
 
-        void OnButton2Clicked(object sender, EventArgs e)
+        void OnRestoreClicked(object sender, EventArgs e)
         {
-            if (!_mainForm.IsDisabledForm && !_mainForm.IsDisabledForm)
+            if (!_mainForm.IsDisabledForm)
             {
                 // Same callback contract as the backup: success message and close only when error
                 // is zero or below, re-enable in every case.
@@ -141,9 +141,9 @@ namespace JalvoRio.Forms.POSTerminal
             }
         }
 
-        void OnButton3Clicked(object sender, EventArgs e)
+        void OnDeleteDataClicked(object sender, EventArgs e)
         {
-            if (!_mainForm.IsDisabledForm && !_mainForm.IsDisabledForm)
+            if (!_mainForm.IsDisabledForm)
             {
                 // Recreating the database discards local data; the screen closes only when the
                 // helper reports error zero or below.

@@ -125,16 +125,16 @@ namespace JalvoRio.Forms.POSTerminal
                                 // check is saved and the screen closes.
                                 this.ShowMessage(null, Language.POSTerminal.Menu.FiscalizationconfirmedGFSU, (e, k) =>
                                 {
-                                    if (resFiscalCheck.RequestDocument is CHECK checkHead)
+                                    if (resFiscalCheck.RequestDocument is CHECK check)
                                     {
-                                        checkHead.CHECKHEAD.ORDERTAXNUM = result.ORDERTAXNUM;
+                                        check.CHECKHEAD.ORDERTAXNUM = result.ORDERTAXNUM;
                                         // Only the online path copies the returned order number
                                         // into the stored check; the offline path keeps the
                                         // locally assigned number.
-                                        checkHead.CHECKHEAD.ORDERNUM = long.Parse(result.ORDERNUM);
-                                        checkHead.XML = result.XML;
+                                        check.CHECKHEAD.ORDERNUM = long.Parse(result.ORDERNUM);
+                                        check.XML = result.XML;
 
-                                        _EnvrService.SaveCheck(checkHead, (s, x) =>
+                                        _EnvrService.SaveCheck(check, (s, x) =>
                                         {
                                             this.HideMask();
                                             OnBackButtonPressed();
@@ -154,12 +154,12 @@ namespace JalvoRio.Forms.POSTerminal
                             }
                             else
                             {
-                                if (resFiscalCheck.RequestDocument is CHECK checkHead)
+                                if (resFiscalCheck.RequestDocument is CHECK check)
                                 {
-                                    checkHead.CHECKHEAD.ORDERTAXNUM = result.ORDERTAXNUM;
-                                    checkHead.XML = result.XML;
+                                    check.CHECKHEAD.ORDERTAXNUM = result.ORDERTAXNUM;
+                                    check.XML = result.XML;
 
-                                    _EnvrService.SaveCheck(checkHead, (e, k) =>
+                                    _EnvrService.SaveCheck(check, (e, k) =>
                                     {
                                         this.HideMask();
                                         OnBackButtonPressed();

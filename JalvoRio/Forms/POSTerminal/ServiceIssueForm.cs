@@ -50,7 +50,7 @@ namespace JalvoRio.Forms.POSTerminal
             };
             sumField.TextChanged += sumFieldTextChanged;
             
-            var hl = new StackLayout
+            var sumLayout = new StackLayout
             {
                 Orientation = StackOrientation.Horizontal,
                 HorizontalOptions = LayoutOptions.FillAndExpand,
@@ -72,7 +72,7 @@ namespace JalvoRio.Forms.POSTerminal
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 Children =
                 {
-                    hl
+                    sumLayout
                 }
             };
 
@@ -98,14 +98,14 @@ namespace JalvoRio.Forms.POSTerminal
             
             // Tries the Ukrainian format first, where the decimal separator is a comma, then falls
             // back to a dot. If both parses fail the amount stays zero and is rejected below.
-            if (!Decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out Decimal D_amount))
+            if (!Decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("uk-UA"), out Decimal amount))
             {
-                Decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("en-US"), out D_amount);
+                Decimal.TryParse(sumField.Text, NumberStyles.Any, new CultureInfo("en-US"), out amount);
             }
 
             // Zero, negative and unparseable input all land here; the form stays enabled so the
             // cashier can correct the sum.
-            if (D_amount <= Decimal.Zero)
+            if (amount <= Decimal.Zero)
             {
                 POSTerminalService.StopReturnToOnline = false;
                 _mainForm.ShowMessage("Увага!", "Вкажіть cуму", null);
@@ -207,7 +207,7 @@ namespace JalvoRio.Forms.POSTerminal
                 new CHECKBODY
                 {
                     // Formatted with a dot whatever the device's culture, as COST reads it back.
-                    COST = D_amount.ToString(CultureInfo.InvariantCulture)
+                    COST = amount.ToString(CultureInfo.InvariantCulture)
                 }
             });
         }
