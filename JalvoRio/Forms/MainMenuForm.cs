@@ -176,7 +176,7 @@ namespace JalvoRio.Forms
                         Title = item.Name,
                         Subtitle = item.Address,
                         Item = item,
-                        Icon = ImageSource.FromResource("JalvoRio.Images.POSTerminal.sklad_torgovlya.png", (System.Reflection.Assembly)null),
+                        Icon = ImageSource.FromResource("JalvoRio.Images.POSTerminal.sklad_torgovlya.png"),
                     });
                 }
 
@@ -237,7 +237,7 @@ namespace JalvoRio.Forms
                                     },
                                     new Image()
                                     {
-                                        Source = ImageSource.FromResource("JalvoRio.Images.detail.png",(System.Reflection.Assembly)null),
+                                        Source = ImageSource.FromResource("JalvoRio.Images.detail.png"),
                                         HorizontalOptions = LayoutOptions.End,
                                         VerticalOptions = LayoutOptions.Center,
                                         Aspect = Aspect.AspectFit,
