@@ -78,6 +78,9 @@ namespace Xamarin.Forms.Platform.Text
 
         public override void OperationCompleted() => Interlocked.Decrement(ref _asyncVoid);
 
+        /// <summary>A new app starts: async void methods still counted belong to the one before.</summary>
+        public void ForgetOperations() => Interlocked.Exchange(ref _asyncVoid, 0);
+
         public override SynchronizationContext CreateCopy() => this;
 
         /// <summary>Device.StartTimer: the callback runs on the main thread until it returns false.</summary>

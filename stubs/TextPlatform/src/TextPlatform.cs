@@ -83,7 +83,9 @@ namespace Xamarin.Forms.Platform.Text
         public static Application Start(Func<Application> create)
         {
             Init();
+            // Alerts the app before left open are never answered: their awaits no longer count.
             lock (s_dialogs) s_dialogs.Clear();
+            s_main.ForgetOperations();
             lock (s_notes) s_notes.Clear();
             Quit = false;
             Application app = Invoke(() =>
@@ -188,9 +190,9 @@ namespace Xamarin.Forms.Platform.Text
 
         /// <summary>
         /// Waits until the main-thread queue is idle, no short timer is pending, no HTTP request is
-        /// in flight, and, unless an alert waits for the user, no async void handler started on the
-        /// main thread still runs and no activity indicator on the page runs; at most the timeout.
-        /// True when settled.
+        /// in flight, no work queued to the thread pool waits to start, and, unless an alert waits
+        /// for the user, no async void handler started on the main thread still runs and no
+        /// activity indicator on the page runs; at most the timeout. True when settled.
         /// </summary>
         public static bool WaitIdle(TimeSpan? timeout = null)
         {
@@ -199,7 +201,7 @@ namespace Xamarin.Forms.Platform.Text
             while (DateTime.UtcNow < end)
             {
                 bool dialog = TopDialog() != null;
-                if (s_main.IsIdle(dialog) && HttpWatch.Active == 0 && (dialog || !PageBusy()) && s_main.IsIdle(dialog))
+                if (s_main.IsIdle(dialog) && HttpWatch.Active == 0 && ThreadPool.PendingWorkItemCount == 0 && (dialog || !PageBusy()) && s_main.IsIdle(dialog))
                 {
                     if (++quiet >= 4)
                         return true;
